@@ -1,0 +1,297 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Http.Extensions;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Discounts;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Services.Shipping.Pickup;
+using Nop.Services.Tax;
+using Nop.Web.Components;
+using Nop.Web.Extensions;
+using Nop.Web.Factories;
+using Nop.Web.Framework.Components;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Models.Checkout;
+using Nop.Web.Models.ShoppingCart;
+using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
+using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Text;
+
+namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
+{
+    public partial class PayPalExpressCheckoutPaymentController : BasePaymentController
+    {
+        #region Methods
+        public async Task<IActionResult> CancelOrder(string token)
+        {
+            if (ah)
+            {
+                await LogMessageAsync($"[Callback CancelOrder] START token={token}");
+            }
+            return RedirectToRoute("Homepage");
+        }
+
+        public async Task<IActionResult> ConfirmRecurringPayment(string guid, string token, string subscription_id = null)
+        {
+            if (string.IsNullOrWhiteSpace(token) && !string.IsNullOrWhiteSpace(subscription_id))
+            {
+                token = subscription_id;
+            }
+
+            if (ah)
+            {
+                await LogMessageAsync($"[Callback ConfirmRecurringPayment] START guid={guid}, token={token}, subscription_id={subscription_id}");
+            }
+            var customer = await w.GetCurrentCustomerAsync();
+            var store = await x.GetCurrentStoreAsync();
+            var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            if (!cart.Any())
+            {
+                return RedirectToRoute("ShoppingCart");
+            }
+
+            if (!await asr.ShoppingCartIsRecurringAsync(cart))
+            {
+                return RedirectToRoute("ShoppingCart");
+            }
+
+            if (!await CheckCustomerAsync(customer, store.Id, token))
+            {
+                var cstError = await asi.GetResourceAsync("CST.Error");
+                return await ErrorMessage(cstError);
+            }
+
+            Guid.TryParse(guid, out var orderGuid);
+            //prepare a request for executing other PayPal methods
+            var request = new PayPalPaymentRequest
+            {
+                StoreId = store.Id,
+                CustomerId = customer.Id,
+                OrderGuid = orderGuid,
+                Token = token
+            };
+
+            var executePaymentResult = await asj.ExecuteBillingAgreementAsync(request);
+            if (!executePaymentResult.Success)
+            {
+                if (!string.IsNullOrEmpty(executePaymentResult.SubscriptionTransactionId))
+                {
+                    return await SubscriptionErrorAsync(store.Id, customer, 
+                        executePaymentResult, Guid.Empty, executePaymentResult.Errors);
+                }
+
+                var modelError = new ErrorMessageModel();
+                modelError.Warnings.Add(await asi.GetResourceAsync("Checkout.ConfirmOrder"));
+                modelError.Warnings.Add($"Couldn't get customer info for token {token}.");
+
+                var sbError = new StringBuilder();
+                sbError.AppendLine(await asi.GetResourceAsync("Checkout.ConfirmOrder"));
+                sbError.AppendLine($"Couldn't get customer info for token {token}.");
+                foreach (var error in executePaymentResult.Errors)
+                {
+                    sbError.AppendLine($"PayPal error: {error}");
+                    modelError.Warnings.Add(error);
+                }
+                await z.WarningAsync(sbError.ToString());
+                if (ah)
+                {
+                    await LogMessageAsync(sbError.ToString());
+                }
+                return await ErrorMessage(modelError);
+            }
+            await UpdateBillingAddressAsync(customer, executePaymentResult);
+
+            await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+                PluginLog.SystemName, store.Id);
+            var info = new PayPalExpressCheckoutInfo
+            {
+                PaymentMethodSystemName = PluginLog.SystemName,
+                Token = token,
+                OrderGuid = executePaymentResult.OrderGuid,
+                OrderTotal = executePaymentResult.OrderTotal,
+                OrderSubTotal = executePaymentResult.OrderSubTotal
+            };
+
+            await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, info);
+            await SavePaypalAddressAsync(cart);
+
+            // Kiểm tra nếu là Pickup In Store -> Clear địa chỉ ship để tránh nhầm lẫn khi PayPal trả về
+            var selectedPickupPoint = await asm.GetAttributeAsync<PickupPoint>(customer,
+                NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
+            if (ac.AllowPickupInStore && selectedPickupPoint != null)
+            {
+                customer.ShippingAddressId = null;
+                await asc.UpdateCustomerAsync(customer);
+            }
+
+            await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+                PluginLog.SystemName, store.Id);
+            var ppPaymentRequest = new ProcessPaymentRequest
+            {
+                StoreId = store.Id,
+                CustomerId = customer.Id,
+                PaymentMethodSystemName = PluginLog.SystemName
+            };
+            if (executePaymentResult.OrderGuid != Guid.Empty)
+            {
+                ppPaymentRequest.OrderGuid = executePaymentResult.OrderGuid;
+            }
+            else
+            {
+                await z.ErrorAsync($"PPE. Couldn't create order from a token {token}, process request is {ppPaymentRequest.OrderGuid}");
+            }
+            var info2 = new PayPalPaymentTransaction
+            {
+                AvsResult = executePaymentResult.AvsResult,
+                Cvv2Result = executePaymentResult.Cvv2Result,
+                AuthorizationTransactionId = executePaymentResult.AuthorizationTransactionId,
+                AuthorizationTransactionCode = executePaymentResult.AuthorizationTransactionCode,
+                AuthorizationTransactionResult = executePaymentResult.AuthorizationTransactionResult,
+                CaptureTransactionId = executePaymentResult.CaptureTransactionId,
+                CaptureTransactionResult = executePaymentResult.CaptureTransactionResult,
+                SubscriptionTransactionId = executePaymentResult.SubscriptionTransactionId,
+                NewPaymentStatus = executePaymentResult.NewPaymentStatus
+            };
+            await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PaymentTransaction, info2);
+            await UpdateExpressPaymentInfoAsync(customer, executePaymentResult.Email);
+
+            PlaceOrderResult placeOrderResult;
+            try
+            {
+                placeOrderResult = await ash.PlaceOrderAsync(ppPaymentRequest);
+            }
+            catch (Exception exc)
+            {
+                await z.ErrorAsync($"PPE. Error while placing order from a token {token}, process request is {ppPaymentRequest.OrderGuid}", exc);
+                if (ah)
+                {
+                    await LogMessageAsync($"PlaceOrder exception: {exc.Message}");
+                }
+                return await SubscriptionErrorAsync(store.Id, customer,
+                    executePaymentResult, ppPaymentRequest.OrderGuid, Array.Empty<string>(), exc);
+            }
+
+            if (placeOrderResult.Success)
+            {
+                //reset checkout data
+                await ash.SetProcessPaymentRequestAsync(null);
+                await aa.HttpContext.Session.RemoveAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
+                await asm.SaveAttributeAsync<string>(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute,
+                    null, store.Id);
+                var ppOrder = placeOrderResult.PlacedOrder;
+                await asb.InsertOrderNoteAsync(new OrderNote {
+                    OrderId = ppOrder.Id,
+                    Note = $"return data token = {token}",
+                    DisplayToCustomer = false,
+                    CreatedOnUtc = DateTime.UtcNow
+                });
+
+                return RedirectToRoute("CheckoutCompleted", new { orderId = placeOrderResult.PlacedOrder.Id });
+            }
+
+            if (ah)
+            {
+                await LogMessageAsync($"PlaceOrder failed: {string.Join(", ", placeOrderResult.Errors)}");
+            }
+
+            return await SubscriptionErrorAsync(store.Id, customer, 
+                executePaymentResult, ppPaymentRequest.OrderGuid, placeOrderResult.Errors);
+        }
+        public async Task<IActionResult> CancelRecurringPayment(string token)
+        {
+            await LogMessageAsync($"[Callback CancelRecurringPayment] START token={token}");
+            return RedirectToRoute("ShoppingCart");
+        }
+        #endregion
+
+        #region AJAX
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public async Task<IActionResult> AjaxOrderTotalsAsync(string shippingoption, bool useRewardPoints)
+        {
+            var customer = await w.GetCurrentCustomerAsync();
+            var store = await x.GetCurrentStoreAsync();
+
+            if (ah)
+            {
+                await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] START shippingoption={shippingoption}, useRewardPoints={useRewardPoints}");
+            }
+
+            var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+
+            if (!cart.Any())
+            {
+                return Json(new { success = false });
+            }
+
+            if (ah)
+            {
+                await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] START shippingoption={shippingoption}");
+            }
+            if (await asr.ShoppingCartRequiresShippingAsync(cart))
+            {
+                await PaypalSelectShippingOption(cart, shippingoption);
+            }
+            else
+            {
+                //no shipping required
+                await asm.SaveAttributeAsync(customer,
+                    NopCustomerDefaults.SelectedShippingOptionAttribute, null as ShippingOption, store.Id);
+            }
+
+            if (ah)
+            {
+                await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] After selecting shipping option, calling RenderViewComponentToStringAsync for OrderTotalsViewComponent");
+            }
+
+            var shippingOptionName = string.Empty;
+
+            var shippingOption = await asm
+                .GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
+
+            if (shippingOption != null)
+            {
+                shippingOptionName = shippingOption.Name;
+            }
+
+            var warningMessage = string.Empty;
+            var info = await aa.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
+            if (info != null)
+            {
+                var warnings = await GoogleWarningProcessAsync(cart, info.OrderSubTotal, info.OrderTotal, info.CurrencyCode);
+                warningMessage = string.Join("<br/>", warnings);
+            }
+
+            var result =
+                await RenderViewComponentToStringAsync(typeof(OrderTotalsViewComponent), new { isEditable = true });
+
+            return Json(new { success = true, updateordertotalshtml = result, shippingoptionname = shippingOptionName, warningmessage = warningMessage });
+        }
+        #endregion
+    }
+}
