@@ -130,4 +130,14 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         /// </summary>
         AuthorizeAndCapture = 2,
     }
+
+    /// <summary>
+    /// Represents the page on which a checkout button is shown
+    /// </summary>
+    public enum CheckoutButtonType
+    {
+        ShoppingCart = 0,
+        Checkout = 1,
+        PaymentInfo = 2,
+    }
 }

@@ -60,6 +60,93 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
             return !string.IsNullOrEmpty(id) && PayPalIdRegex.IsMatch(id);
         }
 
+        #region Names, keys and paths
+
+        /// <summary>
+        /// Gets the plugin system name
+        /// </summary>
+        public static string SystemName => PluginLog.SystemName;
+
+        /// <summary>
+        /// Gets the session key of the warnings shown with the buttons
+        /// </summary>
+        public static string WarningsSessionAttribute => "PayPalExpressCheckout.Warnings";
+
+        /// <summary>
+        /// Gets the session key of the checkout info
+        /// </summary>
+        public static string PayPalExpressCheckoutInfo => "PayPalExpressCheckout.CheckoutInfo";
+
+        /// <summary>
+        /// Gets a generic attribute key of the shipping option chosen at PayPal
+        /// </summary>
+        public static string TempShippingOptionAttribute => "PayPalExpressCheckout.TempShippingOption";
+
+        /// <summary>
+        /// Gets the widget zone of the product page button
+        /// </summary>
+        public static string ProductDetailsWidgetZone => Nop.Web.Framework.Infrastructure.PublicWidgetZones.ProductDetailsAddInfo;
+
+        public static string ResourcePrefix => PluginLog.LocalizationBaseKey;
+
+        public static string Breakpoint => " | ";
+
+        public static string ShippingByWeightandToMethodSystemName => "Shipping.FixedByWeightByTotal";
+
+        // REST paths appended to the API base URL
+        public static string OrdersUrlPath => "/v2/checkout/orders/";
+        public static string PatchOrderPath => "/v2/checkout/orders/";
+        public static string GetSubscriptionUrl => "/v1/billing/subscriptions/";
+        public static string GetSubscriptionPlanUrl => "/v1/billing/plans/";
+        public static string CancelPlansUrl => "/cancel";
+
+        // JSON-patch paths of the default purchase unit
+        public static string PayPalShippingOptionPath => "/purchase_units/@reference_id=='default'/shipping/options";
+        public static string PayPalOrderPath => "/purchase_units/@reference_id=='default'/items";
+        public static string PayPalOrderAmountPath => "/purchase_units/@reference_id=='default'/amount";
+
+        // Store-relative return and cancel URLs of a subscription
+        public static string PaypalSuccessUrl => "paypalexpresscheckout/confirmrecurringpayment/?guid=";
+        public static string PaypalCheckoutCancelUrl => "paypalexpresscheckout/cancelrecurringpayment/";
+
+        public static string ShippingConsigneeFormat => "{0} {1}";
+
+        #endregion
+
+        #region PayPal values
+
+        public static string ActiveStatus => "ACTIVE";
+        public static string ApprovalPendingStatus => "APPROVAL_PENDING";
+        public static string SubscriptionProductType => "SERVICE";
+        public static string RegularTenureType => "REGULAR";
+        public static string PlanStatus => "ACTIVE";
+        public static string SetupFeeFailureAction => "CANCEL";
+        public static string SubscribeNowUserAction => "SUBSCRIBE_NOW";
+
+        // Lower-case statuses of an authorization or capture that stop the order
+        public const string PayPalOrderCreated = "payer_action_required";
+        public const string PayPalOrderSaved = "saved";
+        public const string PayPalOrderDenied = "denied";
+        public const string PayPalOrderVoided = "voided";
+        public const string PayPalErrorEventWebhookCaptureOrderInProgress = "pending";
+
+        /// <summary>
+        /// Parses an order GUID that PayPal echoed back in invoice_id or custom_id
+        /// </summary>
+        public static bool TryParseMatchingOrderGuid(string value, out Guid orderGuid)
+        {
+            return Guid.TryParse(value, out orderGuid) && orderGuid != Guid.Empty;
+        }
+
+        public static class LogMessages
+        {
+            public static string PayPalTransactionInformation => "PayPal order {0}: {1}";
+            public static string PayPalApiExceptionErrorDuringExecutingOrder => "PayPal error while updating the order: {0}";
+            public static string ErrorDuringExecutingOrder => "Error while updating the order: {0}";
+        }
+
+        #endregion
+
         #region Currency (amount) handling — validate & round by provider-defined exponent
 
         // Currencies without minor units, whose amounts are sent as plain integers.
@@ -121,8 +208,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
             "PayPal-Partner-Attribution-Id",
             "NopCommerce_Cart");
 
+        // PAYPAL_SDK_URL points the script at another host (the local PayPal stand-in).
         public static string SdkScriptUrl =>
-            "https://www.paypal.com/sdk/js";
+            Environment.GetEnvironmentVariable("PAYPAL_SDK_URL") ?? "https://www.paypal.com/sdk/js";
 
         // Locales accepted by the PayPal SDK; anything else is dropped rather than sent.
         private static readonly string[] SupportedSdkLocales = new[]

@@ -10,11 +10,9 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Http.Extensions;
 using Nop.Core.Infrastructure;
-using Nop.Services.BaseClasses;
 using Nop.Services.Configuration;
 using Nop.Services.Cms;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -27,7 +25,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
     /// <summary>
     /// PayPalExpressCheckout payment processor
     /// </summary>
-    public class PayPalExpressCheckoutPaymentProcessor : BasePlugin, IPaymentMethod, IWidgetPlugin
+    public partial class PayPalExpressCheckoutPaymentProcessor : BasePlugin, IPaymentMethod, IWidgetPlugin
     {
         #region Fields
 
@@ -93,6 +91,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
                     return result;
                 }
 
+                result.AvsResult = sessionValue.AvsResult;
                 result.AuthorizationTransactionId = sessionValue.AuthorizationTransactionId;
                 result.AuthorizationTransactionCode = sessionValue.AuthorizationTransactionCode;
                 result.AuthorizationTransactionResult = sessionValue.AuthorizationTransactionResult;
@@ -176,7 +175,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
                     };
                     var authorizationId = order.AuthorizationTransactionId;
                     var captureResponse = await PaypalHelper.PostAsync<Core.PayPalCaptureResponse>(
-                        httpClient, baseUrl + "v2/payments/authorizations/" + authorizationId + "/capture", captureRequest,
+                        httpClient, baseUrl + "/v2/payments/authorizations/" + authorizationId + "/capture", captureRequest,
                         _isDebug ? AppendLog : null);
 
                     result.CaptureTransactionId = captureResponse.Id;
@@ -246,7 +245,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
                 {
                     var authorizationId = order.AuthorizationTransactionId;
                     await PaypalHelper.PostEmptyNoResponseAsync(
-                        httpClient, baseUrl + "v2/payments/authorizations/" + authorizationId + "/void");
+                        httpClient, baseUrl + "/v2/payments/authorizations/" + authorizationId + "/void");
                     result.NewPaymentStatus = PaymentStatus.Voided;
                 }
             }
@@ -394,7 +393,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/PayPalExpressCheckout/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/PayPalExpressCheckoutSettings/Configure";
         }
 
         /// <summary>
@@ -419,6 +418,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
 
             await _settingService.SaveSettingAsync(new PayPalExpressCheckoutPaymentSettings
             {
+                EnableShoppingCart = true,
                 EnableProductView = false,
                 ButtonColorCart = ButtonColorAdjustment.gold,
                 ButtonShapeCart = ButtonShapeAdjustment.pill,
@@ -470,7 +470,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
                     var (httpClient, baseUrl) = await PaypalHelper.CreateHttpClientAsync(settings);
                     using (httpClient)
                     {
-                        await PaypalHelper.DeleteAsync(httpClient, baseUrl + "v1/notifications/webhooks/" + settings.WebhookId);
+                        await PaypalHelper.DeleteAsync(httpClient, baseUrl + "/v1/notifications/webhooks/" + settings.WebhookId);
                     }
                 }
                 catch (Exception)
@@ -534,10 +534,6 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         /// </summary>
         public RecurringPaymentType RecurringPaymentType => RecurringPaymentType.Automatic;
 
-        /// <summary>
-        /// Gets a payment method type
-        /// </summary>
-        public PaymentMethodType PaymentMethodType => PaymentMethodType.Button;
 
         /// <summary>
         /// Gets a value indicating whether we should display a payment information page for this plugin
@@ -556,18 +552,6 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
 
         #region Widget methods
 
-        /// <summary>
-        /// Gets widget zones where this widget should be rendered
-        /// </summary>
-        /// <returns>A task that represents the asynchronous operation</returns>
-        public Task<IList<string>> GetWidgetZonesAsync()
-        {
-            var list = new List<string>();
-            if (_paymentSettings.EnableProductView)
-                list.Add(PublicWidgetZones.ProductDetailsAddInfo);
-
-            return Task.FromResult<IList<string>>(list);
-        }
 
         /// <summary>
         /// Gets a type of a view component for displaying widget

@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
     /// <summary>
     /// Represents Express Checkout payment settings
     /// </summary>
-    public class PayPalExpressCheckoutPaymentSettings : ISettings
+    public partial class PayPalExpressCheckoutPaymentSettings : ISettings
     {
         /// <summary>
         /// Gets or sets the value indicating whether shopping cart page is used

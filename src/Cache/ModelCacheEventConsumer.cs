@@ -1,6 +1,5 @@
 using Nop.Core.Caching;
 using Nop.Services.Events;
-using Nop.Web.Framework.Models.Cache;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Cache
 {

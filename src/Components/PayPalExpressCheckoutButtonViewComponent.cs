@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,6 +22,7 @@ using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Web.Framework.Components;
+using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Models.Catalog;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Components;
@@ -211,7 +213,8 @@ public class PayPalExpressCheckoutButtonViewComponent : NopViewComponent
     /// Renders the component
     /// </summary>
     /// <returns>A task that represents the asynchronous operation</returns>
-    public async Task<IViewComponentResult> ExpressCheckoutButtonAsync()
+    /// <param name="page">Page path</param>
+    public async Task<IViewComponentResult> ExpressCheckoutButtonAsync(string page)
     {
         //return empty content if the shopping cart is empty
         var customer = await _workContext.GetCurrentCustomerAsync();
@@ -283,7 +286,7 @@ public class PayPalExpressCheckoutButtonViewComponent : NopViewComponent
             return Content("");
         }
 
-        if (_rewardPointsSettings.Enabled)
+        if (page.Contains("shoppingcart") && _rewardPointsSettings.Enabled)
         {
             await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.UseRewardPointsDuringCheckoutAttribute, false, store.Id);
         }
@@ -330,6 +333,26 @@ public class PayPalExpressCheckoutButtonViewComponent : NopViewComponent
         }
 
         model.cssstyle = "width:100%; display: block; text-align: center; margin-top: 5px;";
+        if (!string.IsNullOrWhiteSpace(page))
+        {
+            if (page.Contains("checkout/billingaddress"))
+            {
+                model.cssstyle = "btn-pp-checkout-pagescheckout";
+                model.IsCheckout = true;
+                model.CheckoutButton = CheckoutButtonType.Checkout;
+            }
+            if (page.Contains("shoppingcart"))
+            {
+                model.IsCheckout = false;
+                model.CheckoutButton = CheckoutButtonType.ShoppingCart;
+            }
+            if (page.Contains("checkout/paymentinfo"))
+            {
+                model.cssstyle = "btn-pp-checkout-pagescheckout";
+                model.IsCheckout = true;
+                model.CheckoutButton = CheckoutButtonType.PaymentInfo;
+            }
+        }
 
         var routeName = _httpContextAccessor.HttpContext?.GetEndpoint()?.Metadata.GetMetadata<RouteNameMetadata>()?.RouteName;
         model.HideUntilTermsAccepted = routeName == "ShoppingCart" && _orderSettings.TermsOfServiceOnShoppingCartPage;
@@ -337,7 +360,7 @@ public class PayPalExpressCheckoutButtonViewComponent : NopViewComponent
                 .GetAsync<PayPalExpressCheckoutError>(PayPalExpressCheckoutDefaults.WarningsSessionAttribute);
         if (message is not null)
         {
-            model.Warnings.AddRange(message.Warnings);
+            ((List<string>)model.Warnings).AddRange(message.Warnings);
             _httpContextAccessor.HttpContext.Session.Remove(PayPalExpressCheckoutDefaults.WarningsSessionAttribute);
         }
         var viewPath = await ResolveViewPathHelper.GetViewPathAsync("PayPalExpressCheckoutButtons.cshtml");
@@ -355,13 +378,34 @@ public class PayPalExpressCheckoutButtonViewComponent : NopViewComponent
         //This is for cart page
         if (string.IsNullOrWhiteSpace(widgetZone))
         {
+            if (_paypalPaymentSettings.EnableCheckoutPage && !_paypalPaymentSettings.EnableShoppingCart)
+            {
+                if (!await IsPayPalActiveAndValidAsync())
+                    return Content("");
+
+                return await ExpressCheckoutButtonAsync("/checkout/paymentmethod");
+            }
+            if (!_paypalPaymentSettings.EnableShoppingCart)
+                return Content("");
+
             //Check whether PayPal is active/valid
             if (!await IsPayPalActiveAndValidAsync())
             {
                 return Content("");
             }
 
-            return await ExpressCheckoutButtonAsync();
+            return await ExpressCheckoutButtonAsync("/shoppingcart ");
+        }
+
+        if (widgetZone == PublicWidgetZones.OpCheckoutPaymentMethodBottom || widgetZone == PublicWidgetZones.CheckoutPaymentMethodBottom)
+        {
+            if (!_paypalPaymentSettings.EnableCheckoutPage)
+                return Content("");
+
+            if (!await IsPayPalActiveAndValidAsync())
+                return Content("");
+
+            return await ExpressCheckoutButtonAsync("checkout/paymentinfo");
         }
 
         if (widgetZone == PayPalExpressCheckoutDefaults.ProductDetailsWidgetZone)

@@ -306,7 +306,7 @@ public static class PaymentDetailsHelper
     /// <summary>
     /// Applies AVS / CVV / payment source details onto a payment result
     /// </summary>
-    public static void ApplyPaymentDetails(PayPalPaymentResult result, PayPalPaymentSourceResponse paymentSource, PayPalProcessorResponse processorResponse, string selectedFundingSource)
+    public static void ApplyPaymentDetails(PayPalPaymentResult result, PayPalPaymentSourceResponse paymentSource, PayPalProcessorResponse processorResponse, string selectedFundingSource = null)
     {
         if (result == null)
             return;

@@ -3,7 +3,7 @@ using Nop.Web.Framework.Models;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
 
-public record PayPalButtonModel : BaseNopModel
+public partial record PayPalButtonModel : BaseNopModel
 {
     #region Ctor
 

@@ -22,6 +22,6 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
         /// </summary>
         /// <param name="shoppingCart">Cart</param>
         /// <returns>Result</returns>
-        Task<(decimal orderTotal, decimal? orderTotalDiscount)> GetShoppingCartAllTotalsAsync(IList<ShoppingCartItem> shoppingCart);
+        Task<(decimal subTotal, decimal? orderTotal)> GetShoppingCartAllTotalsAsync(IList<ShoppingCartItem> shoppingCart);
     }
 }

@@ -12,7 +12,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -36,7 +35,7 @@ public partial class PayPalService : IPayPalService
     /// <param name="customerId">Customer ID.</param>
     /// <param name="storeId">Store ID.</param>
     /// <returns>PayPalPaymentResult.</returns>
-    public async Task<PayPalPaymentResult> ExecuteOrderAsync(string orderId, int customerId, int storeId)
+    public async Task<PayPalPaymentResult> UpdateApprovedOrderAsync(int storeId, int customerId, string orderId)
     {
         var result = new PayPalPaymentResult();
 
@@ -81,7 +80,7 @@ public partial class PayPalService : IPayPalService
                 var selectedShippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
                 var offeredShippingOption = await _genericAttributeService.GetAttributeAsync<List<ShippingOption>>(customer, NopCustomerDefaults.OfferedShippingOptionsAttribute, storeId);
 
-                var selectedShippingOptionIndex = selectedShippingOption != null && offeredShippingOption != null ? offeredShippingOption.FindIndex(option => option == selectedShippingOption) : -1;
+                var selectedShippingOptionIndex = selectedShippingOption != null && offeredShippingOption != null ? offeredShippingOption.FindIndex(option => ShippingOptionsEqual(option, selectedShippingOption)) : -1;
 
                 if (selectedShippingOptionIndex >= 0 && selectedShippingOptionIndex < 10)
                 {

@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 {
     public partial class PayPalService : IPayPalService
     {
-        public async Task<PayPalPaymentResult> HandleGenericReturnUrlAsync(string orderId, int customerId, int storeId, PayPalPaymentResult.PayPalAddress rateAddress = null, string selectedOptionId = null)
+        public async Task<PayPalPaymentResult> UpdateShippingAsync(int storeId, int customerId, string orderId, PayPalPaymentResult.PayPalAddress rateAddress = null, string selectedOptionId = null)
         {
             PayPalPaymentResult result = new();
 
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 ShippingOption? selectedOption = null;
                 if (!string.IsNullOrWhiteSpace(selectedOptionId))
                 {
-                    if (selectedOptionId.StartsWith("OPTION_") &&
+                    if (selectedOptionId.StartsWith("OPT_") &&
                         int.TryParse(selectedOptionId.Substring(4), out var idx) &&
                         idx >= 0 && idx < options.Count)
                     {

@@ -174,7 +174,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
                 result.Add(new PayPalShippingOption
                 {
-                    Id = $"{i}",
+                    Id = $"OPT_{i}",
                     Label = Sanitize(option.Name, 127),
                     Type = "SHIPPING",
                     Selected = option == selected,
@@ -208,13 +208,13 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 {
                     //try to refund
                     if (!string.IsNullOrWhiteSpace(payment.CaptureTransactionId))
-                        await PaypalHelper.PostEmptyAsync<PayPalRefundResponse>(httpClient, $"{baseUrl}payments/captures/{payment.CaptureTransactionId}/refund");
+                        await PaypalHelper.PostEmptyAsync<PayPalRefundResponse>(httpClient, $"{baseUrl}/v2/payments/captures/{payment.CaptureTransactionId}/refund");
                     //try to void
                     else if (!string.IsNullOrWhiteSpace(payment.AuthorizationTransactionId))
-                        await PaypalHelper.PostEmptyNoResponseAsync(httpClient, $"{baseUrl}payments/authorizations/{payment.AuthorizationTransactionId}/void");
+                        await PaypalHelper.PostEmptyNoResponseAsync(httpClient, $"{baseUrl}/v2/payments/authorizations/{payment.AuthorizationTransactionId}/void");
                     //try to cancel
                     else if (!string.IsNullOrWhiteSpace(payment.SubscriptionTransactionId))
-                        await PaypalHelper.PostAsync<object>(httpClient, $"{baseUrl}billing/subscriptions/{payment.SubscriptionTransactionId}/cancel", new PayPalSubscriptionCancelRequest { Reason = "Unknown" }, null);
+                        await PaypalHelper.PostAsync<object>(httpClient, $"{baseUrl}/v1/billing/subscriptions/{payment.SubscriptionTransactionId}/cancel", new PayPalSubscriptionCancelRequest { Reason = "Unknown" }, null);
                     else
                         return false;
                 }

@@ -11,7 +11,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
@@ -193,7 +192,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 // 8) Material do request de criação da ordem.
                 var orderRequest = new PayPalOrderRequest
                 {
-                    Intent = paypalPaymentSettings.TransactMode == 0 ? "CAPTURE" : "AUTHORIZE",
+                    Intent = paypalPaymentSettings.TransactMode == TransactMode.Authorize ? "AUTHORIZE" : "CAPTURE",
                     Payer = payer,
                     PurchaseUnits = new List<PayPalPurchaseUnitRequest>
                     {
@@ -222,7 +221,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
                 // 9) Envia a ordem no PayPal.
                 var orderResponse =
-                    await PaypalHelper.PostAsync<PayPalOrderResponse>(httpClient, $"{baseUrl}/checkout/orders",
+                    await PaypalHelper.PostAsync<PayPalOrderResponse>(httpClient, $"{baseUrl}/v2/checkout/orders",
                         orderRequest);
 
                 if (z)

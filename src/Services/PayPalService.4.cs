@@ -22,7 +22,6 @@ using Nop.Services.Payments;
 using Nop.Services.Customers;
 using Nop.Services.Catalog;
 using Nop.Web.Framework;
-using Nop.Web.Framework.Infrastructure.Extensions;
 using Nop.Services.Localization;
 
 
@@ -47,7 +46,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             if (!PayPalExpressCheckoutDefaults.IsValidPayPalId(paymentId))
             {
-                result.AddError("Plugins.Payments.PayPalExpressCheckout.Payment.Fail");
+                result.AddError(await _localizationService.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.Payment.Fail"));
                 return result;
             }
 

@@ -14,7 +14,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 using Currency = Nop.Core.Domain.Directory.Currency;

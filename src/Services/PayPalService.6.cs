@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Core;
 using Newtonsoft.Json;
 using Nop.Core;
-using Nop.Core.Domain.Addresses;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -288,7 +287,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
         /// <param name="order">Order.</param>
         /// <param name="supportMultiCurrency">Specify a value indicating whether to support multi-currency</param>
         /// <returns>Converted amount.</returns>
-        public virtual async Task<(decimal Amount, Currency currency)> ConvertAmountAsync(Order order, decimal oldamount, bool supportMultiCurrency)
+        public virtual async Task<(decimal amount, Currency currency)> ConvertAmountAsync(Order order, decimal oldamount, bool supportMultiCurrency)
         {
             decimal amount = oldamount;
             var currency = await vf.GetCurrencyByIdAsync(vc.PrimaryStoreCurrencyId);

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 
 public partial class PayPalService : IPayPalService
 {
-    public async Task<PayPalPaymentResult> ProcessPaymentAsync(PayPalPaymentRequest processPaymentRequest)
+    public async Task<PayPalPaymentResult> ExecutePaymentAsync(PayPalPaymentRequest processPaymentRequest)
     {
         var paymentResult = new PayPalPaymentResult
         {
@@ -61,7 +61,7 @@ public partial class PayPalService : IPayPalService
                     await LogAsync($"PayPal checkout: Starting to place a paypal {authorizeOrCapture} order {orderId}");
                 }
 
-                var verifyUrl = $"{baseApiUrl}v2/checkout/orders/{orderId}?$expand={authorizeOrCapture}";
+                var verifyUrl = $"{baseApiUrl}/v2/checkout/orders/{orderId}/{(authorize ? "authorize" : "capture")}";
 
                 var orderResult = await PaypalHelper.PostEmptyWithRawAsync<PayPalOrderResponse>(client, verifyUrl, true, _logMessages ? LogAsync : null);
                 var order = orderResult.Item1;

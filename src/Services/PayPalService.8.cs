@@ -8,8 +8,6 @@ using Nop.Core.Domain.Shipping;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Common;
 using Nop.Services.Directory;
-using Nop.Services.Documents;
-using Nop.Services.Html;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;

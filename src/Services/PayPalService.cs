@@ -16,7 +16,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
@@ -165,7 +164,7 @@ public partial class PayPalService : IPayPalService
         if (ex.ErrorResponse != null)
         {
             result.AddError(
-                $"PayPal Error: {ex.ErrorResponse.Message}. Debug ID: {ex.ErrorResponse.Name}");
+                $"PayPal Error: {ex.ErrorResponse.Message}. Debug ID: {ex.ErrorResponse.DebugId}");
 
             if (ex.ErrorResponse.Details != null)
                 ex.ErrorResponse.Details.ForEach(d => result.AddError($"{d.Field} - {d.Issue}"));
@@ -342,7 +341,7 @@ public partial class PayPalService : IPayPalService
             else
                 item.Sku = product.Sku;
 
-            var unitPrice = (await _shoppingCartService.GetUnitPriceAsync(sci)).unitPrice;
+            var unitPrice = (await _shoppingCartService.GetUnitPriceAsync(sci, true)).unitPrice;
             var customer = await _customerService.GetCustomerByIdAsync(sci.CustomerId);
 
             var priceInPrimaryStoreCurrency = (await _taxService.GetProductPriceAsync(product, unitPrice, false, customer)).price;

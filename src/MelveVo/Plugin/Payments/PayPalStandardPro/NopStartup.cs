@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using Nop.Core.Infrastructure;
 
+using MelveVo.Plugin.Payments.PayPalExpressCheckout;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 
 namespace MelveVo.Plugin.Payments.PayPalStandardPro
@@ -14,6 +15,8 @@ namespace MelveVo.Plugin.Payments.PayPalStandardPro
         {
             services.AddScoped<IOrderTotalCalculationPayPalService, OrderTotalCalculationPayPalService>();
             services.AddScoped<IPayPalService, PayPalService>();
+            services.AddScoped(serviceProvider => new ZENDATRALogger(serviceProvider.GetRequiredService<PayPalExpressCheckoutPaymentSettings>().showDebugInfo));
+            services.AddSingleton<TestDataPlugin>();
         }
 
         public void Configure(IApplicationBuilder application)

@@ -1,0 +1,93 @@
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PayPalExpressCheckout.Core;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Shipping;
+using Nop.Services.Stores;
+
+namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
+
+/// <summary>
+/// The other names under which the parts of this class use its services, settings, flags and helpers
+/// </summary>
+public partial class PayPalService
+{
+    #region Services and settings
+
+    private IOrderTotalCalculationService vi => _orderTotalCalculationService;
+    private ICurrencyService vf => _currencyService;
+    private IOrderTotalCalculationPayPalService vj => _orderTotalCalculationPayPalService;
+    private IShippingService q => _shippingService;
+    private IGenericAttributeService p => _genericAttributeService;
+    private ShippingSettings x => _shippingSettings;
+    private ISettingService vn => _settingService;
+    private ICustomerService vg => _customerService;
+    private IStoreService s => _storeService;
+    private CurrencySettings vc => _currencySettings;
+    private IShoppingCartService r => _shoppingCartService;
+    private IWorkContext u => _workContext;
+    private IAddressService o => _addressService;
+    private IWebHelper y => _webHelper;
+    private ILocalizationService vh => _localizationService;
+    private ShoppingCartSettings w => _shoppingCartSettings;
+    private IPriceCalculationService vl => _priceCalculationService;
+    private IWorkContext _workingCurrencyService => _workContext;
+    private ZENDATRALogger _logger => fnslogger;
+
+    #endregion
+
+    #region Debug flags
+
+    private bool z => _showDebugInfo;
+    private bool _logMessages => _showDebugInfo;
+    private bool _isDebugMode => _showDebugInfo;
+    private bool _isSaveOrderDetailsLog => _showDebugInfo;
+    private bool _sandBoxEnabled => _showDebugInfo;
+
+    #endregion
+
+    #region Helpers
+
+    private Task LogAsync(string message) => LogMessageAsync(message);
+    private Task LogActionAsync(string message) => LogMessageAsync(message);
+    private Task LogDebugAsync(string message) => LogMessageAsync(message);
+
+    private static bool OptionsMatch(ShippingOption a, ShippingOption b) => ShippingOptionsEqual(a, b);
+    private string Sanitize(string value, int max) => Truncate(value, max);
+    private string TruncateAddress(string value, int max) => Truncate(value, max);
+    private static decimal GetOrderDiscount(string value) => ParseMoney(value);
+    private static decimal RoundMoney(string value) => ParseMoney(value);
+    private static string PeriodToIntervalUnit(RecurringProductCyclePeriod period) => GetBillingPeriod(period);
+
+    private bool Fallback(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool SoftErrorHandler(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool TryAddInstrumentDeclinedContinue(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool TryAddIgnoredResponse(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool AddApiErrors(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool ParsePayPalApiException(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private bool TryAddModelStateErrors(PayPalApiException ex, PayPalPaymentResult result) => HandleApiException(ex, result);
+    private Task<IList<string>> GetPayPalResponseErrorsAsync(PayPalApiException ex) => GetErrorMessagesAsync(ex);
+
+    private Task<(PayPalMoney Amount, string Error)> GetRefundAmountAsync(Order order, decimal amountToRefund, PayPalCaptureResponse capture) =>
+        PrepareRefundAmountAsync(capture, amountToRefund, order);
+
+    private Task FillPayPalAddressAsync(PayPalPaymentResult.PayPalAddress address, PayPalAddressPortable addr) => FillAddressAsync(addr, address);
+    private Task MapAddressAsync(PayPalPaymentResult.PayPalAddress address, PayPalAddressPortable addr) => FillAddressAsync(addr, address);
+
+    private Task<string> GetIso2CodeAsync(Address address) => GetCountryCodeAsync(address);
+    private Task<string> GetProvinceCodeAsync(Address address) => GetStateAbbreviationAsync(address);
+    private Task<string> GetCountryNameAsync(Address address) => GetStateAbbreviationAsync(address);
+
+    #endregion
+}
