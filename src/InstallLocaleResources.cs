@@ -58,6 +58,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
 
             // admin: configuration page notices
             ["Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Configuration.Saved"] = "The settings have been saved.",
+            ["Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Register.SimpleRedirectionMessage.2"] = "The trial period has been extended.",
             ["Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Configuration.OneOfTheButtonsMustBeEnable"] = "Enable at least one button (PayPal, Venmo or Pay Later) for the shopping cart page.",
             ["Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Configuration.RequestAWebhookIdErrors"] = "The webhook could not be created. See the log for details.",
 

@@ -11,7 +11,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Stores;
 using Nop.Services;
 using Nop.Services.Configuration;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -26,7 +25,7 @@ using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
-public class PayPalExpressCheckoutSettingsController : BaseAdminController {
+public partial class PayPalExpressCheckoutSettingsController : BaseAdminController {
     private readonly ISettingService _settingService;
     private readonly IStaticCacheManager _staticCacheManager;
     private readonly ILocalizationService _localizationService;
@@ -115,11 +114,11 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
                 var webhookRequest = new PayPalWebhook {
                     EventTypes = new List<PayPalWebhookEventType> {
                         new PayPalWebhookEventType {
-                            Name = "CHECKOUT.ORDER.APPROVED"
+                            Name = "*"
                         }
                     },
                     Url = string.Format(
-                        "https://{0}/ZENDATRAPayPalExpressCheckout/WebHook",
+                        "{0}plugins/paypalexpresscheckout/Webhook/",
                         _webHelper.GetStoreLocation(store.SslEnabled))
                 };
 
@@ -160,7 +159,13 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
             (await _storeService.GetStoreByIdAsync(storeId)).Url.Trim();
         }
 
+        var payPalExpressCheckoutPaymentSettings = payPalSettings;
+        var storeScope = storeId;
         var model = new ConfigurationModel {
+                EnableShoppingCart = payPalExpressCheckoutPaymentSettings.EnableShoppingCart,
+                EnableCheckoutPage = payPalExpressCheckoutPaymentSettings.EnableCheckoutPage,
+                SkipConfirmPage = payPalExpressCheckoutPaymentSettings.SkipConfirmPage,
+                NotReadShippingAddress = payPalExpressCheckoutPaymentSettings.NotReadShippingAddress,
             EnableProductView = payPalSettings.EnableProductView,
             EnableTaglineCart = payPalSettings.EnableTaglineCart,
             EnablePayPalButtonCart = payPalSettings.EnablePayPalButtonCart,
@@ -279,10 +284,14 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
             modelCart.IgnoreOrderItems_OverrideForStore = await _settingService.SettingExistsAsync(payPalSettings, x => x.IgnoreOrderItems, storeId);
             modelCart = model;
             modelCart.DescriptionTransaction_OverrideForStore = await _settingService.SettingExistsAsync(payPalSettings, x => x.DescriptionTransaction, storeId);
+                model.EnableShoppingCart_OverrideForStore = await _settingService.SettingExistsAsync(payPalExpressCheckoutPaymentSettings, x => x.EnableShoppingCart, storeScope);
+                model.EnableCheckoutPage_OverrideForStore = await _settingService.SettingExistsAsync(payPalExpressCheckoutPaymentSettings, x => x.EnableCheckoutPage, storeScope);
+                model.SkipConfirmPage_OverrideForStore = await _settingService.SettingExistsAsync(payPalExpressCheckoutPaymentSettings, x => x.SkipConfirmPage, storeScope);
+                model.NotReadShippingAddress_OverrideForStore = await _settingService.SettingExistsAsync(payPalExpressCheckoutPaymentSettings, x => x.NotReadShippingAddress, storeScope);
         }
 
         await GetLicenseStatusInfo();
-        return View(StrObscure(nameof(ConfigurationModel)), model);
+        return View(PluginLog.Folder + "/Views/Configure.cshtml", model);
     }
 
     [CheckPermission("Configuration.ManagePaymentMethods")]
@@ -320,6 +329,12 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
         payPalSettings.AdditionalFeePercentage = model.AdditionalFeePercentage;
         payPalSettings.IgnoreOrderItems = model.IgnoreOrderItems;
         payPalSettings.DescriptionTransaction = model.DescriptionTransaction;
+        var payPalExpressCheckoutPaymentSettings = payPalSettings;
+        var storeScope = storeId;
+            payPalExpressCheckoutPaymentSettings.EnableShoppingCart = model.EnableShoppingCart;
+            payPalExpressCheckoutPaymentSettings.EnableCheckoutPage = model.EnableCheckoutPage;
+            payPalExpressCheckoutPaymentSettings.SkipConfirmPage = model.SkipConfirmPage;
+            payPalExpressCheckoutPaymentSettings.NotReadShippingAddress = model.NotReadShippingAddress;
 
         payPalSettings.showDebugInfo = model.showDebugInfo;
 
@@ -365,6 +380,10 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
         await _settingService.SaveSettingOverridablePerStoreAsync(payPalSettings, x => x.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeId, false);
         await _settingService.SaveSettingOverridablePerStoreAsync(payPalSettings, x => x.IgnoreOrderItems, model.IgnoreOrderItems_OverrideForStore, storeId, false);
         await _settingService.SaveSettingOverridablePerStoreAsync(payPalSettings, x => x.DescriptionTransaction, model.DescriptionTransaction_OverrideForStore, storeId, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalExpressCheckoutPaymentSettings, x => x.EnableShoppingCart, model.EnableShoppingCart_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalExpressCheckoutPaymentSettings, x => x.EnableCheckoutPage, model.EnableCheckoutPage_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalExpressCheckoutPaymentSettings, x => x.SkipConfirmPage, model.SkipConfirmPage_OverrideForStore, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(payPalExpressCheckoutPaymentSettings, x => x.NotReadShippingAddress, model.NotReadShippingAddress_OverrideForStore, storeScope, false);
 
         if (payPalSettings.PayPalProtectionAmount == null) {
             payPalSettings.PayPalProtectionAmount = 75;
@@ -445,7 +464,7 @@ public class PayPalExpressCheckoutSettingsController : BaseAdminController {
             }
         }
         else {
-            SuccessNotification("Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Register.SimpleRedirectionMessage.2");
+            SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.ZENDATRA.PayPalExpressCheckout.Register.SimpleRedirectionMessage.2"));
         }
 
         return RedirectToAction("Configure", new { area = "Admin" });

@@ -113,6 +113,21 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Models
         public bool NotReadShippingAddress { get; set; }
         public bool NotReadShippingAddress_OverrideForStore { get; set; }
 
+        public bool EnablePayPalButtonCart { get; set; }
+        public bool EnablePayPalButtonCart_OverrideForStore { get; set; }
+
+        public bool EnableVenmoButtonCart { get; set; }
+        public bool EnableVenmoButtonCart_OverrideForStore { get; set; }
+
+        public bool EnablePayLaterButtonCart { get; set; }
+        public bool EnablePayLaterButtonCart_OverrideForStore { get; set; }
+
+        public bool EnablePayLaterMessageCart { get; set; }
+        public bool EnablePayLaterMessageCart_OverrideForStore { get; set; }
+
+        public bool UseLocal { get; set; }
+        public bool UseLocal_OverrideForStore { get; set; }
+
         [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.PayPalExpressCheckout.showDebugInfo")]
         public bool showDebugInfo { get; set; }
         #endregion
@@ -125,6 +140,10 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Models
         public string StoreUrl { get; set; }
 
         public bool IsRegisted { get; set; }
+
+        public LicenseStatus LicenseStatus { get; set; }
+
+        public DateTime? TrialPeriodEnd { get; set; }
         #endregion
     }
 }
