@@ -27,14 +27,6 @@ namespace PayPal.Api
         public string billing_agreement_id { get; set; }
 
         public string invoice_number { get; set; }
-
-        /// <summary>
-        /// GET /v1/payments/sale/{id}
-        /// </summary>
-        public static Sale Get(APIContext apiContext, string saleId)
-        {
-            return PayPalRestClient.Get<Sale>(apiContext, $"/v1/payments/sale/{Uri.EscapeDataString(saleId)}");
-        }
     }
 
     public class Refund : PayPalSerializableObject
@@ -42,29 +34,6 @@ namespace PayPal.Api
         public string id { get; set; }
 
         public string state { get; set; }
-
-        /// <summary>
-        /// GET /v1/payments/refund/{id}
-        /// </summary>
-        public static Refund Get(APIContext apiContext, string refundId)
-        {
-            return PayPalRestClient.Get<Refund>(apiContext, $"/v1/payments/refund/{Uri.EscapeDataString(refundId)}");
-        }
-    }
-
-    public class Capture : PayPalSerializableObject
-    {
-        public string id { get; set; }
-
-        public string state { get; set; }
-
-        /// <summary>
-        /// GET /v1/payments/capture/{id}
-        /// </summary>
-        public static Capture Get(APIContext apiContext, string captureId)
-        {
-            return PayPalRestClient.Get<Capture>(apiContext, $"/v1/payments/capture/{Uri.EscapeDataString(captureId)}");
-        }
     }
 
     public class Agreement : PayPalSerializableObject
