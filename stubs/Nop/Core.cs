@@ -30,6 +30,8 @@ namespace Nop.Core
         Task<Customer> GetCurrentCustomerAsync();
         Task<Currency> GetWorkingCurrencyAsync();
         Task<Language> GetWorkingLanguageAsync();
+        Task SetCurrentCustomerAsync(Customer customer = null);
+        Task SetWorkingCurrencyAsync(Currency currency);
     }
 
     public interface IStoreContext

@@ -65,6 +65,7 @@ namespace Nop.Core.Domain.Customers
         public static string SelectedPickupPointAttribute => "SelectedPickupPoint";
         public static string CheckoutAttributes => "CheckoutAttributes";
         public static string UseRewardPointsDuringCheckoutAttribute => "UseRewardPointsDuringCheckout";
+        public static string CurrencyIdAttribute => "CurrencyId";
     }
 }
 

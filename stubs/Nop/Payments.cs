@@ -21,6 +21,23 @@ namespace Nop.Services.Plugins
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
         public string OriginalAssemblyFile { get; set; }
+        public System.Reflection.Assembly ReferencedAssembly { get; set; }
+    }
+
+    public enum LoadPluginsMode
+    {
+        All = 0,
+        InstalledOnly = 10,
+        NotInstalledOnly = 20
+    }
+
+    public interface IPluginService
+    {
+        Task<IList<PluginDescriptor>> GetPluginDescriptorsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+        Task<IList<TPlugin>> GetPluginsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+        Task InstallPluginAsync(PluginDescriptor pluginDescriptor);
+        Task UninstallPluginAsync(PluginDescriptor pluginDescriptor);
     }
 
     public interface IPlugin
@@ -181,5 +198,6 @@ namespace Nop.Services.Payments
     {
         Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Nop.Core.Domain.Customers.Customer customer = null, int storeId = 0);
         bool IsPluginActive(IPaymentMethod paymentMethod);
+        Task<IList<IPaymentMethod>> LoadActivePluginsAsync(Nop.Core.Domain.Customers.Customer customer = null, int storeId = 0, int filterByCountryId = 0);
     }
 }

@@ -22,6 +22,7 @@ namespace Nop.Services.Configuration
     public interface ISettingService
     {
         Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
+        Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
         Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
         Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new();
         Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId = 0, bool clearCache = true) where T : ISettings, new();
@@ -98,6 +99,10 @@ namespace Nop.Services.Customers
         Task InsertCustomerAddressAsync(Customer customer, Address address);
         Task<Address> GetCustomerBillingAddressAsync(Customer customer);
         Task<Address> GetCustomerShippingAddressAsync(Customer customer);
+        Task<Customer> GetCustomerByGuidAsync(Guid customerGuid);
+        Task<Customer> InsertGuestCustomerAsync();
+        Task<bool> IsAdminAsync(Customer customer, bool onlyActiveCustomerRoles = true);
+        Task ResetCheckoutDataAsync(Customer customer, int storeId, bool clearCouponCodes = false, bool clearCheckoutAttributes = false, bool clearRewardPoints = true, bool clearShippingMethod = true, bool clearPaymentMethod = true);
     }
 }
 
@@ -108,6 +113,7 @@ namespace Nop.Services.Directory
         Task<Currency> GetCurrencyByIdAsync(int currencyId);
         Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
         Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrency);
+        Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false, int storeId = 0);
     }
 
     public interface ICountryService
@@ -128,6 +134,7 @@ namespace Nop.Services.Stores
     public interface IStoreService
     {
         Task<Store> GetStoreByIdAsync(int storeId);
+        Task<IList<Store>> GetAllStoresAsync();
     }
 }
 
@@ -137,6 +144,7 @@ namespace Nop.Services.Catalog
     {
         Task<Product> GetProductByIdAsync(int productId);
         Task<bool> HasAnyDownloadableProductAsync(int[] productIds);
+        Task<IPagedList<Product>> SearchProductsAsync(int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
     }
 
     public interface IPriceCalculationService
@@ -224,6 +232,13 @@ namespace Nop.Services.Orders
         Task<IPagedList<RecurringPayment>> SearchRecurringPaymentsAsync(int storeId = 0, int customerId = 0, int initialOrderId = 0, OrderStatus? initialOrderStatus = null, int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
         Task<IList<RecurringPaymentHistory>> GetRecurringPaymentHistoryAsync(RecurringPayment recurringPayment);
         Task InsertRecurringPaymentHistoryAsync(RecurringPaymentHistory recurringPaymentHistory);
+        Task InsertOrderAsync(Order order);
+        Task<IPagedList<Order>> SearchOrdersAsync(int storeId = 0, int vendorId = 0, int customerId = 0, int pageIndex = 0, int pageSize = int.MaxValue);
+        Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
+        Task InsertOrderItemAsync(OrderItem orderItem);
+        Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
+        Task InsertRecurringPaymentAsync(RecurringPayment recurringPayment);
+        Task UpdateRecurringPaymentAsync(RecurringPayment recurringPayment);
     }
 
     public interface IShoppingCartService
@@ -235,6 +250,8 @@ namespace Nop.Services.Orders
         Task<bool> ShoppingCartRequiresShippingAsync(IList<ShoppingCartItem> shoppingCart);
         Task<bool> ShoppingCartIsRecurringAsync(IList<ShoppingCartItem> shoppingCart);
         Task<(string error, int cycleLength, RecurringProductCyclePeriod cyclePeriod, int totalCycles)> GetRecurringCycleInfoAsync(IList<ShoppingCartItem> shoppingCart);
+        Task<IList<string>> AddToCartAsync(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml = null, decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null, int quantity = 1, bool addRequiredProducts = true);
+        Task DeleteShoppingCartItemAsync(ShoppingCartItem shoppingCartItem, bool resetCheckoutData = true, bool ensureOnlyActiveCheckoutAttributes = false);
     }
 
     public interface IOrderTotalCalculationService
@@ -276,12 +293,24 @@ namespace Nop.Services.Orders
         Task PartiallyRefundOfflineAsync(Order order, decimal amountToRefund);
         bool CanVoidOffline(Order order);
         Task VoidOfflineAsync(Order order);
+        Task<bool> CanCaptureAsync(Order order);
+        Task<IList<string>> CaptureAsync(Order order);
+        Task<bool> CanRefundAsync(Order order);
+        Task<IList<string>> RefundAsync(Order order);
+        Task<bool> CanPartiallyRefundAsync(Order order, decimal amountToRefund);
+        Task<IList<string>> PartiallyRefundAsync(Order order, decimal amountToRefund);
+        Task<bool> CanVoidAsync(Order order);
+        Task<IList<string>> VoidAsync(Order order);
+        Task<bool> CanCancelRecurringPaymentAsync(Customer customerToValidate, RecurringPayment recurringPayment);
+        Task<IList<string>> CancelRecurringPaymentAsync(RecurringPayment recurringPayment);
     }
 
     public interface ICheckoutAttributeService
     {
         Task<IList<CheckoutAttribute>> GetAllCheckoutAttributesAsync(int storeId = 0, bool excludeShippableAttributes = false);
         Task<IList<CheckoutAttributeValue>> GetCheckoutAttributeValuesAsync(int checkoutAttributeId);
+        Task<CheckoutAttribute> GetCheckoutAttributeByIdAsync(int checkoutAttributeId);
+        Task<CheckoutAttributeValue> GetCheckoutAttributeValueByIdAsync(int checkoutAttributeValueId);
     }
 
     public interface ICheckoutAttributeParser
@@ -379,6 +408,12 @@ namespace Nop.Services.Cms
         Task<IList<string>> GetWidgetZonesAsync();
         Type GetWidgetViewComponent(string widgetZone);
         bool HideInWidgetList { get; }
+    }
+
+    public interface IWidgetPluginManager
+    {
+        Task<IList<IWidgetPlugin>> LoadActivePluginsAsync(Customer customer = null, int storeId = 0, string widgetZone = null);
+        bool IsPluginActive(IWidgetPlugin widget);
     }
 }
 
