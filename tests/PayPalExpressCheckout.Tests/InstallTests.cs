@@ -60,6 +60,7 @@ public class InstallTests
         finally
         {
             (await admin.PostAsync("/Admin/Plugin/Install", form)).Dispose();
+            await _store.ConfigureAsync(admin, "save", ("ClientId", "shop-client"), ("ClientSecret", "shop-secret"));
         }
 
         Assert.True(await ActiveAsync());

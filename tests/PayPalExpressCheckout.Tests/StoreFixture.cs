@@ -47,6 +47,19 @@ public sealed class StoreFixture : IAsyncLifetime
         HostUrl = $"http://127.0.0.1:{FreePort()}";
         Host = NopHost.Create(new[] { "--urls", HostUrl });
         await Host.StartAsync();
+
+        //the shop's PayPal credentials, as the owner enters them on the Configure page
+        using var admin = await AdminAsync();
+        await ConfigureAsync(admin, "save", ("ClientId", "shop-client"), ("ClientSecret", "shop-secret"));
+    }
+
+    /// <summary>Posts the plugin's Configure form as shown, with some fields changed; answers the page shown after</summary>
+    public async Task<string> ConfigureAsync(HttpClient admin, string button, params (string Name, string Value)[] changes)
+    {
+        var page = await admin.GetStringAsync("/Admin/PayPalExpressCheckoutSettings/Configure");
+        using var response = await admin.PostAsync("/Admin/PayPalExpressCheckoutSettings/Configure", HtmlForm.With(page, button, changes));
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync();
     }
 
     public async Task DisposeAsync()
