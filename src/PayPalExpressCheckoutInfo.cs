@@ -17,6 +17,8 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         public string PaymentID { get; set; }
         public string PayerID { get; set; }
         public string Token { get; set; }
+        public string Email { get; set; }
+        public string CurrencyCode { get; set; }
         public int InitialOrderId { get; set; }
         public int RecurringCycleLength { get; set; }
         public RecurringProductCyclePeriod RecurringCyclePeriod { get; set; }

@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         private async Task LogAsync(string message)
         {
             if (logger && _logger != null)
-                await _logger.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
         }
     }
 }

@@ -12,7 +12,6 @@ using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Services.Authentication;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -24,7 +23,6 @@ using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Stores;
-using Nop.Web.Factories;
 using Nop.Web.Framework.Controllers;
 using System.Net.Http.Headers;
 using Nop.Services.Media;
@@ -85,8 +83,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             await _customerService.UpdateCustomerAsync(customer);                        
         }
 
-        public async Task<IActionResult> WebhookHandler([FromBody] string requestBody)
+        public async Task<IActionResult> WebhookHandler(string requestBody = null)
         {
+            requestBody ??= await new System.IO.StreamReader(Request.Body).ReadToEndAsync();
             var transmissionId = Request.Headers[PaypalHelper.HeaderTransmissionId].ToString();
             var transmissionTime = Request.Headers[PaypalHelper.HeaderTransmissionTime].ToString();
             var certUrl = Request.Headers[PaypalHelper.HeaderCertUrl].ToString();

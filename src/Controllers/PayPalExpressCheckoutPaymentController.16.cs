@@ -1,8 +1,6 @@
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Helpers;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
-using MelveVo.Plugin.Payments.PayPalExpressCheckout.PayPal;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
-using MelveVo.Plugin.Payments.PayPalExpressCheckout.Validators;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
@@ -72,6 +70,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         private readonly OrderSettings _orderSettings;
         private readonly ShippingSettings _shippingSettings;
         private readonly CustomerSettings _customerSettings;
+        private readonly AddressSettings _addressSettings;
         private readonly PayPalExpressCheckoutPaymentSettings _payPalExpressCheckoutPaymentSettings;
         private readonly IStaticCacheManager _cacheManager;
 
@@ -116,6 +115,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             OrderSettings orderSettings,
             ShippingSettings shippingSettings,
             CustomerSettings customerSettings,
+            AddressSettings addressSettings,
             PayPalExpressCheckoutPaymentSettings paypalPaymentSettings,
             IStaticCacheManager cacheManager)
         {
@@ -149,6 +149,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             _orderSettings = orderSettings;
             _shippingSettings = shippingSettings;
             _customerSettings = customerSettings;
+            _addressSettings = addressSettings;
             _payPalExpressCheckoutPaymentSettings = paypalPaymentSettings;
             _cacheManager = cacheManager;
 
@@ -172,7 +173,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 
         private async Task ErrorLogAsync(string message)
         {
-            await _zendatraLogger.Log($"{message}");
+            await _zendatraLogger.LogMessageAsync($"{message}");
         }
 
         protected virtual async Task AddOrderNoteAsync(Order order, string note)
@@ -318,6 +319,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             return View(ViewPath, model);
         }
 
+        [NonAction]
         public async Task<IActionResult> ErrorMessage(string errorMessage, Exception exc = null)
         {
             await _logger.WarningAsync(errorMessage, exc);
@@ -428,8 +430,8 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             var country = await _countryService.GetCountryByIdAsync((int)(address1.CountryId == null ? 0 : address1.CountryId));
             var PaypalAddress = new Nop.Core.Domain.Common.Address
             {
-                Address1 = paypaAddress.Line1,
-                Address2 = paypaAddress.Line2,
+                Address1 = paypaAddress.Address1,
+                Address2 = paypaAddress.Address2,
                 City = paypaAddress.City,
                 Company = address1.Company,
                 CountryId = country?.Id,
@@ -440,7 +442,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 FirstName = address1.FirstName,
                 LastName = address1.LastName,
                 PhoneNumber = address1.PhoneNumber,
-                ZipPostalCode = paypaAddress.PostalCode,
+                ZipPostalCode = paypaAddress.ZipPostalCode,
             };
 
             StringBuilder sb = new StringBuilder();

@@ -19,6 +19,8 @@ using Nop.Services.Messages;
 using Nop.Services.Payments;
 using PayPal;
 using PayPal.Api;
+using PayPalExpressCheckoutPaymentService = MelveVo.Plugin.Payments.PayPalExpressCheckout.Services.PayPalService;
+using Service = MelveVo.Plugin.Payments.PayPalExpressCheckout.Services.PayPalService;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
@@ -152,7 +154,7 @@ public partial class PayPalExpressCheckoutPaymentController
                             if (_isLog)
                                 await _logger.InformationAsync($"{nameof(PayPalExpressCheckoutPaymentService).TrimEnd($"{nameof(Service)}".ToCharArray())}. {PayPalExpressCheckoutDefaults.Breakpoint} paypalOrder total:{Environment.NewLine}{paypalOrdelTotal} vs order total {initialOrder.OrderTotal}{Environment.NewLine}");
 
-                            if (Math.Round(paypalOrdelTotal, 2).Equals(Math.Round(initialOrder.OrderTotal, 2)))
+                            if (Math.Round(paypalOrdelTotal, 2).Equals(Math.Round(orderTotal, 2)))
                             {
                                 //do order paid action
                                 if (_isLog)

@@ -21,6 +21,7 @@ using Nop.Services.Security;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
+using PayPalPaymentTransaction = MelveVo.Plugin.Payments.PayPalExpressCheckout.PayPalPaymentResult;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
@@ -68,7 +69,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 
         var sbError = new StringBuilder();
 
-        var (subTotal, orderTotal) = await _orderTotalCalculationService.GetShoppingCartAllTotalsAsync(cart);
+        var (subTotal, orderTotal) = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(cart);
 
         if (!orderTotal.HasValue)
             return await ErrorMessage(string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.PaypalPaymentOrderNotFound")), null);
@@ -76,13 +77,13 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         if (await _customerService.IsGuestAsync(customer) && !_orderSettings.AnonymousCheckoutAllowed)
             return Challenge();
 
-        var model = await PreparePayPalExpressCheckoutConfirmModelAsync(cart);
+        var model = await PrepareConfirmOrderModelAsync(cart);
 
         PayPalPaymentResult executedPayment = null;
         ProcessPaymentRequest processPaymentRequest = null;
         try
         {
-            var paypalPaymentInfo = await _httpContextAccessor.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>("PayPal-Checkout");
+            var paypalPaymentInfo = await _httpContextAccessor.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
 
             if (paypalPaymentInfo == null)
             {
@@ -110,7 +111,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 return await ErrorMessage(string.Format(msg, paypalPaymentInfo.OrderSubTotal, subTotal), null);
             }
 
-            var secureWebToken = await GetSecureWebTokenIsInvalidAsync(orderTotal.Value, paypalPaymentInfo.OrderTotal);
+            var secureWebToken = await ValidateTotalsAsync(orderTotal.Value, paypalPaymentInfo.OrderTotal);
             if (!string.IsNullOrWhiteSpace(secureWebToken))
                 return await ErrorMessage(string.Format(secureWebToken), null);
 
@@ -130,7 +131,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 await UpdateEmailAddressAsync(customer, paypalPaymentInfo.Email);
             }
 
-            var warnings = await ValidateTheShoppingCartArticlesAsync(cart, customer, store.Id);
+            var warnings = await ValidateShoppingCartAsync(customer, store.Id, cart);
 
             if (warnings.Any())
             {
@@ -148,7 +149,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 var updateOrderResult = await _paypalHelper.UpdateApprovedOrderAsync(
                     storeId: store.Id,
                     customerId: customer.Id,
-                    orderGuid: paypalPaymentInfo.PaymentID);
+                    orderId: paypalPaymentInfo.PaymentID);
 
                 if (!updateOrderResult.Success)
                 {
@@ -262,7 +263,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             {
                 await _orderProcessingService.SetProcessPaymentRequestAsync(null);
 
-                await _httpContextAccessor.HttpContext.Session.RemoveAsync("PayPal-Checkout");
+                await _httpContextAccessor.HttpContext.Session.RemoveAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
 
                 await _genericAttributeService.SaveAttributeAsync<string>(customer,
                     PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute, null, store.Id);

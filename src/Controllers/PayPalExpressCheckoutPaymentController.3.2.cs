@@ -27,11 +27,12 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         #region Methods
 
         [HttpPost]
+        [NonAction]
         public async Task<IActionResult> CreatePayment(bool IsCheckout, bool useRewardPoints = false,
             string jsonFormData = "")
         {
             var customer = await v.GetCurrentCustomerAsync();
-            var store = await w.GetCurrentStoreAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
             if (ag)
                 await LogAsync($"CreatePayment CustomerId:{customer.Id}, IsCheckout: {IsCheckout}, useRewardPoints: {useRewardPoints}, jsonFormData: {jsonFormData}");
 
@@ -106,7 +107,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
             else
             {
-                if (aa.Enabled)
+                if (_rewardPointsSettings.Enabled)
                 {
                     await m.SaveAttributeAsync(customer,
                         NopCustomerDefaults.UseRewardPointsDuringCheckoutAttribute,
@@ -138,7 +139,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             if (!await aat.ValidateMinOrderSubtotalAmountAsync(cart))
             {
                 var minOrderSubtotalAmount = await n.ConvertFromPrimaryStoreCurrencyAsync(ab.MinOrderSubtotalAmount, await v.GetWorkingCurrencyAsync());
-                var message = string.Format(await aau.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await x.FormatPriceAsync(minOrderSubtotalAmount, true, false));
+                var message = string.Format(await aau.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false));
                 return Json(new GenericJsonResult<string>(message));
             }
 

@@ -10,7 +10,6 @@ using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -29,32 +28,22 @@ using Nop.Services.Shipping;
 using Nop.Services.Shipping.Pickup;
 using Nop.Services.Tax;
 using Nop.Web.Components;
-using Nop.Web.Extensions;
-using Nop.Web.Factories;
 using Nop.Web.Framework.Components;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Models.Checkout;
-using Nop.Web.Models.ShoppingCart;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text;
+using PayPalPaymentTransaction = MelveVo.Plugin.Payments.PayPalExpressCheckout.PayPalPaymentResult;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 {
     public partial class PayPalExpressCheckoutPaymentController : BasePaymentController
     {
         #region Methods
-        public async Task<IActionResult> CancelOrder(string token)
-        {
-            if (ah)
-            {
-                await LogMessageAsync($"[Callback CancelOrder] START token={token}");
-            }
-            return RedirectToRoute("Homepage");
-        }
 
         public async Task<IActionResult> ConfirmRecurringPayment(string guid, string token, string subscription_id = null)
         {
@@ -80,7 +69,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 return RedirectToRoute("ShoppingCart");
             }
 
-            if (!await CheckCustomerAsync(customer, store.Id, token))
+            if (!await ComparePayPalIdAsync(customer, token, store.Id))
             {
                 var cstError = await asi.GetResourceAsync("CST.Error");
                 return await ErrorMessage(cstError);
@@ -124,7 +113,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 }
                 return await ErrorMessage(modelError);
             }
-            await UpdateBillingAddressAsync(customer, executePaymentResult);
+            await SyncPayPalAddressAsync(customer, executePaymentResult);
 
             await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, store.Id);
@@ -138,7 +127,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             };
 
             await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, info);
-            await SavePaypalAddressAsync(cart);
+            await PrepareConfirmOrderModelAsync(cart);
 
             // Kiểm tra nếu là Pickup In Store -> Clear địa chỉ ship để tránh nhầm lẫn khi PayPal trả về
             var selectedPickupPoint = await asm.GetAttributeAsync<PickupPoint>(customer,
@@ -178,7 +167,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 NewPaymentStatus = executePaymentResult.NewPaymentStatus
             };
             await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PaymentTransaction, info2);
-            await UpdateExpressPaymentInfoAsync(customer, executePaymentResult.Email);
+            await UpdateBillingAndShippingAddressEmailsAsync(customer, executePaymentResult.Email);
 
             PlaceOrderResult placeOrderResult;
             try
@@ -255,7 +244,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
             if (await asr.ShoppingCartRequiresShippingAsync(cart))
             {
-                await PaypalSelectShippingOption(cart, shippingoption);
+                await SaveSelectedShippingOptionAsync(shippingoption, cart);
             }
             else
             {
@@ -283,7 +272,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             var info = await aa.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
             if (info != null)
             {
-                var warnings = await GoogleWarningProcessAsync(cart, info.OrderSubTotal, info.OrderTotal, info.CurrencyCode);
+                var warnings = await GetApiValidationErrorsAsync(cart, info.OrderSubTotal, info.CurrencyCode, info.OrderTotal);
                 warningMessage = string.Join("<br/>", warnings);
             }
 

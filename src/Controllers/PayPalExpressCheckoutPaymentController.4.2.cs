@@ -20,9 +20,9 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
-using Nop.Web.Factories;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Models.Checkout;
+using PayPalPaymentTransaction = MelveVo.Plugin.Payments.PayPalExpressCheckout.PayPalPaymentResult;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
@@ -30,12 +30,13 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 {
     #region Methods
 
+    [NonAction]
     [HttpPost]
     [ActionName("ConfirmOrder")]
     public async Task<IActionResult> ConfirmOrderPOST()
     {
         var customer = await v.GetCurrentCustomerAsync();
-        var store = await w.GetCurrentStoreAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
         if (ag)
             await WriteToFileAsync(string.Format("Start ConfirmOrder POST processing"));
         var cart = await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
@@ -56,7 +57,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         var model = await PreparePayPalConfirmModelAsync(cart);
         try
         {
-            var paypalPaymentInfo = z.HttpContext.Session.Get<PayPalExpressCheckoutInfo>(
+            var paypalPaymentInfo = await _httpContextAccessor.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(
                 Constants.PAYPAL_PAYMENT_INFO);
             if (paypalPaymentInfo == null)
             {
@@ -83,7 +84,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 return await ErrorMessage(string.Format(error, paypalPaymentInfo.OrderSubTotal, subTotal), null);
             }
 
-            var orderPriceError = await ConfirmValidationAsync(orderTotal.Value, paypalPaymentInfo.OrderTotal);
+            var orderPriceError = await ValidateTotalsAsync(orderTotal.Value, paypalPaymentInfo.OrderTotal);
             if (!string.IsNullOrWhiteSpace(orderPriceError))
                 return await ErrorMessage(string.Format(orderPriceError), null);
 
@@ -111,7 +112,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 }
 
                 await WriteToFileAsync(sbError.ToString());
-                await y.ErrorAsync(sbError.ToString());
+                await _logger.ErrorAsync(sbError.ToString());
 
                 var viewpath = await ResolveViewPathHelper.GetViewPathAsync("Confirm");
                 return View(viewpath, model);
@@ -148,9 +149,9 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 SubscriptionTransactionId = payPalPaymentResult.SubscriptionTransactionId,
                 NewPaymentStatus = payPalPaymentResult.NewPaymentStatus
             };
-            z.HttpContext.Session.Set(Constants.PAYPAL_PAYMENT_TRANSACTION, payPalPayment);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(Constants.PAYPAL_PAYMENT_TRANSACTION, payPalPayment);
 
-            await UpdateBillingAddressAsync(customer, payPalPaymentResult.Email);
+            await UpdateBillingAndShippingAddressEmailsAsync(customer, payPalPaymentResult.Email);
             var placeOrderResult = await aat.PlaceOrderAsync(processPaymentRequest);
 
             if (placeOrderResult.Success)
@@ -175,7 +176,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     var errorStr = string.Format(
                         "The PayPal Transaction amount {0} does not match the PayPal Transaction amount stored in this order {1}. The transaction has been declined for Order #{2}",
                         payPalPaymentResult.OrderTotal, orderTotal.Value, order.Id);
-                    await y.ErrorAsync(errorStr);
+                    await _logger.ErrorAsync(errorStr);
 
                     //add a note
                     await aan.InsertOrderNoteAsync(new OrderNote
@@ -209,7 +210,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     modelError.Warnings.Add(string.Format("Error:{0}", err));
                 }
 
-                await y.WarningAsync(sbError.ToString());
+                await _logger.WarningAsync(sbError.ToString());
                 if (ag)
                     await WriteToFileAsync(sbError.ToString());
                 return await ErrorMessage(modelError);
@@ -231,12 +232,6 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         if (ae.EnableShoppingCart)
             return RedirectToRoute("ShoppingCart");
         return RedirectToRoute("CheckoutPaymentInfo");
-    }
-
-    public async Task<IActionResult> CancelRecurringPayment(string token)
-    {
-        await WriteToFileAsync(string.Format("CancelRecurringPayment, TOKEN={0}", token));
-        return RedirectToRoute("Homepage");
     }
 
     #endregion Methods

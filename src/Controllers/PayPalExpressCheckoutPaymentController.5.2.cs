@@ -18,55 +18,6 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
 public partial class PayPalExpressCheckoutPaymentController : BasePaymentController
 {
-    [HttpPost]
-    public async Task<IActionResult> AjaxOrderTotalsAsync(string shippingoption, bool useRewardPoints)
-    {
-        var customer = await v.GetCurrentCustomerAsync();
-        var store = await w.GetCurrentStoreAsync();
-
-        if (ag) await LogAsync($"GET /Cart/OrderTotals shippingoption={shippingoption} useRewardPoints={useRewardPoints}");
-
-        var cart = await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-        if (!cart.Any())
-            return Json(new { success = false });
-
-        if (ag) await LogAsync($"GET /Cart/OrderTotals GetShoppingCartAsync shippingoption={shippingoption}");
-
-        if (await r.ShoppingCartRequiresShippingAsync(cart))
-            await SetShippingOptionAsync(cart, shippingoption);
-        else
-            await m.SaveAttributeAsync<ShippingOption>(customer,
-                NopCustomerDefaults.SelectedShippingOptionAttribute, null, store.Id);
-
-        if (ag) await LogAsync($"GET /Cart/OrderTotals SetShippingOptionAsync");
-
-        var shippingOptionName = "";
-        var lastShippingOption = await m.GetAttributeAsync<ShippingOption>(customer,
-            NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
-        if (lastShippingOption != null)
-            shippingOptionName = lastShippingOption.Name;
-
-        var warningMessage = "";
-        var ci = z.HttpContext.Session.Get<PayPalExpressCheckoutInfo>("PayPalExpressCheckoutInfo");
-        if (ci != null)
-        {
-            var validationResult = await ValidateCartAsync(cart, ci.OrderSubTotal, ci.OrderTotal);
-            warningMessage = string.Join("; ", validationResult);
-        }
-
-
-        var result =
-            await RenderViewComponentToStringAsync(typeof(OrderTotalsViewComponent), new {isEditable = true});
-        return Json(new
-        {
-            success = true,
-            totals = result,
-            shippingOptionName,
-            warningMessage,
-        });
-    }
-    
-    
     private async Task<string> ValidateTotalsAsync(decimal nopOrderTotal, decimal paypalOrderTotal)
     {
         if (nopOrderTotal - paypalOrderTotal > _minimumAmount)

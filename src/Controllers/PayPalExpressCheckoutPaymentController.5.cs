@@ -23,12 +23,11 @@ using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Web.Factories;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Security;
 using Nop.Web.Models.Checkout;
+using ConfirmOrderModel = MelveVo.Plugin.Payments.PayPalExpressCheckout.Models.PayPalConfirmModel;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
 
@@ -72,7 +71,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return await ErrorMessage(await _localizationService.GetResourceAsync("Plugins.Payments.PPExpressCheckout.Payment.Errors.PayerIDEmpty"));
 
         // Validate the input against the PayPal
-        if (!await ValidatePaymentIdAsync(customer, store.Id, paymentID))
+        if (!await ComparePayPalIdAsync(customer, paymentID, store.Id))
             return await ErrorMessage(await _localizationService.GetResourceAsync("Plugins.Payments.PPExpressCheckout.Payment.Errors.PaymentIDEmpty"));
 
         var response = await _payPalHttpClient.GetPaymentAsync(store.Id, paymentID);
@@ -102,7 +101,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return await ErrorMessage(model);
         }
 
-        var (orderTotal, total) = await _orderTotalCalculationService.GetShoppingCartAllTotalsAsync(cart);
+        var (orderTotal, total) = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(cart);
 
         if (_debugMode)
         {
@@ -119,7 +118,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         if (Math.Abs(response.OrderSubTotal - orderTotal) > PayPalExpressCheckoutDefaults.GetAmountTolerance(response.CurrencyCode))
             return await ErrorMessage(string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.PPExpressCheckout.Payment.Errors.SubtotalValidationError"), response.OrderSubTotal, orderTotal));
 
-        await SavePaymentResultAsync(customer, response);
+        await SyncPayPalAddressAsync(customer, response);
 
         //save selected payment method
         await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
@@ -138,12 +137,12 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             OrderSubTotal = response.OrderSubTotal
         };
         //save in session
-        await _httpContextAccessor.HttpContext.Session.SetAsync("PayPalCheckoutInfo", payPalInfo);
+        await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, payPalInfo);
 
         var confirmModel = await PrepareConfirmOrderModelAsync(cart);
 
         //add PayPal warnings (if are any)
-        ((List<string>)confirmModel.Warnings).AddRange(await GetCartWarningsAsync(cart, payPalInfo.OrderSubTotal, payPalInfo.OrderTotal, payPalInfo.CurrencyCode));
+        ((List<string>)confirmModel.Warnings).AddRange(await GetApiValidationErrorsAsync(cart, payPalInfo.OrderSubTotal, payPalInfo.CurrencyCode, payPalInfo.OrderTotal));
 
         string confirmOrderActionError = HandleConfirmPayPalOrder(confirmModel, termsAccepted);
         if (confirmOrderActionError == null)

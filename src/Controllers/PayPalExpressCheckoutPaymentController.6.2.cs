@@ -234,7 +234,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 #pragma warning restore CS0618 // Type or member is obsolete
 
         // save PayPal payment event data
-        _httpContextAccessor.HttpContext.Session.Set(PluginLog.SystemName, info);
+        await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, info);
 
         var model = await PreparePayPalConfirmModelAsync(shoppingCart);
         if (_settings.SkipConfirmPage)
@@ -243,7 +243,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return await ConfirmOrderPOST();
         }
 
-        ((List<string>)model.Warnings).AddRange(await GetShoppingCartWarningsAsync(shoppingCart, info.OrderSubTotal, info.OrderTotal));
+        ((List<string>)model.Warnings).AddRange(await ValidatePayPalTotalsAsync(shoppingCart, info.OrderSubTotal, info.OrderTotal));
         return View(await ResolveViewPathHelper.GetViewPathAsync("Confirm"), model);
     }
 }

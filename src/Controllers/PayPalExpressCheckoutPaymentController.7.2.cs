@@ -6,7 +6,6 @@ using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
-using Nop.Core.Domain.Addresses;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
@@ -27,7 +26,7 @@ using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
-using Nop.Core.Domain.Messages;
+using PayPalPaymentTransaction = MelveVo.Plugin.Payments.PayPalExpressCheckout.PayPalPaymentResult;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 {
@@ -167,9 +166,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 OrderSubTotal = paymentResult.OrderSubTotal
             };
 
-            _httpContextAccessor.HttpContext.Session.Set(PluginLog.SystemName + "PayPalInfo", payPalInfo);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, payPalInfo);
 
-            await PrepareConfirmModelAsync(cart);
+            await PrepareConfirmOrderModelAsync(cart);
 
             var pickUpPointModel = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
             if (_shippingSettings.AllowPickupInStore && pickUpPointModel != null)
@@ -200,9 +199,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 NewPaymentStatus = paymentResult.NewPaymentStatus
             };
 
-            _httpContextAccessor.HttpContext.Session.Set(PluginLog.SystemName + "Transaction", paymentTransaction);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PaymentTransaction, paymentTransaction);
 
-            await UpdateCustomerEmailAsync(customer, paymentResult.Email);
+            await UpdateBillingAndShippingAddressEmailsAsync(customer, paymentResult.Email);
             var placeOrderResult = await _orderProcessingService.PlaceOrderAsync(processPaymentRequest);
 
             if (placeOrderResult.Success)

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Tax;
 using Nop.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -22,7 +21,6 @@ using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Controllers;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -36,7 +34,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
     {
         public async Task<IList<string>> GetApiValidationErrorsAsync(IList<ShoppingCartItem> shoppingCart, decimal paypalsubTotal, string currencyCode, decimal paypalorderTotal)
         {
-            var (taxSubTotal, shipping) = await _orderTotalCalculationService.GetShoppingCartAllTotalsAsync(shoppingCart);
+            var (taxSubTotal, shipping) = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(shoppingCart);
 
             var errors = new List<string>();
 
@@ -50,7 +48,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
             else
             {
-                var error = await CheckOrderTotalAsync(shipping.Value, paypalorderTotal);
+                var error = await ValidateTotalsAsync(shipping.Value, paypalorderTotal);
 
                 if (!string.IsNullOrWhiteSpace(error))
                 {

@@ -106,7 +106,6 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     var orderTotalsRequest = new GetShippingOptionRequest
                     {
                         Customer = await _workContext.GetCurrentCustomerAsync(),
-                        PickupPoint = pickuppoint,
                         ShippingAddress = new Address
                         {
                             CountryId = int.TryParse(param["countryId"], out var countryId) ? countryId : default(int?),
@@ -157,7 +156,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 	/// <param name="paypalorderTotal"></param>
 	protected async Task<IList<string>> ValidatePayPalTotalsAsync(IList<ShoppingCartItem> shoppingCart, decimal paypalsubTotal, decimal paypalorderTotal)
     {
-        (decimal subtotal, decimal? orderTotal) = await _orderTotalCalculationService.GetShoppingCartAllTotalsAsync(shoppingCart);
+        (decimal subtotal, decimal? orderTotal) = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(shoppingCart);
 
         List<string> errorMessages = new List<string>();
 

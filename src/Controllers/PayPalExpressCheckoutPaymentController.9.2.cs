@@ -24,9 +24,7 @@ using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Web.Factories;
 using Nop.Web.Framework.Controllers;
-using Nop.Web.Framework.Validators;
 using Nop.Web.Models.Checkout;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
@@ -78,7 +76,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
 
             var splittedOptionName = shippingoptionarr[0];
-            var shippingOptionCompany = await GetShippingOptionCompanyName(shippingoptionarr[1]);
+            var shippingOptionCompany = await UpdateShippingRateComputationMethodSystemNameAsync(shippingoptionarr[1]);
 
             paymentprivateFormValue.AppendLine($"shippingoption: {shippingoptionarr[0]}, company: {shippingoptionarr[1]} = {shippingOptionCompany} ");
 
@@ -90,7 +88,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 return true;
             }
 
-            if (_payPalExpressCheckoutPaymentSettings.AllowPickupInStore)
+            if (_shippingSettings.AllowPickupInStore)
             {
 
                 if (shippingoption.StartsWith("- Pick up in store", StringComparison.InvariantCultureIgnoreCase))

@@ -45,7 +45,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return true;
         }
         string splittedOptionName = optionParts[0];
-        string convertedCode = await ConvertShippingOptionCodeAsync(optionParts[1]);
+        string convertedCode = await GetShippingRateComputationMethodSystemNameAsync(optionParts[1]);
         string splittedOptionCode = convertedCode;
         stringBuilder.AppendLine(string.Format("Shipping option name: '{0}' code: '{1}' code converted: '{2}'", optionParts[0], optionParts[1], splittedOptionCode));
         if (string.IsNullOrEmpty(splittedOptionName) || string.IsNullOrEmpty(splittedOptionCode))

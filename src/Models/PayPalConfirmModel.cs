@@ -27,4 +27,8 @@ public record PayPalConfirmModel : BaseNopModel
     public bool PickUpInStoreOnly { get; set; }
     public bool DisplayPickupPointsOnMap { get; set; }
     public string GoogleMapsApiKey { get; set; }
+
+    public string PhoneNumber { get; set; }
+    public bool PhoneEnabled { get; set; }
+    public bool PhoneRequired { get; set; }
 }

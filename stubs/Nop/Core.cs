@@ -46,6 +46,7 @@ namespace Nop.Core
     public static class CommonHelper
     {
         public static T To<T>(object value) => (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        public static bool IsValidEmail(string email) => !string.IsNullOrWhiteSpace(email) && System.Text.RegularExpressions.Regex.IsMatch(email.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$"); // payment controller
     }
 }
 

@@ -87,6 +87,7 @@ namespace Nop.Core.Domain.Directory
         public string ThreeLetterIsoCode { get; set; }
         public bool AllowsShipping { get; set; } = true;
         public bool Published { get; set; } = true;
+        public bool AllowsBilling { get; set; } = true; // payment controller
     }
 
     public class StateProvince : BaseEntity

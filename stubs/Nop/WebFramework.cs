@@ -7,6 +7,8 @@ using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.ViewComponents;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
@@ -27,6 +29,23 @@ namespace Nop.Web.Framework.Controllers
     public abstract class BaseController : Controller
     {
         protected virtual IActionResult AccessDeniedView() => StatusCode(403);
+
+        protected virtual async Task<string> RenderViewComponentToStringAsync(Type componentType, object arguments = null) // payment controller
+        {
+            var helper = HttpContext.RequestServices.GetRequiredService<IViewComponentHelper>();
+            var viewContext = new ViewContext(ControllerContext, new NullView(), ViewData, TempData, TextWriter.Null, new HtmlHelperOptions());
+            (helper as IViewContextAware)?.Contextualize(viewContext);
+            var content = await helper.InvokeAsync(componentType, arguments);
+            await using var writer = new StringWriter();
+            content.WriteTo(writer, System.Text.Encodings.Web.HtmlEncoder.Default);
+            return writer.ToString();
+        }
+
+        private class NullView : Microsoft.AspNetCore.Mvc.ViewEngines.IView // payment controller
+        {
+            public string Path => string.Empty;
+            public Task RenderAsync(ViewContext context) => Task.CompletedTask;
+        }
     }
 
     public abstract class BasePluginController : BaseController
