@@ -390,11 +390,6 @@ namespace Nop.Services.Events
     {
         Task HandleEventAsync(T eventMessage);
     }
-
-    public interface IEventPublisher
-    {
-        Task PublishAsync<TEvent>(TEvent @event);
-    }
 }
 
 namespace Nop.Services.Helpers

@@ -1,6 +1,7 @@
 // Stand-in for nopCommerce's dependency registrar: registers the host's in-memory services (scoped where
 // nopCommerce's are), the plugins, every ISettings class (loaded for the current store) and every IConsumer<T>.
 using System.Reflection;
+using Nop.Core.Events;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;

@@ -1,7 +1,7 @@
 // Stand-in for nopCommerce's admin CommonController: the system warnings page, which publishes
 // SystemWarningCreatedEvent so that plugins add their warnings.
 using Microsoft.AspNetCore.Mvc;
-using Nop.Services.Events;
+using Nop.Core.Events;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Models.Common;
 using Nop.Web.Models.Host;
