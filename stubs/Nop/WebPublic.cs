@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc.ViewComponents;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
-using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Web.Framework.Components;
 
@@ -28,21 +27,18 @@ namespace Nop.Web.Components
     /// </summary>
     public class OrderTotalsViewComponent : NopViewComponent
     {
-        private readonly ILocalizationService _localizationService;
         private readonly IOrderTotalCalculationService _orderTotalCalculationService;
         private readonly IPriceFormatter _priceFormatter;
         private readonly IShoppingCartService _shoppingCartService;
         private readonly IStoreContext _storeContext;
         private readonly IWorkContext _workContext;
 
-        public OrderTotalsViewComponent(ILocalizationService localizationService,
-            IOrderTotalCalculationService orderTotalCalculationService,
+        public OrderTotalsViewComponent(IOrderTotalCalculationService orderTotalCalculationService,
             IPriceFormatter priceFormatter,
             IShoppingCartService shoppingCartService,
             IStoreContext storeContext,
             IWorkContext workContext)
         {
-            _localizationService = localizationService;
             _orderTotalCalculationService = orderTotalCalculationService;
             _priceFormatter = priceFormatter;
             _shoppingCartService = shoppingCartService;
@@ -62,16 +58,16 @@ namespace Nop.Web.Components
             var (total, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
 
             var html = new StringBuilder("<table class=\"cart-total\">");
-            async Task RowAsync(string resource, decimal? amount)
+            async Task RowAsync(string label, decimal? amount)
             {
                 var text = amount.HasValue ? await _priceFormatter.FormatPriceAsync(amount.Value, true, false) : string.Empty;
-                html.Append($"<tr><td>{WebUtility.HtmlEncode(await _localizationService.GetResourceAsync(resource))}</td><td>{WebUtility.HtmlEncode(text)}</td></tr>");
+                html.Append($"<tr><td>{WebUtility.HtmlEncode(label)}</td><td>{WebUtility.HtmlEncode(text)}</td></tr>");
             }
 
-            await RowAsync("ShoppingCart.Totals.SubTotal", subTotal);
-            await RowAsync("ShoppingCart.Totals.Shipping", shipping);
-            await RowAsync("ShoppingCart.Totals.Tax", tax);
-            await RowAsync("ShoppingCart.Totals.OrderTotal", total);
+            await RowAsync("Sub-total:", subTotal);
+            await RowAsync("Shipping:", shipping);
+            await RowAsync("Tax:", tax);
+            await RowAsync("Total:", total);
             html.Append("</table>");
 
             return new HtmlContentViewComponentResult(new HtmlString(html.ToString()));
