@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         /// </summary>
         public static string FundingPayLater => "PayPalExpressCheckout.BnplIsPayLater";
 
-        private static readonly Regex PayPalIdRegex = new Regex("^[A-Z0-9-]+$", RegexOptions.Compiled);
+        private static readonly Regex PayPalIdRegex = new Regex("^[A-Z0-9]+$", RegexOptions.Compiled);
 
         /// <summary>
         /// Validates that a PayPal ID coming from the browser matches the expected ID format
