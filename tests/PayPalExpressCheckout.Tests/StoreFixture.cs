@@ -3,7 +3,12 @@ using System.Net.Sockets;
 using Licence.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Nop.Core.Configuration;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Orders;
 using Nop.Services.Configuration;
 using Nop.Web;
 using PayPal.Server;
@@ -79,6 +84,74 @@ public sealed class StoreFixture : IAsyncLifetime
         (await browser.PostAsync("/login", null)).Dispose();
         return browser;
     }
+
+    /// <summary>The anti-forgery token of the button on the cart page</summary>
+    public static async Task<string> CartTokenAsync(HttpClient browser) =>
+        Regex.Match(await browser.GetStringAsync("/cart"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
+    /// <summary>What the button's script posts when the shopper clicks it: answers paymentID and orderGuid, or err</summary>
+    public static async Task<JObject> CreatePaymentAsync(HttpClient browser)
+    {
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["jsonFormData"] = "", ["__RequestVerificationToken"] = await CartTokenAsync(browser) });
+        using var response = await browser.PostAsync("/paypalexpresscheckout/createpayment/", form);
+        return JObject.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>What the button's script posts when PayPal's window opens or the buyer changes the address or option</summary>
+    public static async Task<JObject> PopupChangeAsync(HttpClient browser, string route, Dictionary<string, string> values)
+    {
+        values["__RequestVerificationToken"] = await CartTokenAsync(browser);
+        using var response = await browser.PostAsync(route, new FormUrlEncodedContent(values));
+        return JObject.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    public static Task<JObject> ShippingAddressChangeAsync(HttpClient browser, string paypalOrderId, string countryCode = "US") =>
+        PopupChangeAsync(browser, "/paypalexpresscheckout/shippingaddresschange/", new()
+        {
+            ["orderID"] = paypalOrderId, ["city"] = "Seattle", ["state"] = "WA", ["postalCode"] = "98101", ["countryCode"] = countryCode
+        });
+
+    /// <summary>The buyer approves the order in PayPal's window</summary>
+    public async Task ApproveAtPayPalAsync(string paypalOrderId)
+    {
+        using var client = new HttpClient();
+        using var response = await client.PostAsync($"{PayPalUrl}/standin/orders/{paypalOrderId}/approve", new StringContent("{}", Encoding.UTF8, "application/json"));
+        response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>The button's onApprove posts the approved order to the plugin; the shopper confirms on the page shown</summary>
+    public static async Task<HttpResponseMessage> ConfirmAsync(HttpClient browser, string paypalOrderId)
+    {
+        var approved = await browser.PostAsync("/PayPalExpressCheckoutPayment/ConfirmOrderSDK", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["paymentID"] = paypalOrderId,
+            ["payerID"] = "PAYER",
+            ["termsAccepted"] = "false",
+            ["__RequestVerificationToken"] = await CartTokenAsync(browser)
+        }));
+        if (approved.StatusCode != HttpStatusCode.OK)
+            return approved;
+        var page = await approved.Content.ReadAsStringAsync();
+        approved.Dispose();
+        return await browser.PostAsync(Regex.Match(page, "<form method=\"post\" id=\"paypal-confirm-form\" action=\"([^\"]+)\"").Groups[1].Value,
+            HtmlForm.With(page, "confirm"));
+    }
+
+    /// <summary>A guest puts the product in the cart and pays with the PayPal button; answers the placed order's id and the PayPal order id</summary>
+    public async Task<(int OrderId, string PayPalOrderId)> PayWithPayPalAsync(int productId = 1)
+    {
+        using var guest = Browser();
+        (await guest.PostAsync($"/cart/add/{productId}", null)).Dispose();
+        var paypalOrderId = (string)(await CreatePaymentAsync(guest))["paymentID"];
+        await ShippingAddressChangeAsync(guest, paypalOrderId);
+        await ApproveAtPayPalAsync(paypalOrderId);
+        using var confirm = await ConfirmAsync(guest, paypalOrderId);
+        var completed = Regex.Match(confirm.Headers.Location?.ToString() ?? "", "checkout/completed/(\\d+)");
+        Assert.True(completed.Success, $"no order placed: {(int)confirm.StatusCode} {confirm.Headers.Location}");
+        return (int.Parse(completed.Groups[1].Value), paypalOrderId);
+    }
+
+    public Task<Order> OrderAsync(int orderId) => WithServiceAsync<IOrderService, Order>(orders => orders.GetOrderByIdAsync(orderId));
 
     public async Task<T> WithServiceAsync<TService, T>(Func<TService, Task<T>> use)
     {
