@@ -84,6 +84,7 @@ namespace Nop.Web.Infrastructure
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IPermissionService, PermissionService>();
             services.AddScoped<IEventPublisher, EventPublisher>();
+            services.AddSingleton<IWorkflowMessageService, WorkflowMessageService>();
 
             AddPlugin(services, pluginsInfo, FixedByWeightByTotalComputationMethod.CreateDescriptor());
             return pluginsInfo;
