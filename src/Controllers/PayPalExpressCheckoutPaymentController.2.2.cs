@@ -54,7 +54,7 @@ public partial class PayPalExpressCheckoutPaymentController
             
             //Webhook properties
             var webhook = JsonFormatter.ConvertFromJson<WebhookEvent>(requestBody);
-            if (webhook.resource_type.ToLowerInvariant().Equals(Code.WebhookLinks.ResourceTypesEnum.Sale.Value))
+            if (webhook?.resource_type?.ToLowerInvariant().Equals(Code.WebhookLinks.ResourceTypesEnum.Sale.Value) == true)
             {
                 //Sale resource
                 var sale = JsonFormatter.ConvertFromJson<Sale>(webhook.resource.ToString());
@@ -198,7 +198,7 @@ public partial class PayPalExpressCheckoutPaymentController
                     }
                 }
             }
-            else if (webhook.resource_type.ToLowerInvariant().Equals(Code.WebhookLinks.ResourceTypesEnum.Refund.Value))
+            else if (webhook?.resource_type?.ToLowerInvariant().Equals(Code.WebhookLinks.ResourceTypesEnum.Refund.Value) == true)
             {
                 var refund = JsonFormatter.ConvertFromJson<Refund>(webhook.resource.ToString());
                 if (_isLog)
