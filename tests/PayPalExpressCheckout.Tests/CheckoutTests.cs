@@ -82,6 +82,21 @@ public class CheckoutTests
     }
 
     [Fact]
+    public async Task Order_total_far_above_what_PayPal_approved_shows_the_error_page_and_places_no_order()
+    {
+        using var guest = _store.Browser();
+        (await guest.PostAsync("/cart/add/1", null)).Dispose();
+        var paypalOrderId = (string)(await StoreFixture.CreatePaymentAsync(guest))["paymentID"];
+        await _store.ApproveAtPayPalAsync(paypalOrderId);
+
+        using var confirm = await StoreFixture.ConfirmAsync(guest, paypalOrderId);
+        var page = await confirm.Content.ReadAsStringAsync();
+        Assert.Contains("paypal-error-page", page);
+        Assert.Contains("The order total (30.00) is more than 115% of the PayPal total (25.00).", page);
+        Assert.Equal("APPROVED", (string)_store.PayPalStore.Orders[paypalOrderId]["status"]);
+    }
+
+    [Fact]
     public async Task Cancel_at_PayPal_goes_back_to_the_cart_with_no_order_placed()
     {
         using var guest = _store.Browser();

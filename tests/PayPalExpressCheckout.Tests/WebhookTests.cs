@@ -49,6 +49,26 @@ public class WebhookTests
     }
 
     [Fact]
+    public async Task Admin_cancel_of_the_recurring_payment_cancels_the_subscription_at_PayPal()
+    {
+        var (order, recurringPayment) = await RecurringOrderAsync(10m);
+        var subscriptionId = await SubscriptionAsync(order.OrderGuid, "10.00");
+        await StandInAsync($"/standin/subscriptions/{subscriptionId}/approve");
+        order.SubscriptionTransactionId = subscriptionId;
+        await OrderService(async s =>
+        {
+            await s.UpdateOrderAsync(order);
+            return true;
+        });
+
+        using var admin = await _store.AdminAsync();
+        (await admin.PostAsync($"/Admin/Order/CancelRecurringPayment/{order.Id}", null)).Dispose();
+
+        Assert.Equal("CANCELLED", (string)_store.PayPalStore.Subscriptions[subscriptionId]["status"]);
+        Assert.False((await OrderService(s => s.SearchRecurringPaymentsAsync(initialOrderId: order.Id, showHidden: true))).Single().IsActive);
+    }
+
+    [Fact]
     public async Task Sale_events_mark_the_order_paid_note_a_denial_and_leave_unknown_orders_and_bad_bodies_alone()
     {
         var order = await OrderAsync(25m, PaymentStatus.Pending);
