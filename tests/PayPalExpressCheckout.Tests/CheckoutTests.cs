@@ -142,6 +142,32 @@ public class CheckoutTests
     }
 
     [Fact]
+    public async Task Buttons_hide_and_payment_is_refused_for_a_cart_item_with_warnings_or_a_zero_total()
+    {
+        var product = await _store.WithServiceAsync<Nop.Services.Catalog.IProductService, Nop.Core.Domain.Catalog.Product>(products => products.GetProductByIdAsync(1));
+        using var guest = _store.Browser();
+        (await guest.PostAsync("/cart/add/1", null)).Dispose();
+        var token = await StoreFixture.CartTokenAsync(guest);
+        try
+        {
+            product.Published = false;
+            Assert.DoesNotContain("paypal_sdk", await guest.GetStringAsync("/cart"));
+            using var refused = await guest.PostAsync("/paypalexpresscheckout/createpayment/",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = token }));
+            Assert.Contains("Product is not published", (string)Newtonsoft.Json.Linq.JObject.Parse(await refused.Content.ReadAsStringAsync())["err"]);
+
+            product.Published = true;
+            product.Price = 0;
+            Assert.DoesNotContain("paypal_sdk", await guest.GetStringAsync("/cart"));
+        }
+        finally
+        {
+            product.Published = true;
+            product.Price = 25;
+        }
+    }
+
+    [Fact]
     public async Task Product_page_shows_the_button_when_enabled()
     {
         using var admin = await _store.AdminAsync();
