@@ -39,6 +39,22 @@ public class InstallTests
     }
 
     [Fact]
+    public async Task Configure_page_adds_back_a_resource_that_is_missing()
+    {
+        const string key = "Admin.MelveVo.Plugin.Payments.PayPalExpressCheckout.ClientId";
+        await _store.WithServiceAsync<ILocalizationService, bool>(async localization =>
+        {
+            await localization.DeleteLocaleResourcesAsync(key);
+            return true;
+        });
+        Assert.Equal(key.ToLowerInvariant(), await ResourceAsync(key));
+
+        using var admin = await _store.AdminAsync();
+        Assert.Contains("Client ID", await admin.GetStringAsync("/Admin/PayPalExpressCheckoutSettings/Configure"));
+        Assert.Equal("Client ID", await ResourceAsync(key));
+    }
+
+    [Fact]
     public async Task Uninstall_removes_settings_resources_and_activation_and_install_brings_them_back()
     {
         using var admin = await _store.AdminAsync();
