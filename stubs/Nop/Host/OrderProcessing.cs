@@ -773,26 +773,8 @@ namespace Nop.Services.Orders
         {
             if (!await CanRefundAsync(order))
                 throw new NopException("Cannot do refund for order.");
-            var request = new RefundPaymentRequest { Order = order, AmountToRefund = order.OrderTotal, IsPartialRefund = false };
-            RefundPaymentResult result = null;
-            try
-            {
-                result = await (await LoadPaymentMethodAsync(order.PaymentMethodSystemName)).RefundAsync(request);
-                if (result.Success)
-                {
-                    order.RefundedAmount += request.AmountToRefund;
-                    order.PaymentStatus = result.NewPaymentStatus;
-                    await _orderService.UpdateOrderAsync(order);
-                    await AddOrderNoteAsync(order, $"Order has been refunded. Amount = {request.AmountToRefund}");
-                    await CheckOrderStatusAsync(order);
-                }
-            }
-            catch (Exception exc)
-            {
-                result ??= new RefundPaymentResult();
-                result.AddError($"Error: {exc.Message}. Full exception: {exc}");
-            }
-            return await ProcessErrorsAsync(order, result.Errors, "Unable to refund order.", "Error refunding order");
+            return await RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = order.OrderTotal, IsPartialRefund = false },
+                "Order has been refunded.", "Unable to refund order.");
         }
 
         public async Task<bool> CanPartiallyRefundAsync(Order order, decimal amountToRefund)
@@ -811,17 +793,24 @@ namespace Nop.Services.Orders
         {
             if (!await CanPartiallyRefundAsync(order, amountToRefund))
                 throw new NopException("Cannot do partial refund for order.");
-            var request = new RefundPaymentRequest { Order = order, AmountToRefund = amountToRefund, IsPartialRefund = true };
+            return await RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amountToRefund, IsPartialRefund = true },
+                "Order has been partially refunded.", "Unable to partially refund order.");
+        }
+
+        /// <summary>Asks the payment method for a full or partial refund and records it on the order</summary>
+        private async Task<IList<string>> RefundAsync(RefundPaymentRequest request, string note, string errorNote)
+        {
+            var order = request.Order;
             RefundPaymentResult result = null;
             try
             {
                 result = await (await LoadPaymentMethodAsync(order.PaymentMethodSystemName)).RefundAsync(request);
                 if (result.Success)
                 {
-                    order.RefundedAmount += amountToRefund;
+                    order.RefundedAmount += request.AmountToRefund;
                     order.PaymentStatus = result.NewPaymentStatus;
                     await _orderService.UpdateOrderAsync(order);
-                    await AddOrderNoteAsync(order, $"Order has been partially refunded. Amount = {amountToRefund}");
+                    await AddOrderNoteAsync(order, $"{note} Amount = {request.AmountToRefund}");
                     await CheckOrderStatusAsync(order);
                 }
             }
@@ -830,7 +819,7 @@ namespace Nop.Services.Orders
                 result ??= new RefundPaymentResult();
                 result.AddError($"Error: {exc.Message}. Full exception: {exc}");
             }
-            return await ProcessErrorsAsync(order, result.Errors, "Unable to partially refund order.", "Error refunding order");
+            return await ProcessErrorsAsync(order, result.Errors, errorNote, "Error refunding order");
         }
 
         public async Task<bool> CanVoidAsync(Order order)
