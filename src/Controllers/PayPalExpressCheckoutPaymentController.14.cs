@@ -210,8 +210,9 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                             customId = subscription?.CustomId;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        await _logger.ErrorAsync(ex.InnerException == null ? ex.Message : ex.InnerException.Message, ex);
                     }
                 }
 
@@ -304,7 +305,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 if (!IsPayPalOrder(order))
                     return Ok();
 
-                if (order.PaymentStatus != PaymentStatus.Paid)
+                if (order.PaymentStatus != PaymentStatus.Paid && order.PaymentStatus != PaymentStatus.PartiallyRefunded)
                     return Ok();
 
                 var (orderTotal, currency) = await _paymentAmountService.ConvertAmountAsync(order, order.OrderTotal, _payPalExpressCheckoutSettings.SupportMultiCurrency);

@@ -384,9 +384,8 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             decimal nopTotal;
             decimal pypTotal;
 
-            //Convert both totals to int
-            nopTotal = Convert.ToDecimal(Math.Floor(nopOrderTotal));
-            pypTotal = Convert.ToDecimal(Math.Floor(paypalOrderTotal));
+            nopTotal = nopOrderTotal;
+            pypTotal = paypalOrderTotal;
             //Get the difference
             var totalDiff = nopTotal - pypTotal;
 
@@ -434,8 +433,8 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 Address2 = paypaAddress.Address2,
                 City = paypaAddress.City,
                 Company = address1.Company,
-                CountryId = country?.Id,
-                StateProvinceId = stateProvince?.Id,
+                CountryId = paypaAddress.CountryId,
+                StateProvinceId = paypaAddress.StateProvinceId,
                 CreatedOnUtc = DateTime.Now,
                 Email = address1.Email,
                 FaxNumber = address1.FaxNumber,
@@ -489,7 +488,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 sb.Append($"CustomerAddress.StateProvince.Name={stateProvince?.Name}<br />");
             }
 
-            if (checkEmail && !IsSameValue(PaypalAddress.Email, address1.Email?.ToLower()))
+            if (checkEmail && !IsSameValue(PaypalAddress.Email?.ToLower(), address1.Email?.ToLower()))
             {
                 mismatch = true;
                 sb.Append("Email did not Match<br is>");
@@ -592,7 +591,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 warnings.Add("PayPal Order total was less then that subtotal");
             }
 
-            paypalCartTotal = (decimal)orderTotal + paypalsubTotal;
+            paypalCartTotal = (decimal)orderTotal;
             if (paypalorderTotal != paypalCartTotal)
             {
                 warnings.Add($"PayPal OrderTotal{paypalorderTotal} <> Nop OrderTotal {orderTotal}");

@@ -51,6 +51,9 @@ public partial class PayPalExpressCheckoutPaymentController
             //Request Headers
             var headers = new NameValueCollection();
             Request.Headers.ToList().ForEach(header => headers.Add(header.Key, header.Value));
+            var validationResult = await ValidateWebhookAsync(requestBody);
+            if (validationResult != null)
+                return validationResult;
             
             //Webhook properties
             var webhook = JsonFormatter.ConvertFromJson<WebhookEvent>(requestBody);
@@ -131,7 +134,7 @@ public partial class PayPalExpressCheckoutPaymentController
                     if (_isLog)
                         await _logger.InformationAsync($"{nameof(PayPalExpressCheckoutPaymentService).TrimEnd($"{nameof(Service)}".ToCharArray())}. {PayPalExpressCheckoutDefaults.Breakpoint} Sale.InvoiceNumber:{Environment.NewLine}{sale.invoice_number}{Environment.NewLine}");
 
-                    var initialOrder = await _orderService.GetOrderByGuidAsync(new Guid(sale.invoice_number));
+                    var initialOrder = Guid.TryParse(sale.invoice_number, out var invoiceGuid) ? await _orderService.GetOrderByGuidAsync(invoiceGuid) : null;
                     if (initialOrder != null)
                     {
                         var paypalOrdelTotal = default(decimal);
@@ -215,7 +218,7 @@ public partial class PayPalExpressCheckoutPaymentController
                 if (refund.state.ToLowerInvariant().Equals(Code.Payments.PaymentStatesEnum.Completed.Value))
                 {
                     //refund
-                    var initialOrder = await _orderService.GetOrderByGuidAsync(new Guid(invoiceNumber));
+                    var initialOrder = Guid.TryParse(invoiceNumber, out var invoiceGuid) ? await _orderService.GetOrderByGuidAsync(invoiceGuid) : null;
                     if (initialOrder == null)
                     {
                         await _logger.ErrorAsync($"Paypal Express. {PayPalExpressCheckoutDefaults.Breakpoint} {PayPalExpressCheckoutLocales.NoInvoiceNumber} InvoiceNumber:{Environment.NewLine}{invoiceNumber}{Environment.NewLine}");
@@ -223,13 +226,15 @@ public partial class PayPalExpressCheckoutPaymentController
                             await _logger.InformationAsync($"Paypal Express. {PayPalExpressCheckoutDefaults.Breakpoint} {PayPalExpressCheckoutLocales.NoInvoiceNumber} InvoiceNumber:{Environment.NewLine}{invoiceNumber}{Environment.NewLine}");
                         return Ok();
                     }
-                    if (initialOrder.PaymentStatus == PaymentStatus.Paid)
+                    if (initialOrder.PaymentStatus == PaymentStatus.Paid || initialOrder.PaymentStatus == PaymentStatus.PartiallyRefunded)
                     {
-                        var paypalOrdelTotal = initialOrder.OrderTotal;
-                        var refundingAmount = initialOrder.OrderTotal;
+                        var paypalOrdelTotal = Math.Abs(decimal.Parse(refund.amount.total, NumberStyles.Any, CultureInfo.InvariantCulture));
+                        if (_settings.SupportMultiCurrency && initialOrder.CurrencyRate > decimal.Zero)
+                            paypalOrdelTotal = Math.Round(paypalOrdelTotal / initialOrder.CurrencyRate, 2);
+                        var refundingAmount = initialOrder.RefundedAmount + paypalOrdelTotal;
 
                         initialOrder.RefundedAmount = refundingAmount;
-                        initialOrder.PaymentStatus = PaymentStatus.Refunded;
+                        initialOrder.PaymentStatus = refundingAmount < initialOrder.OrderTotal ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
                         await _orderService.UpdateOrderAsync(initialOrder);
                         await AddOrderNoteAsync(initialOrder, $"{nameof(PayPalExpressCheckoutPaymentService).TrimEnd($"{nameof(Service)}".ToCharArray())}. {PayPalExpressCheckoutDefaults.Breakpoint} Funds refunded amount {paypalOrdelTotal}.");
 
@@ -271,7 +276,8 @@ public partial class PayPalExpressCheckoutPaymentController
                 {
                     await _logger.ErrorAsync(string.Format(PayPalExpressCheckoutLocales.ApiError, error.message, error.name));
                     if (error.details != null)
-                        error.details.ForEach(async x => await _logger.ErrorAsync(string.Format(PayPalExpressCheckoutLocales.PaymentFieldError, x.field, x.issue)));
+                        foreach (var x in error.details)
+                            await _logger.ErrorAsync(string.Format(PayPalExpressCheckoutLocales.PaymentFieldError, x.field, x.issue));
                     if (_isLog)
                     {
                         var sbError = new StringBuilder();

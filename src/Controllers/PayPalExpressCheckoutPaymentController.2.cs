@@ -238,6 +238,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     transaction.CaptureTransactionId,
                     transaction.AuthorizationTransactionId,
                     paypalPaymentInfo.OrderGuid));
+                processPaymentRequest.OrderGuid = paypalPaymentInfo.OrderGuid;
             }
 
             await AddPaymentDetailsAsync(processPaymentRequest, transaction);

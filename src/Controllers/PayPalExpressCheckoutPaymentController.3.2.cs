@@ -78,6 +78,10 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                                 dictionary.Add(keyValue[0], "");
                             }
                         }
+                        else if (keyValue.Count() > 1)
+                        {
+                            dictionary[keyValue[0]] = StringValues.Concat(dictionary[keyValue[0]], WebUtility.UrlDecode(keyValue[1]));
+                        }
                     }
                 }
 

@@ -129,6 +129,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                     if (billingAddress.StateProvinceId == 0)
                         billingAddress.StateProvinceId = null;
 
+                    await _addressService.InsertAddressAsync(billingAddress);
                     await _customerService.InsertCustomerAddressAsync(customer, billingAddress);
 
                     if (_showDebugInfo)

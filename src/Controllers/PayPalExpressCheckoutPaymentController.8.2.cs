@@ -121,7 +121,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     if (orderTotalsResponse?.ShippingOptions?.Count > 0)
                     {
                         // store the currently selected shipping option temporarily
-                        await _genericAttributeService.SaveAttributeAsync<ShippingOption>(await _workContext.GetCurrentCustomerAsync(), PayPalExpressCheckoutDefaults.TempShippingOptionAttribute, orderTotalsResponse.ShippingOptions.First());
+                        await _genericAttributeService.SaveAttributeAsync<ShippingOption>(await _workContext.GetCurrentCustomerAsync(), PayPalExpressCheckoutDefaults.TempShippingOptionAttribute, new ShippingOption { Name = pickuppoint.Name, Rate = pickuppoint.PickupFee, Description = pickuppoint.Description, ShippingRateComputationMethodSystemName = pickuppoint.ProviderSystemName, IsPickupInStore = true });
                     }
                 }
                 return false;
@@ -132,7 +132,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 var orderTotalsResponse = await _shippingService.GetShippingOptionsAsync(cart, await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0), customer, "", (await _storeContext.GetCurrentStoreAsync()).Id);
 
                 // store the currently selected shipping option temporarily
-                await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, PayPalExpressCheckoutDefaults.TempShippingOptionAttribute, orderTotalsResponse.ShippingOptions.First(so => so.Name.Contains(param["id"])), (await _storeContext.GetCurrentStoreAsync()).Id);
+                await _genericAttributeService.SaveAttributeAsync<ShippingOption>(customer, PayPalExpressCheckoutDefaults.TempShippingOptionAttribute, orderTotalsResponse.ShippingOptions.FirstOrDefault(so => so.Name.Contains(param["id"])), (await _storeContext.GetCurrentStoreAsync()).Id);
                 return false;
             }
 

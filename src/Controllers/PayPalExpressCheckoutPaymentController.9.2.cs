@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 if (shippingoption.StartsWith("- Pick up in store", StringComparison.InvariantCultureIgnoreCase))
                 {
 
-                    var pickupPoint = shippingoption.Substring(16).Split(new[] { "___" }, StringSplitOptions.None);
+                    var pickupPoint = shippingoption.Substring(18).Split(new[] { "___" }, StringSplitOptions.None);
 
                     if (pickupPoint.Length != 2)
                     {
@@ -168,7 +168,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                     paymentprivateFormValue.AppendLine($"{item.Name} = {item.ShippingRateComputationMethodSystemName}");
                 }
 
-                appliedoption = shippingOptions.Find(i => i.ShippingRateComputationMethodSystemName == shippingOptionCompany);
+                appliedoption = shippingOptions.Find(i => i.Name == splittedOptionName && i.ShippingRateComputationMethodSystemName == shippingOptionCompany);
 
                 if (appliedoption is null)
                 {
@@ -180,7 +180,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 paymentprivateFormValue.AppendLine("список способов доставки пользователя пустой");
 
                 var shippingoptions = await _shippingService.GetShippingOptionsAsync(cart,
-                    await _addressService.GetAddressByIdAsync(customer.ShippingAddressId.Value), customer, shippingOptionCompany, store.Id);
+                    await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0), customer, shippingOptionCompany, store.Id);
                 shippingOptions = shippingoptions.ShippingOptions.ToList();
 
                 paymentprivateFormValue.AppendLine($"Будет проверяться список способов доставки из базы данных и  найдено способов доставки: {shippingOptions.Count()}");
@@ -189,7 +189,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 {
                     paymentprivateFormValue.AppendLine($"{item.Name} = {item.ShippingRateComputationMethodSystemName}");
                 }
-                appliedoption = shippingOptions.Find(i => i.ShippingRateComputationMethodSystemName == shippingOptionCompany);
+                appliedoption = shippingOptions.Find(i => i.Name == splittedOptionName && i.ShippingRateComputationMethodSystemName == shippingOptionCompany);
 
             }
 

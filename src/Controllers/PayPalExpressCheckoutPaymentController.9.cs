@@ -59,7 +59,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         {
             if (shippingoption.StartsWith("SelfPickUpInStore", StringComparison.InvariantCultureIgnoreCase))
             {
-                string[] pickupPoint = shippingoption.Substring(16).Split(new string[1] { "___" }, StringSplitOptions.None);
+                string[] pickupPoint = shippingoption.Substring(17).Split(new string[1] { "___" }, StringSplitOptions.None);
                 if (pickupPoint.Length != 2)
                 {
                     stringBuilder.AppendLine("Invalid pickup point option format from PayPal.");

@@ -65,6 +65,8 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     else
                         form.Add(values[0], "");
                 }
+                else if (values.Count() > 1)
+                    form[values[0]] = StringValues.Concat(form[values[0]], WebUtility.UrlDecode(values[1]));
             }
         }
 

@@ -34,6 +34,8 @@ namespace PayPal.Api
         public string id { get; set; }
 
         public string state { get; set; }
+
+        public Amount amount { get; set; }
     }
 
     public class Agreement : PayPalSerializableObject

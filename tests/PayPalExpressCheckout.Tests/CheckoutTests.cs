@@ -1,5 +1,8 @@
 using System.Net;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Xunit;
 
@@ -78,7 +81,34 @@ public class CheckoutTests
         Assert.Equal("15.00", (string)unit["amount"]["breakdown"]["shipping"]["value"]);
         Assert.True((bool)unit["shipping"]["options"].AsArray().Single(o => (string)o["id"] == "OPT_1")["selected"]);
 
+        //PayPal's callback with an option the shop does not offer
+        using var callback = await guest.PostAsync("/PayPalExpressCheckoutPayment/XCallBack", new FormUrlEncodedContent(new Dictionary<string, string> { ["shippingoption"] = "id=Drone" }));
+        Assert.Equal("false", await callback.Content.ReadAsStringAsync());
+
         Assert.False((bool)(await StoreFixture.ShippingAddressChangeAsync(guest, paypalOrderId, "ZZ"))["success"]);
+    }
+
+    [Fact]
+    public async Task Every_checked_value_of_a_checkout_attribute_goes_to_the_PayPal_order()
+    {
+        var attribute = new CheckoutAttribute { Name = "Gift", AttributeControlType = AttributeControlType.Checkboxes };
+        await _store.WithServiceAsync<IRepository<CheckoutAttribute>, bool>(async attributes => { await attributes.InsertAsync(attribute); return true; });
+        var wrap = new CheckoutAttributeValue { AttributeId = attribute.Id, Name = "Wrap", PriceAdjustment = 1 };
+        var card = new CheckoutAttributeValue { AttributeId = attribute.Id, Name = "Card", PriceAdjustment = 2 };
+        await _store.WithServiceAsync<IRepository<CheckoutAttributeValue>, bool>(async values => { await values.InsertAsync(wrap); await values.InsertAsync(card); return true; });
+        try
+        {
+            using var guest = _store.Browser();
+            (await guest.PostAsync("/cart/add/1", null)).Dispose();
+            var payment = await StoreFixture.CreatePaymentAsync(guest, $"checkout_attribute_{attribute.Id}={wrap.Id}&checkout_attribute_{attribute.Id}={card.Id}&");
+
+            var items = _store.PayPalStore.Orders[(string)payment["paymentID"]]["purchase_units"][0]["items"].AsArray().Select(item => (string)item["name"]);
+            Assert.Equal(new[] { "Gift - Wrap", "Gift - Card" }, items.Where(name => name.StartsWith("Gift")));
+        }
+        finally
+        {
+            await _store.WithServiceAsync<IRepository<CheckoutAttribute>, bool>(async attributes => { await attributes.DeleteAsync(attribute); return true; });
+        }
     }
 
     [Fact]

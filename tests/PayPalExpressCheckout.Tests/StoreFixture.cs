@@ -90,9 +90,9 @@ public sealed class StoreFixture : IAsyncLifetime
         Regex.Match(await browser.GetStringAsync("/cart"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
 
     /// <summary>What the button's script posts when the shopper clicks it: answers paymentID and orderGuid, or err</summary>
-    public static async Task<JObject> CreatePaymentAsync(HttpClient browser)
+    public static async Task<JObject> CreatePaymentAsync(HttpClient browser, string jsonFormData = "")
     {
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["jsonFormData"] = "", ["__RequestVerificationToken"] = await CartTokenAsync(browser) });
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["jsonFormData"] = jsonFormData, ["__RequestVerificationToken"] = await CartTokenAsync(browser) });
         using var response = await browser.PostAsync("/paypalexpresscheckout/createpayment/", form);
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }

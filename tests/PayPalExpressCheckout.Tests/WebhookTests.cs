@@ -72,38 +72,64 @@ public class WebhookTests
     public async Task Sale_events_mark_the_order_paid_note_a_denial_and_leave_unknown_orders_and_bad_bodies_alone()
     {
         var order = await OrderAsync(25m, PaymentStatus.Pending);
-        Assert.Equal(HttpStatusCode.OK, await PostAsync(SaleEvent("completed", order.OrderGuid, "25.00")));
+        Assert.Equal(HttpStatusCode.BadRequest, await PostAsync(SaleEvent("completed", order.OrderGuid, "25.00")));
+        Assert.Equal(PaymentStatus.Pending, (await OrderService(s => s.GetOrderByIdAsync(order.Id))).PaymentStatus);
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(SaleEvent("completed", order.OrderGuid, "25.00")));
         var paid = await OrderService(s => s.GetOrderByIdAsync(order.Id));
         Assert.Equal((PaymentStatus.Paid, "completed"), (paid.PaymentStatus, paid.CaptureTransactionResult));
 
         //PayPal's v1 sale denied (the stand-in denies v2 captures only, whose events the handler does not read)
         var denied = await OrderAsync(30m, PaymentStatus.Pending);
-        Assert.Equal(HttpStatusCode.OK, await PostAsync(SaleEvent("denied", denied.OrderGuid, "30.00")));
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(SaleEvent("denied", denied.OrderGuid, "30.00")));
         var notes = await OrderService(s => s.GetOrderNotesByOrderIdAsync(denied.Id));
         Assert.Contains(notes, n => n.Note.Contains("PayPal denied the payment. Fraud filter: MAXIMUM_TRANSACTION_AMOUNT"));
         Assert.Equal(PaymentStatus.Pending, (await OrderService(s => s.GetOrderByIdAsync(denied.Id))).PaymentStatus);
 
         var orderCount = (await OrderService(s => s.SearchOrdersAsync())).Count;
-        Assert.Equal(HttpStatusCode.OK, await PostAsync(SaleEvent("completed", Guid.NewGuid(), "25.00")));
-        Assert.Equal(HttpStatusCode.OK, await PostAsync(RefundEvent(Guid.NewGuid())));
-        Assert.Equal(HttpStatusCode.OK, await PostAsync("this is no PayPal event"));
-        Assert.Equal(HttpStatusCode.OK, await PostAsync("{\"event_type\":\"UNKNOWN\"}"));
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(SaleEvent("completed", Guid.NewGuid(), "25.00")));
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(RefundEvent(Guid.NewGuid())));
+        Assert.Equal(HttpStatusCode.BadRequest, await PostAsync("this is no PayPal event"));
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync("{\"event_type\":\"UNKNOWN\"}"));
         Assert.Equal(orderCount, (await OrderService(s => s.SearchOrdersAsync())).Count);
     }
 
     [Fact]
-    public async Task Refund_event_refunds_the_paid_order_and_queues_the_notifications()
+    public async Task Refund_events_refund_the_paid_order_in_parts_and_queue_the_notifications()
     {
         var order = await OrderAsync(40m, PaymentStatus.Paid);
-        Assert.Equal(HttpStatusCode.OK, await PostAsync(RefundEvent(order.OrderGuid)));
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(RefundEvent(order.OrderGuid, "-10.00")));
+        var partly = await OrderService(s => s.GetOrderByIdAsync(order.Id));
+        Assert.Equal((PaymentStatus.PartiallyRefunded, 10m), (partly.PaymentStatus, partly.RefundedAmount));
 
+        Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(RefundEvent(order.OrderGuid, "-30.00")));
         var refunded = await OrderService(s => s.GetOrderByIdAsync(order.Id));
         Assert.Equal((PaymentStatus.Refunded, 40m), (refunded.PaymentStatus, refunded.RefundedAmount));
         var notes = await OrderService(s => s.GetOrderNotesByOrderIdAsync(order.Id));
-        Assert.Contains(notes, n => n.Note.Contains("Funds refunded amount 40"));
+        Assert.Contains(notes, n => n.Note.Contains("Funds refunded amount 30"));
         Assert.Contains(notes, n => n.Note.Contains("Email customer notifications sent"));
         var messages = (WorkflowMessageService)_store.Host.Services.GetRequiredService<IWorkflowMessageService>();
-        Assert.Equal(2, messages.Queued.Count(m => m.OrderId == order.Id && m.Amount == 40m));
+        Assert.Equal(2, messages.Queued.Count(m => m.OrderId == order.Id && m.Amount == 30m));
+    }
+
+    [Fact]
+    public async Task Sale_and_refund_events_in_the_customers_currency_are_compared_and_recorded_in_the_stores()
+    {
+        using var admin = await _store.AdminAsync();
+        await _store.ConfigureAsync(admin, "save", ("SupportMultiCurrency", "true"));
+        try
+        {
+            var order = await OrderAsync(25m, PaymentStatus.Pending, "EUR", 0.92m);
+            Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(SaleEvent("completed", order.OrderGuid, "23.00")));
+            Assert.Equal(PaymentStatus.Paid, (await OrderService(s => s.GetOrderByIdAsync(order.Id))).PaymentStatus);
+
+            Assert.Equal(HttpStatusCode.OK, await PostSignedAsync(RefundEvent(order.OrderGuid, "-23.00")));
+            var refunded = await OrderService(s => s.GetOrderByIdAsync(order.Id));
+            Assert.Equal((PaymentStatus.Refunded, 25m), (refunded.PaymentStatus, refunded.RefundedAmount));
+        }
+        finally
+        {
+            await _store.ConfigureAsync(admin, "save", ("SupportMultiCurrency", "false"));
+        }
     }
 
     [Fact]
@@ -173,7 +199,7 @@ public class WebhookTests
     private Task<T> OrderService<T>(Func<IOrderService, Task<T>> use) => _store.WithServiceAsync(use);
 
     /// <summary>An order of the plugin placed earlier, made through the host's services (a guest with a billing address)</summary>
-    private async Task<Order> OrderAsync(decimal total, PaymentStatus status)
+    private async Task<Order> OrderAsync(decimal total, PaymentStatus status, string currencyCode = "USD", decimal currencyRate = 1)
     {
         using var scope = _store.Host.Services.CreateScope();
         var customerService = scope.ServiceProvider.GetRequiredService<ICustomerService>();
@@ -188,7 +214,8 @@ public class WebhookTests
             BillingAddressId = address.Id,
             PaymentStatus = status,
             PaymentMethodSystemName = StoreFixture.PluginSystemName,
-            CustomerCurrencyCode = "USD",
+            CustomerCurrencyCode = currencyCode,
+            CurrencyRate = currencyRate,
             OrderSubtotalExclTax = total,
             OrderTotal = total,
             CreatedOnUtc = DateTime.UtcNow
@@ -237,7 +264,7 @@ public class WebhookTests
     }.ToJsonString();
 
     /// <summary>A v1 refund event as PayPal sends it (PAYMENT.SALE.REFUNDED, invoice number = the order guid)</summary>
-    private static string RefundEvent(Guid invoice) => new JsonObject
+    private static string RefundEvent(Guid invoice, string total = "-40.00") => new JsonObject
     {
         ["id"] = "WH-" + Guid.NewGuid().ToString("N"),
         ["event_type"] = "PAYMENT.SALE.REFUNDED",
@@ -247,7 +274,7 @@ public class WebhookTests
         {
             ["id"] = Guid.NewGuid().ToString("N")[..17].ToUpperInvariant(),
             ["state"] = "completed",
-            ["amount"] = new JsonObject { ["total"] = "-40.00", ["currency"] = "USD" },
+            ["amount"] = new JsonObject { ["total"] = total, ["currency"] = "USD" },
             ["invoice_number"] = invoice.ToString(),
             ["sale_id"] = Guid.NewGuid().ToString("N")[..17].ToUpperInvariant()
         }
@@ -267,6 +294,16 @@ public class WebhookTests
         }
         using var response = await client.SendAsync(request);
         return response.StatusCode;
+    }
+
+    /// <summary>Posts an event to the plugin's webhook, signed as PayPal signs it for the shop's webhook</summary>
+    private async Task<HttpStatusCode> PostSignedAsync(string body)
+    {
+        using (var admin = await _store.AdminAsync())
+            await _store.ConfigureAsync(admin, "createwebhook");
+        var delivery = new WebhookDelivery { TransmissionId = Guid.NewGuid().ToString(), TransmissionTime = DateTime.UtcNow.ToString("O") };
+        delivery.Signature = _store.PayPalStore.Sign(delivery.TransmissionId, delivery.TransmissionTime, (string)(await _store.PluginSettingsAsync()).WebhookId, body);
+        return await PostAsync(body, Route, delivery);
     }
 
     private Task<HttpStatusCode> SignedAsync(WebhookDelivery delivery, string body) =>
