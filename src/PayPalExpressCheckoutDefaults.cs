@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout
         #region PayPal values
 
         public static string ActiveStatus => "ACTIVE";
-        public static string ApprovalPendingStatus => "APPROVAL_PENDING";
+        public static string ApprovedStatus => "APPROVED";
         public static string SubscriptionProductType => "SERVICE";
         public static string RegularTenureType => "REGULAR";
         public static string PlanStatus => "ACTIVE";

@@ -102,9 +102,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 
                     // Subscription status validation
                     if (!string.Equals(subscription.Status, PayPalExpressCheckoutDefaults.ActiveStatus, StringComparison.OrdinalIgnoreCase) &&
-                        !string.Equals(subscription.Status, PayPalExpressCheckoutDefaults.ApprovalPendingStatus, StringComparison.OrdinalIgnoreCase))
+                        !string.Equals(subscription.Status, PayPalExpressCheckoutDefaults.ApprovedStatus, StringComparison.OrdinalIgnoreCase))
                     {
-                        result.AddError($"Subscription status {subscription.Status} is not valid, expected ACTIVE or APPROVAL_PENDING");
+                        result.AddError($"Subscription status {subscription.Status} is not valid, expected ACTIVE or APPROVED");
                         return result;
                     }
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace PayPalExpressCheckout.Tests;
 
-/// <summary>PayPal's webhook events sent by the stand-in (or shaped as PayPal sends them) to the plugin's webhook actions</summary>
+/// <summary>PayPal's webhook events sent by the stand-in (or shaped as PayPal sends them) to the plugin's webhook actions, and the subscriptions they are about</summary>
 [Collection(nameof(StoreCollection))]
 public class WebhookTests
 {
@@ -122,6 +122,35 @@ public class WebhookTests
 
     #region Helpers
 
+    [Fact]
+    public async Task Return_from_PayPal_places_the_subscription_order_only_once_the_buyer_has_approved_it()
+    {
+        using var admin = await _store.AdminAsync();
+        (await admin.PostAsync("/cart/add/3", null)).Dispose();
+        //the subscription the plugin created for the cart (setup fee = the cart's total) and remembered for the shopper
+        async Task<string> ReturnUrlAsync(bool approved)
+        {
+            var orderGuid = Guid.NewGuid();
+            var subscriptionId = await SubscriptionAsync(orderGuid, "20.00", setupFee: "20.00");
+            if (approved)
+                await StandInAsync($"/standin/subscriptions/{subscriptionId}/approve");
+            var customer = await _store.WithServiceAsync<ICustomerService, Nop.Core.Domain.Customers.Customer>(c => c.GetCustomerByEmailAsync("admin@example.com"));
+            await _store.WithServiceAsync<IGenericAttributeService, bool>(async attributes =>
+            {
+                await attributes.SaveAttributeAsync(customer, "PayPalExpressCheckout.CreatedPayPalIdAttribute", subscriptionId, 1);
+                return true;
+            });
+            return $"/paypalexpresscheckout/confirmrecurringpayment/?guid={orderGuid}&subscription_id={subscriptionId}";
+        }
+
+        using var pending = await admin.GetAsync(await ReturnUrlAsync(approved: false));
+        Assert.Equal(HttpStatusCode.OK, pending.StatusCode);
+        Assert.Contains("Subscription status APPROVAL_PENDING is not valid", await pending.Content.ReadAsStringAsync());
+
+        using var active = await admin.GetAsync(await ReturnUrlAsync(approved: true));
+        Assert.Contains("checkout/completed/", active.Headers.Location?.ToString());
+    }
+
     private sealed record Billed(WebhookDelivery Delivery, int? StatusCode)
     {
         public string EventSaleId() => (string)JsonNode.Parse(Delivery.Body)["resource"]["id"];
@@ -149,7 +178,7 @@ public class WebhookTests
     }
 
     /// <summary>A monthly subscription at PayPal (product, plan, subscription with custom_id = the order guid) over its REST API</summary>
-    private async Task<string> SubscriptionAsync(Guid orderGuid, string price)
+    private async Task<string> SubscriptionAsync(Guid orderGuid, string price, string setupFee = null)
     {
         using var client = new HttpClient { BaseAddress = new Uri(_store.PayPalUrl) };
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("shop-client:shop-secret")));
@@ -161,6 +190,7 @@ public class WebhookTests
         {
             product_id = (string)product["id"],
             name = "Monthly box plan",
+            payment_preferences = setupFee == null ? null : new { setup_fee = new { currency_code = "USD", value = setupFee } },
             billing_cycles = new[]
             {
                 new { frequency = new { interval_unit = "MONTH", interval_count = 1 }, tenure_type = "REGULAR", sequence = 1, total_cycles = 12, pricing_scheme = new { fixed_price = new { currency_code = "USD", value = price } } }
