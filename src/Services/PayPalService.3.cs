@@ -141,7 +141,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         Address = new PayPalAddressPortable
                         {
                             CountryCode = await GetCountryCodeAsync(shippingAddress),
-                            AdminArea1 = await GetCountryNameAsync(shippingAddress),
+                            AdminArea1 = await GetStateAbbreviationAsync(shippingAddress),
                             AdminArea2 = Truncate(shippingAddress.City, 100),
                             AddressLine1 = Truncate(shippingAddress.Address1, 100),
                             AddressLine2 = Truncate(shippingAddress.Address2, 100),
@@ -168,7 +168,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         payer.Address = new PayPalAddressPortable
                         {
                             CountryCode = await GetCountryCodeAsync(billingAddress),
-                            AdminArea1 = await GetCountryNameAsync(billingAddress),
+                            AdminArea1 = await GetStateAbbreviationAsync(billingAddress),
                             AdminArea2 = Truncate(billingAddress.City, 100),
                             AddressLine1 = Truncate(billingAddress.Address1, 100),
                             AddressLine2 = Truncate(billingAddress.Address2, 100),

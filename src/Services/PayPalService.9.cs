@@ -22,7 +22,7 @@ public partial class PayPalService : IPayPalService
             return null;
 
         var country = await _countryService.GetCountryByIdAsync(address.CountryId ?? 0);
-        if (country == null || country.TwoLetterIsoCode.Equals("US"))
+        if (country == null)
             return null;
 
         var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId ?? 0);

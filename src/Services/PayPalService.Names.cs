@@ -87,7 +87,6 @@ public partial class PayPalService
 
     private Task<string> GetIso2CodeAsync(Address address) => GetCountryCodeAsync(address);
     private Task<string> GetProvinceCodeAsync(Address address) => GetStateAbbreviationAsync(address);
-    private Task<string> GetCountryNameAsync(Address address) => GetStateAbbreviationAsync(address);
 
     #endregion
 }
