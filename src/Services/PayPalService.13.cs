@@ -140,7 +140,7 @@ public class PayPalService : IPayPalService
         if (string.IsNullOrWhiteSpace(originalString))
             return originalString;
 
-        var unicodeBytes = Encoding.GetEncoding("iso-8859-8").GetBytes(originalString);
+        var unicodeBytes = Encoding.UTF8.GetBytes(originalString);
         return Encoding.UTF8.GetString(unicodeBytes);
     }
 
@@ -204,7 +204,7 @@ public class PayPalService : IPayPalService
         if (address == null || address.StateProvinceId == null || address.StateProvinceId == 0) return null;
 
         var country = await _countryService.GetCountryByIdAsync(address.CountryId.GetValueOrDefault());
-        if (country == null || country.TwoLetterIsoCode.Equals("US")) return null;
+        if (country == null) return null;
 
         var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.GetValueOrDefault());
         if (stateProvince == null) return null;
@@ -222,7 +222,7 @@ public class PayPalService : IPayPalService
     /// <returns>Date time string in ISO8601 format</returns>
     protected string GetStartDate(RecurringProductCyclePeriod period, int length)
     {
-        var now = DateTime.UtcNow.AddHours(-7);
+        var now = DateTime.UtcNow;
         switch (period)
         {
             case RecurringProductCyclePeriod.Days:
@@ -239,7 +239,7 @@ public class PayPalService : IPayPalService
                 break;
         }
 
-        return $"{now:yyyy-MM-ddTHH:mm:ss.mmmmmmK}";
+        return $"{now:yyyy-MM-ddTHH:mm:ss.ffffffK}";
     }
 
     /// <summary>
@@ -457,8 +457,8 @@ public class PayPalService : IPayPalService
         taxTotal = Math.Round(taxTotal, 2);
         if (supportMultiCurrency)
         {
-            shippingTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingTotal, currency);
-            taxTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(taxTotal, currency);
+            shippingTotal = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingTotal, currency), 2);
+            taxTotal = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(taxTotal, currency), 2);
         }
 
         var tmpPrice = default(decimal);
@@ -1179,7 +1179,7 @@ public class PayPalService : IPayPalService
             if (paypalPaymentSettings.SupportMultiCurrency)
             {
                 currency = await _currencyService.GetCurrencyByCodeAsync(refundPaymentRequest.Order.CustomerCurrencyCode);
-                refundAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(refundAmount, currency);
+                refundAmount *= refundPaymentRequest.Order.CurrencyRate;
             }
 
             var refund = new Refund
@@ -1281,7 +1281,7 @@ public class PayPalService : IPayPalService
             {
                 name = result.OrderGuid.ToString(),
                 description = $"Recurring payment for order key: {result.OrderGuid}",
-                type = "INFINITE",
+                type = "FIXED",
                 merchant_preferences = new MerchantPreferences
                 {
                     return_url = returnUrl,
