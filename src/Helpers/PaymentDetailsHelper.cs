@@ -67,7 +67,7 @@ public static class PaymentDetailsHelper
 
     private static string WithDescription(string code, string description)
     {
-        return string.IsNullOrEmpty(description) ? code : $"{code} ({description}";
+        return string.IsNullOrEmpty(description) ? code : $"{code} ({description})";
     }
 
     /// <summary>

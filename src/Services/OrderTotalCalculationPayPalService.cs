@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             if (showDebugInfo)
             {
-                sb.AppendLine($"in original currency: order total: {orderTotal}, order discount: {shoppingCartTotal}");
+                sb.AppendLine($"in original currency: order total: {orderTotal}, cart total: {shoppingCartTotal}");
             }
 
 
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             if (showDebugInfo)
             {
-                sb.AppendLine($"converted to paypal supported currency {paypalCurrency.CurrencyCode}:order total: {orderTotal}, order discount: {shoppingCartTotal}");
+                sb.AppendLine($"converted to paypal supported currency {paypalCurrency.CurrencyCode}:order total: {orderTotal}, cart total: {shoppingCartTotal}");
             }
 
             if (this._shoppingCartSettings.RoundPricesDuringCalculation)
@@ -211,7 +211,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             if (showDebugInfo)
             {
-                sb.AppendLine($"rounded amounts in paypal supported currency: order total: {orderTotal}, order discount: {shoppingCartTotal}");
+                sb.AppendLine($"rounded amounts in paypal supported currency: order total: {orderTotal}, cart total: {shoppingCartTotal}");
             }
 
             if (showDebugInfo)
