@@ -82,6 +82,25 @@ public class CheckoutTests
     }
 
     [Fact]
+    public async Task Shipping_option_changed_at_PayPal_approval_is_sent_back_with_the_new_amount_when_confirming()
+    {
+        using var guest = _store.Browser();
+        (await guest.PostAsync("/cart/add/1", null)).Dispose();
+        var paypalOrderId = (string)(await StoreFixture.CreatePaymentAsync(guest))["paymentID"];
+        await StoreFixture.ShippingAddressChangeAsync(guest, paypalOrderId);
+        await StoreFixture.PopupChangeAsync(guest, "/paypalexpresscheckout/shippingoptionchange/", new() { ["orderID"] = paypalOrderId, ["optionID"] = "OPT_1" });
+        using (var paypal = new HttpClient())
+            (await paypal.PostAsync($"{_store.PayPalUrl}/standin/orders/{paypalOrderId}/approve",
+                new StringContent("{\"shipping_option_id\":\"OPT_0\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+        using var confirm = await StoreFixture.ConfirmAsync(guest, paypalOrderId);
+        Assert.Equal(HttpStatusCode.Redirect, confirm.StatusCode);
+        var unit = _store.PayPalStore.Orders[paypalOrderId]["purchase_units"][0];
+        Assert.Equal("30.00", (string)unit["amount"]["value"]);
+        Assert.True((bool)unit["shipping"]["options"].AsArray().Single(o => (string)o["id"] == "OPT_0")["selected"]);
+    }
+
+    [Fact]
     public async Task Order_total_far_above_what_PayPal_approved_shows_the_error_page_and_places_no_order()
     {
         using var guest = _store.Browser();
