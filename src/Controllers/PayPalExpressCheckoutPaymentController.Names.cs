@@ -26,7 +26,7 @@ public partial class PayPalExpressCheckoutPaymentController
 {
     #region Services and settings
 
-    // short names of PayPalExpressCheckoutPaymentController.cs and .3.cs
+    // short names of the CreatePayment and RecurringPayment parts
     private IProductService asa => _productService;
     private IOrderService asb => _orderService;
     private ICustomerService asc => _customerService;
@@ -48,7 +48,7 @@ public partial class PayPalExpressCheckoutPaymentController
     private ShippingSettings ac => _shippingSettings;
     private CustomerSettings ad => _customerSettings;
 
-    // short names of .3.2, .4.2 and .5.2 (there w, x, y, z and aa name other fields: those lines use the field names)
+    // short names of the CreatePaymentForCheckout, ConfirmAndCancelOrder and ValidateTotals parts (there w, x, y, z and aa name other fields: those lines use the field names)
     private IProductService aam => _productService;
     private IOrderService aan => _orderService;
     private ICustomerService aao => _customerService;

@@ -1,293 +1,609 @@
+using MelveVo.Plugin.Payments.PayPalExpressCheckout.Helpers;
+using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
-using Newtonsoft.Json;
 using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Media;
 using Nop.Services.Orders;
+using Nop.Services.Shipping;
+using Nop.Services.Shipping.Pickup;
+using Nop.Services.Tax;
+using Nop.Web.Framework;
+using Nop.Web.Framework.Components;
 using Nop.Web.Framework.Controllers;
-using System.Net;
+using Nop.Web.Framework.Mvc.Filters;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 
-namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;
-
-public partial class PayPalExpressCheckoutPaymentController : BasePaymentController
+namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 {
-    #region Actions
-
-    [HttpPost]
-    public async Task<IActionResult> CreatePayment(string jsonFormData = "")
+    public partial class PayPalExpressCheckoutPaymentController : BasePaymentController
     {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
+        #region Fields
 
-        if (ah)
+        private readonly IProductService _productService;
+        private readonly IOrderService _orderService;
+        private readonly ICustomerService _customerService;
+        private readonly IShippingService _shippingService;
+        private readonly ICountryService _countryService;
+        private readonly IStateProvinceService _stateProvinceService;
+        private readonly IAddressService _addressService;
+        private readonly IOrderProcessingService _orderProcessingService;
+        private readonly ILocalizationService _localizationService;
+        private readonly IPayPalService _paypalService;
+        private readonly ICheckoutAttributeService _checkoutAttributeService;
+        private readonly ICheckoutAttributeParser _checkoutAttributeParser;
+        private readonly IGenericAttributeService _genericAttributeService;
+        private readonly ICurrencyService _currencyService;
+        private readonly ITaxService _taxService;
+        private readonly IOrderTotalCalculationService _orderTotalCalculationService;
+        private readonly IOrderTotalCalculationPayPalService _orderTotalCalculationPayPalService;
+        private readonly IShoppingCartService _shoppingCartService;
+        private readonly IDownloadService _downloadService;
+        private readonly IShippingPluginManager _shippingPluginManager;
+        private readonly IPickupPluginManager _pickupPluginManager;
+        private readonly IWorkContext _workContext;
+        private readonly IStoreContext _storeContext;
+        private readonly IPriceFormatter _priceFormatter;
+        private readonly ILogger _logger;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly RewardPointsSettings _rewardPointsSettings;
+        private readonly OrderSettings _orderSettings;
+        private readonly ShippingSettings _shippingSettings;
+        private readonly CustomerSettings _customerSettings;
+        private readonly AddressSettings _addressSettings;
+        private readonly PayPalExpressCheckoutPaymentSettings _payPalExpressCheckoutPaymentSettings;
+        private readonly IStaticCacheManager _cacheManager;
+
+        private decimal PayPalProtectionAmount = 75.0M;
+        private decimal PayPalProtectionPercent = 115.0M;
+        private bool _autoCreateAccess = true;
+        private bool _showDebugInformation = false;
+        private ZENDATRALogger _zendatraLogger = null;
+
+        #endregion
+
+        #region Ctor
+
+        public PayPalExpressCheckoutPaymentController(
+            IProductService productService,
+            IOrderService orderService,
+            ICustomerService customerService,
+            IShippingService shippingService,
+            ICountryService countryService,
+            IStateProvinceService stateProvinceService,
+            IAddressService addressService,
+            IOrderProcessingService orderProcessingService,
+            ILocalizationService localizationService,
+            IPayPalService payPalService,
+            ICheckoutAttributeService checkoutAttributeService,
+            ICheckoutAttributeParser checkoutAttributeParser,
+            IGenericAttributeService genericAttributeService,
+            ICurrencyService currencyService,
+            ITaxService taxService,
+            IOrderTotalCalculationService orderTotalCalculationService,
+            IOrderTotalCalculationPayPalService orderTotalCalculationPayPalService,
+            IShoppingCartService shoppingCartService,
+            IDownloadService downloadService,
+            IShippingPluginManager shippingPluginManager,
+            IPickupPluginManager pickupPluginManager,
+            IWorkContext workContext,
+            IStoreContext storeContext,
+            IPriceFormatter priceFormatter,
+            ILogger logger,
+            IHttpContextAccessor httpContextAccessor,
+            RewardPointsSettings rewardPointsSettings,
+            OrderSettings orderSettings,
+            ShippingSettings shippingSettings,
+            CustomerSettings customerSettings,
+            AddressSettings addressSettings,
+            PayPalExpressCheckoutPaymentSettings paypalPaymentSettings,
+            IStaticCacheManager cacheManager)
         {
-            await LogAsync($"Create Payment#{customer.Id}{Environment.NewLine}{jsonFormData}");
-        }
+            _productService = productService;
+            _orderService = orderService;
+            _shippingService = shippingService;
+            _countryService = countryService;
+            _stateProvinceService = stateProvinceService;
+            _addressService = addressService;
+            _customerService = customerService;
+            _orderProcessingService = orderProcessingService;
+            _localizationService = localizationService;
+            _paypalService = payPalService;
+            _checkoutAttributeService = checkoutAttributeService;
+            _checkoutAttributeParser = checkoutAttributeParser;
+            _genericAttributeService = genericAttributeService;
+            _currencyService = currencyService;
+            _taxService = taxService;
+            _orderTotalCalculationService = orderTotalCalculationService;
+            _orderTotalCalculationPayPalService = orderTotalCalculationPayPalService;
+            _shoppingCartService = shoppingCartService;
+            _downloadService = downloadService;
+            _shippingPluginManager = shippingPluginManager;
+            _pickupPluginManager = pickupPluginManager;
+            _workContext = workContext;
+            _storeContext = storeContext;
+            _priceFormatter = priceFormatter;
+            _logger = logger;
+            _httpContextAccessor = httpContextAccessor;
+            _rewardPointsSettings = rewardPointsSettings;
+            _orderSettings = orderSettings;
+            _shippingSettings = shippingSettings;
+            _customerSettings = customerSettings;
+            _addressSettings = addressSettings;
+            _payPalExpressCheckoutPaymentSettings = paypalPaymentSettings;
+            _cacheManager = cacheManager;
 
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-        if (!cart.Any())
-            return Json(new { err = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.EmptyCart") });
+            _showDebugInformation = _payPalExpressCheckoutPaymentSettings.showDebugInfo;
+            _zendatraLogger = new ZENDATRALogger(_showDebugInformation);
 
-        foreach (var sci in cart)
-        {
-            var product = await asa.GetProductByIdAsync(sci.ProductId);
-            var warnings = await asr.GetShoppingCartItemWarningsAsync(customer,
-                sci.ShoppingCartType, product, sci.StoreId, sci.AttributesXml, sci.CustomerEnteredPrice,
-                sci.RentalStartDateUtc, sci.RentalEndDateUtc, sci.Quantity, false, sci.Id);
-            if (warnings.Any())
+            if (_payPalExpressCheckoutPaymentSettings.PayPalProtectionAmount != null)
             {
-                return Json(new { err = ("Product \"" + product.Name + "\" is in a shopping cart with warnings: " + string.Join(", ", warnings)) });
+                PayPalProtectionAmount = (decimal)_payPalExpressCheckoutPaymentSettings.PayPalProtectionAmount;
+                _autoCreateAccess = false;
+            }
+
+            if (_payPalExpressCheckoutPaymentSettings.PayPalProtectionPercent != null)
+            {
+                PayPalProtectionPercent = (decimal)_payPalExpressCheckoutPaymentSettings.PayPalProtectionPercent;
+                _autoCreateAccess = false;
             }
         }
 
-        var form = new Dictionary<string, StringValues>();
-        foreach (var field in (jsonFormData ?? "").TrimEnd('&').Split('&'))
+        #endregion
+
+        private async Task ErrorLogAsync(string message)
         {
-            if (!string.IsNullOrWhiteSpace(field) && field.Contains("="))
+            await _zendatraLogger.LogMessageAsync($"{message}");
+        }
+
+        protected virtual async Task AddOrderNoteAsync(Order order, string note)
+        {
+            await _orderService.InsertOrderNoteAsync(new OrderNote
             {
-                var values = field.Split('=');
-                if (!form.ContainsKey(values[0]))
+                OrderId = order.Id,
+                Note = note,
+                DisplayToCustomer = false,
+                CreatedOnUtc = DateTime.UtcNow
+            });
+        }
+
+        protected virtual async Task ParseAndSaveCheckoutAttributesAsync(IList<ShoppingCartItem> cart, IFormCollection form)
+        {
+            if (cart == null)
+                throw new ArgumentNullException(nameof(cart));
+
+            if (form == null)
+                throw new ArgumentNullException(nameof(form));
+
+            var attributesXml = string.Empty;
+
+            var isShippable = await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
+            var excludeShippableAttributes = !isShippable;
+
+            //existing checkout attributes
+            var checkoutAttributes = await _checkoutAttributeService.GetAllCheckoutAttributesAsync((await _storeContext.GetCurrentStoreAsync()).Id, excludeShippableAttributes);
+            foreach (var attribute in checkoutAttributes)
+            {
+                var controlId = $"{NopCheckoutAttributeDefaults.ControlIdPrefix}{attribute.Id}";
+                switch (attribute.AttributeControlType)
                 {
-                    if (values.Count() > 1)
-                        form.Add(values[0], WebUtility.UrlDecode(values[1]));
-                    else
-                        form.Add(values[0], "");
+                    case AttributeControlType.DropdownList:
+                    case AttributeControlType.RadioList:
+                    case AttributeControlType.ColorSquares:
+                    case AttributeControlType.ImageSquares:
+                        {
+                            var ddlAttributes = form[controlId];
+                            if (!StringValues.IsNullOrEmpty(ddlAttributes))
+                            {
+                                var selectedAttributeId = int.Parse(ddlAttributes);
+                                if (selectedAttributeId > 0)
+                                    attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                        attribute, selectedAttributeId.ToString());
+                            }
+                        }
+                        break;
+                    case AttributeControlType.Checkboxes:
+                        {
+                            var cblAttributes = form[controlId];
+                            if (!StringValues.IsNullOrEmpty(cblAttributes))
+                            {
+                                foreach (var item in cblAttributes
+                                    .ToString()
+                                    .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                                {
+                                    var selectedAttributeId = int.Parse(item);
+                                    if (selectedAttributeId > 0)
+                                        attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                            attribute, selectedAttributeId.ToString());
+                                }
+                            }
+                        }
+                        break;
+                    case AttributeControlType.ReadonlyCheckboxes:
+                        {
+                            var values = await _checkoutAttributeService.GetCheckoutAttributeValuesAsync(attribute.Id);
+                            foreach (var selectedAttributeId in values.Where(v => v.IsPreSelected).Select(v => v.Id).ToList())
+                            {
+                                attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                    attribute, selectedAttributeId.ToString());
+                            }
+                        }
+                        break;
+                    case AttributeControlType.TextBox:
+                    case AttributeControlType.MultilineTextbox:
+                        {
+                            var txtAttribute = form[controlId];
+                            if (!StringValues.IsNullOrEmpty(txtAttribute))
+                            {
+                                var enteredText = txtAttribute.ToString().Trim();
+                                attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                    attribute, enteredText);
+                            }
+                        }
+                        break;
+                    case AttributeControlType.Datepicker:
+                        {
+                            var date = form[controlId + "_day"];
+                            var month = form[controlId + "_month"];
+                            var year = form[controlId + "_year"];
+                            DateTime? selectedDate = null;
+                            try
+                            {
+                                selectedDate = new DateTime(int.Parse(year), int.Parse(month), int.Parse(date));
+                            }
+                            catch
+                            {
+                            }
+
+                            if (selectedDate.HasValue)
+                            {
+                                attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                    attribute, selectedDate.Value.ToString("D"));
+                            }
+                        }
+                        break;
+                    case AttributeControlType.FileUpload:
+                        {
+                            Guid.TryParse(form[controlId], out var downloadGuid);
+                            var download = await _downloadService.GetDownloadByGuidAsync(downloadGuid);
+                            if (download != null)
+                            {
+                                attributesXml = _checkoutAttributeParser.AddCheckoutAttribute(attributesXml,
+                                    attribute, download.DownloadGuid.ToString());
+                            }
+                        }
+                        break;
+
+                    default:
+                        break;
                 }
-                else if (values.Count() > 1)
-                    form[values[0]] = StringValues.Concat(form[values[0]], WebUtility.UrlDecode(values[1]));
-            }
-        }
-
-        IFormCollection allForm = new FormCollection(form);
-
-        if (ah)
-        {
-            var sb = new StringBuilder();
-            sb.AppendLine("Form:");
-            foreach (var key in allForm.Keys)
-            {
-                sb.AppendLine(string.Format("{0}: {1}", key, allForm[key]));
-            }
-            await LogAsync(sb.ToString());
-        }
-
-        if (allForm.Any())
-        {
-            await ParseAndSaveCheckoutAttributesAsync(cart, allForm);
-        }
-
-        var checkoutAttributes = await asm.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
-
-        //validate checkout attributes
-        var cartWarnings = await asr.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true);
-        if (cartWarnings.Any())
-        {
-            return Json(new { err = string.Join(", ", cartWarnings.ToArray()) });
-        }
-
-        if (await asc.IsGuestAsync(customer))
-        {
-            //check whether guest checkout is allowed
-            var cartProductIds = cart.Select(ci => ci.ProductId).ToArray();
-            var downloadableProductsRequireRegistration =
-                ad.RequireRegistrationForDownloadableProducts && await asa.HasAnyDownloadableProductAsync(cartProductIds);
-            if (!ab.AnonymousCheckoutAllowed)
-            {
-                var checkoutNotAllowed = await asi.GetResourceAsync("Checkout.Anonymous");
-                return Json(new { err = checkoutNotAllowed });
-            }
-            else if (downloadableProductsRequireRegistration)
-            {
-                var checkoutNotAllowed = await asi.GetResourceAsync("Checkout.AnonymousNotAllowed.Downloadable");
-                return Json(new { err = checkoutNotAllowed });
-            }
-        }
-
-        //validate minimum order amount
-        if (!await ash.ValidateMinOrderSubtotalAmountAsync(cart))
-        {
-            var amount = await asn.ConvertFromPrimaryStoreCurrencyAsync(ab.MinOrderSubtotalAmount, await w.GetWorkingCurrencyAsync());
-            var minOrder = await asi.GetResourceAsync("Checkout.MinOrderValueNotMet");
-            var MinAmount = await y.FormatPriceAsync(amount, true, false);
-            return Json(new { err = string.Format(minOrder, MinAmount) });
-        }
-
-        await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
-
-        var orderTotals = await asq.GetShoppingCartAllTotalsAsync(cart);
-        var total = orderTotals.Item2;
-        if (total.HasValue && total.Value == 0)
-        {
-            var Checkout = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.Checkout");
-            return Json(new { err = string.Format(Checkout) });
-        }
-
-        var paypalPaymentRequest = new PayPalPaymentRequest
-        {
-            StoreId = store.Id,
-            CustomerId = customer.Id,
-            OrderGuid = Guid.NewGuid(),
-            OrderTotal = total,
-        };
-
-        var paymentID = "";
-        var warningList = new List<string>();
-        try
-        {
-            PayPalPaymentResult paypalPay = null;
-            if (await asr.ShoppingCartIsRecurringAsync(cart))
-            {
-                var (error, cycleLength, cyclePeriod, totalCycles) = await asr.GetRecurringCycleInfoAsync(cart);
-                if (!string.IsNullOrEmpty(error))
-                    throw new NopException(error);
-
-                paypalPaymentRequest.RecurringCycleLength = cycleLength;
-                paypalPaymentRequest.RecurringCyclePeriod = cyclePeriod;
-                paypalPaymentRequest.RecurringTotalCycles = totalCycles;
-
-                paypalPay = await asj.CreateRecurringPaymentAsync(paypalPaymentRequest);
-            }
-            else
-            {
-                paypalPay = await asj.CreatePaymentAsync(paypalPaymentRequest);
             }
 
-            if (paypalPay != null)
+            //validate conditional attributes (if specified)
+            foreach (var attribute in checkoutAttributes)
             {
-                paymentID = paypalPay.TransactionId ?? paypalPay.Token;
-                if (!paypalPay.Success)
+                var conditionMet = await _checkoutAttributeParser.IsConditionMetAsync(attribute, attributesXml);
+                if (conditionMet.HasValue && !conditionMet.Value)
+                    attributesXml = _checkoutAttributeParser.RemoveCheckoutAttribute(attributesXml, attribute);
+            }
+
+            //save selected attributes
+            await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(),
+                NopCustomerDefaults.CheckoutAttributes,
+                attributesXml, (await _storeContext.GetCurrentStoreAsync()).Id);
+        }
+
+        public async Task<IActionResult> ErrorMessage(ErrorMessageModel model)
+        {
+            string ViewPath = await ResolveViewPathHelper.GetViewPathAsync("ErrorMessage");
+            return View(ViewPath, model);
+        }
+
+        [NonAction]
+        public async Task<IActionResult> ErrorMessage(string errorMessage, Exception exc = null)
+        {
+            await _logger.WarningAsync(errorMessage, exc);
+
+            ErrorMessageModel errorModel = new ErrorMessageModel();
+            errorModel.Warnings.Add(errorMessage);
+
+            if (_showDebugInformation)
+            {
+                StringBuilder sbError = new StringBuilder();
+                sbError.AppendLine(errorMessage);
+                if (exc != null)
                 {
-                    foreach (var error in paypalPay.Errors)
+                    sbError.AppendLine($"Exception:{exc.Message}");
+                }
+                await ErrorLogAsync(sbError.ToString());
+            }
+
+
+            return await ErrorMessage(errorModel);
+        }
+
+        /// <summary>
+        /// At this stage we are certain we have a PayPal response containing a Payer ID.
+        /// We want to know if this is a new PayPal customer or someone we already know.
+        /// Customer must provide an email address.
+        /// </summary>
+        /// <param name="email"></param>
+        /// <returns></returns>
+        private async Task<Customer> GetCustomerFromPayPalAsync(string email)
+        {
+            Customer customer = null;
+
+            customer = await _customerService.GetCustomerByEmailAsync(email);
+
+            return customer;
+        }
+
+        private async Task CreateNopCustomer(Customer customer, string email)
+        {
+            await _logger.InformationAsync("CreateNopCustomer()", null, customer);
+
+            if (customer == null)
+                return;
+
+            //set some of customer properties
+            customer.CustomerGuid = Guid.NewGuid();
+            customer.Email = email;
+        }
+
+        /// <summary>
+        /// Method to compare nopCommerce CartTotals to PayPal CartTotals
+        /// If they are out of sync by more than +- $1.50 then Log the event and rebuild the PayPal OrderTotal
+        /// </summary>
+        /// <param name="nopOrderTotal"></param>
+        /// <param name="paypalOrderTotal"></param>
+        /// <returns></returns>
+        private async Task<string> CheckCartTotals(decimal nopOrderTotal, decimal paypalOrderTotal)
+        {
+            await _logger.InformationAsync("CheckCartTotals()");
+
+            decimal nopTotal;
+            decimal pypTotal;
+
+            nopTotal = nopOrderTotal;
+            pypTotal = paypalOrderTotal;
+            //Get the difference
+            var totalDiff = nopTotal - pypTotal;
+
+            //Check if the difference is + - 
+            if (Math.Abs(totalDiff) > Convert.ToDecimal(1.5))
+            {
+                await _logger.InformationAsync(string.Format("CheckCartTotals:Diff={0}", totalDiff.ToString("N2")));
+
+                //now we need to reset the cartTotals
+                paypalOrderTotal = nopOrderTotal;
+            }
+
+            return paypalOrderTotal.ToString("N2");
+        }
+
+        private bool IsSameValue(string first, string second)
+        {
+            if (first == null && second == null)
+                return true;
+
+            if (first == null || second == null)
+                return false;
+
+            if (first.Trim() != second.Trim())
+                return false;
+
+            return true;
+        }
+
+        /// <summary>
+        /// Check the customer addresses to determine if they have changed.
+        /// An example would be different addresses for the shipping rate calculation
+        /// </summary>
+        /// <param name="address1"></param>
+        /// <param name="paypaAddress"></param>
+        /// <param name="checkEmail"></param>
+        /// <returns></returns>
+        private async Task<bool> CheckingCustomerAddresses(Address address1, PayPalPaymentResult.PayPalAddress paypaAddress, bool checkEmail = true)
+        {
+            var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync((int)(address1.StateProvinceId == null ? 0 : address1.StateProvinceId));
+            var country = await _countryService.GetCountryByIdAsync((int)(address1.CountryId == null ? 0 : address1.CountryId));
+            var PaypalAddress = new Nop.Core.Domain.Common.Address
+            {
+                Address1 = paypaAddress.Address1,
+                Address2 = paypaAddress.Address2,
+                City = paypaAddress.City,
+                Company = address1.Company,
+                CountryId = paypaAddress.CountryId,
+                StateProvinceId = paypaAddress.StateProvinceId,
+                CreatedOnUtc = DateTime.Now,
+                Email = address1.Email,
+                FaxNumber = address1.FaxNumber,
+                FirstName = address1.FirstName,
+                LastName = address1.LastName,
+                PhoneNumber = address1.PhoneNumber,
+                ZipPostalCode = paypaAddress.ZipPostalCode,
+            };
+
+            StringBuilder sb = new StringBuilder();
+            var mismatch = false;
+
+            // Check to see if addreses match.
+            //This is here since it is possible a registered user has different
+            //shipping and billing information
+            //Check PayPal Address against incoming address
+            if (!IsSameValue(PaypalAddress.Address1, address1.Address1))
+            {
+                mismatch = true;
+                sb.Append("Line 1 did not Match<br is>");
+                sb.Append($"IncomingAddress.Address1={PaypalAddress.Address1} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.Address1={address1.Address1}<br />");
+
+            }
+            if (!IsSameValue(PaypalAddress.Address2, address1.Address2))
+            {
+                mismatch = true;
+                sb.Append("Line 2 did not Match<br is>");
+                sb.Append($"IncomingAddress.Address2={PaypalAddress.Address2} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.Address2={address1.Address2}<br />");
+            }
+            if (!IsSameValue(PaypalAddress.City, address1.City))
+            {
+                mismatch = true;
+                sb.Append("City did not Match<br is>");
+                sb.Append($"IncomingAddress.City={PaypalAddress.City} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.City={address1.City}<br />");
+            }
+            if (PaypalAddress.CountryId != address1.CountryId)
+            {
+                mismatch = true;
+                sb.Append("Country did not Match<br is>");
+                sb.Append($"IncomingAddress.Country={country?.Name} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.Country={country?.Name}<br />");
+            }
+            if (PaypalAddress.StateProvinceId != address1.StateProvinceId)
+            {
+                mismatch = true;
+                sb.Append("State did not Match<br is>");
+                sb.Append($"IncomingAddress.StateProvince.Name={stateProvince?.Name} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.StateProvince.Name={stateProvince?.Name}<br />");
+            }
+
+            if (checkEmail && !IsSameValue(PaypalAddress.Email?.ToLower(), address1.Email?.ToLower()))
+            {
+                mismatch = true;
+                sb.Append("Email did not Match<br is>");
+                sb.Append($"IncomingAddress.Email={Convert.ToString(PaypalAddress.Email)} {Environment.NewLine}");
+                sb.Append($"OrigionalAddress.Email={address1.Email?.ToLower()}<br />");
+            }
+            if (!IsSameValue(PaypalAddress.FaxNumber, address1.FaxNumber))
+            {
+                mismatch = true;
+                sb.Append("Fax did not Match<br is>");
+                sb.Append($"IncomingAddress.FaxNumber={Convert.ToString(PaypalAddress.FaxNumber)} {Environment.NewLine}");
+                sb.Append($"OrigionalAddress.FaxNumber={Convert.ToString(address1.FaxNumber)}<br />");
+            }
+
+            if (!IsSameValue(PaypalAddress.FirstName, address1.FirstName))
+            {
+                mismatch = true;
+                sb.Append("FirstName did not Match<br is>");
+                sb.Append($"IncomingAddress.FirstName={PaypalAddress.FirstName} {Environment.NewLine}");
+                sb.Append($"OrigionalAddress.FirstName={address1.FirstName}<br />");
+            }
+            if (!IsSameValue(PaypalAddress.LastName, address1.LastName))
+            {
+                mismatch = true;
+                sb.Append("LastName did not Macth<br/>");
+                sb.Append($"PaypalAddress.LastName={PaypalAddress.LastName} {Environment.NewLine}");
+                sb.Append($"CustomerAddress.LastName={address1.LastName}<br/>");
+            }
+            if (!IsSameValue(PaypalAddress.PhoneNumber, address1.PhoneNumber))
+            {
+                mismatch = true;
+                sb.Append("Phone did not Match<br is>");
+                sb.Append($"PaypalAddress.PhoneNumber={Convert.ToString(PaypalAddress.PhoneNumber)} {Environment.NewLine}");
+                sb.Append($"Address1.PhoneNumber={Convert.ToString(address1.PhoneNumber)}<br />");
+            }
+            if (!IsSameValue(PaypalAddress.ZipPostalCode, address1.ZipPostalCode))
+            {
+                mismatch = true;
+                sb.Append("ZipPostalCode did not Match<br is>");
+                sb.Append($"PaypalAddress.ZipPostalCode={Convert.ToString(PaypalAddress.ZipPostalCode)} {Environment.NewLine}");
+                sb.Append($"Address1.ZipPostalCode={Convert.ToString(address1.ZipPostalCode)}<br />");
+            }
+
+            if (mismatch)
+            {
+                PropertyInfo[] properties = typeof(Nop.Core.Domain.Common.Address).GetProperties();
+                foreach (PropertyInfo pi in properties)
+                {
+                    var newCustAttributeValue = PaypalAddress.GetType().GetProperty(pi.Name).GetValue(PaypalAddress);
+                    var newOrigAddrAttributeValue = address1.GetType().GetProperty(pi.Name).GetValue(address1);
+                    bool isEqual = newCustAttributeValue != null ? newCustAttributeValue.Equals(newOrigAddrAttributeValue) : false;
+                    if (isEqual == false)
                     {
-                        var ConnectionError = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionError");
-                        warningList.Add(string.Format(ConnectionError, error));
+                        sb.Append("The Store Entities for PaypalAddress not equal CustomerAddress for property: " + pi.ToString());
                     }
                 }
+                string logMsg = sb.ToString();
+                await _logger.ErrorAsync($"CheckAddress(): mismatch={logMsg}");
+                return false;
             }
-        }
-        catch (NopException ex) { warningList.Add(ex.Message); }
-        catch (Exception ex) { warningList.Add(ex.Message); }
 
-        if (string.IsNullOrWhiteSpace(paymentID) && warningList.Count == 0)
-        {
-            var ConnectionFailed = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionFailed");
-            warningList.Add(string.Format(ConnectionFailed));
+            return true;
         }
 
-        if (warningList.Count > 0)
+        private async Task<IList<string>> ValidateShoppingCart(IList<ShoppingCartItem> shoppingCart, decimal paypalsubTotal, decimal paypalorderTotal)
         {
-            return Json(new { err = string.Join(", ", warningList.ToArray()) });
-        }
 
-        await asm.SaveAttributeAsync(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute, paymentID, store.Id);
+            var warnings = new List<string>();
 
-        return Json(new { paymentID = paymentID, orderGuid = paypalPaymentRequest.OrderGuid.ToString() });
-    }
-
-    [HttpPost]
-    public async Task<IActionResult> ShippingAddressChange(string orderID, string city, string state, string postalCode, string countryCode)
-    {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
-
-        if (ah)
-        {
-            await LogAsync($"ShippingAddressChange address update orderId={orderID}, city={city}, state={state}, postalCode={postalCode}, countryCode={countryCode}");
-        }
-
-        if (!await ApprovePayPalTransactionAsync(customer, store.Id, orderID))
-        {
-            return Json(new { success = false, error = "ShippingAddressApprovedErrorMessage" });
-        }
-
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-        if (!cart.Any())
-        {
-            return Json(new { success = false, error = "ShippingAddressApprovedErrorMessage" });
-        }
-
-        var rateAddress = new PayPalPaymentResult.PayPalAddress
-        {
-            City = city,
-            ZipPostalCode = postalCode,
-        };
-
-        if (!string.IsNullOrWhiteSpace(countryCode))
-        {
-            var selectedCountry = await ase.GetCountryByTwoLetterIsoCodeAsync(countryCode);
-            if (selectedCountry == null)
+            if (await _shoppingCartService.ShoppingCartIsRecurringAsync(shoppingCart))
             {
-                return Json(new { success = false, error = "Unknown country selected." });
+                warnings.Add("Recurring not supported");
             }
 
-            rateAddress.CountryId = selectedCountry.Id;
+            // Get customer entity instance
 
-            if (!string.IsNullOrWhiteSpace(state))
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            if (customer == null)
             {
-                var states = await asf.GetStateProvincesByCountryIdAsync(selectedCountry.Id);
-                var matchedState = states.FirstOrDefault(s =>
-                    (s.Abbreviation ?? "").Trim().Equals(state, StringComparison.InvariantCultureIgnoreCase)) ??
-                    states.FirstOrDefault(s =>
-                        (s.Name ?? "").Trim().Equals(state, StringComparison.InvariantCultureIgnoreCase));
-
-                if (matchedState != null)
-                {
-                    rateAddress.StateProvinceId = matchedState.Id;
-                }
+                warnings.Add("No Current Customer session");
             }
-        }
 
-        var confirm = await asj.UpdateShippingAsync(store.Id, customer.Id, orderID, rateAddress, null);
-        if (!confirm.Success)
-        {
-            return Json(new { success = false, error = confirm.Errors.FirstOrDefault() ?? "ShippingAddressApprovedErrorMessage" });
-        }
+            // validate the entire shopping cart
+            warnings.AddRange(await _shoppingCartService.GetShoppingCartWarningsAsync(shoppingCart, "", false));
 
-        return Json(new { success = true });
+            // Price calculations exclude Tax. Other calculations could throw validation off
+            // Compare cart total excluding tax to PayPal total
+
+            var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(shoppingCart)).shoppingCartTotal;
+
+            if (orderTotal == null)
+            {
+                warnings.Add("orderTotal");
+                return warnings;
+            }
+
+            decimal paypalCartTotal = 0;
+            if (paypalorderTotal < paypalsubTotal)
+            {
+                warnings.Add("PayPal Order total was less then that subtotal");
+            }
+
+            paypalCartTotal = (decimal)orderTotal;
+            if (paypalorderTotal != paypalCartTotal)
+            {
+                warnings.Add($"PayPal OrderTotal{paypalorderTotal} <> Nop OrderTotal {orderTotal}");
+            }
+            //PayPal permits a range of +/- $75.00 for OrderTotal Validation
+            if (paypalorderTotal < paypalCartTotal - PayPalProtectionAmount || paypalorderTotal > paypalCartTotal + PayPalProtectionAmount)
+            {
+                warnings.Add($"PayPal OrderTotal{paypalorderTotal} << or >> Nop OrderTotal | Validation Amount is Exceeded for the  {orderTotal}");
+            }
+
+            // All Validations are done.
+            return warnings;
+        }
     }
-
-    [HttpPost]
-    public async Task<IActionResult> ShippingOptionChange(string orderID, string optionID)
-    {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
-
-        if (ah)
-        {
-            await LogAsync($"ShippingOptionChange shipping option update orderId={orderID}, optionId={optionID}");
-        }
-
-        if (!await ApprovePayPalTransactionAsync(customer, store.Id, orderID))
-        {
-            return Json(new { success = false, error = "ShippingMethodApprovedErrorMessage" });
-        }
-
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-        if (!cart.Any())
-        {
-            return Json(new { success = false, error = "ShippingMethodApprovedErrorMessage" });
-        }
-
-        var confirm = await asj.UpdateShippingAsync(store.Id, customer.Id, orderID, null, optionID);
-        if (!confirm.Success)
-        {
-            return Json(new { success = false, error = confirm.Errors.FirstOrDefault() ?? "ShippingMethodApprovedErrorMessage" });
-        }
-
-        return Json(new { success = true });
-    }
-
-    #endregion
 }
