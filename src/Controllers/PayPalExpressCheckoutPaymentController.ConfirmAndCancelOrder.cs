@@ -35,23 +35,23 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
     [ActionName("ConfirmOrder")]
     public async Task<IActionResult> ConfirmOrderPOST()
     {
-        var customer = await v.GetCurrentCustomerAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
-        if (ag)
+        if (_showDebugInformation)
             await WriteToFileAsync(string.Format("Start ConfirmOrder POST processing"));
-        var cart = await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
             store.Id);
         if (!cart.Any())
             return RedirectToRoute("Homepage");
         var sbError = new StringBuilder();
-        (decimal subTotal, decimal? orderTotal) = await q.GetShoppingCartAllTotalsAsync(cart);
+        (decimal subTotal, decimal? orderTotal) = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(cart);
         if (!orderTotal.HasValue)
         {
-            var error = await aau.GetResourceAsync("PayPalExpressCheckout.OrderTotalNotCalculated");
+            var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.OrderTotalNotCalculated");
             return await ErrorMessage(string.Format(error), null);
         }
 
-        if (await aao.IsGuestAsync(customer) && !ab.AnonymousCheckoutAllowed)
+        if (await _customerService.IsGuestAsync(customer) && !_orderSettings.AnonymousCheckoutAllowed)
             return Challenge();
 
         var model = await PreparePayPalConfirmModelAsync(cart);
@@ -61,26 +61,26 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 Constants.PAYPAL_PAYMENT_INFO);
             if (paypalPaymentInfo == null)
             {
-                var error = await aau.GetResourceAsync("PayPalExpressCheckout.PaymentNotFound");
+                var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.PaymentNotFound");
                 return await ErrorMessage(error, null);
             }
 
             if (string.IsNullOrWhiteSpace(paypalPaymentInfo.PaymentID))
             {
-                var error = await aau.GetResourceAsync("PayPalExpressCheckout.PaymentIDRequired");
+                var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.PaymentIDRequired");
                 return await ErrorMessage(error, null);
             }
 
             if (string.IsNullOrWhiteSpace(paypalPaymentInfo.PayerID))
             {
-                var error = await aau.GetResourceAsync("PayPalExpressCheckout.PayerIDRequired");
+                var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.PayerIDRequired");
                 return await ErrorMessage(error, null);
             }
 
             //total
             if (Math.Abs(paypalPaymentInfo.OrderSubTotal - subTotal) > 0.01m)
             {
-                var error = await aau.GetResourceAsync("PayPalExpressCheckout.OrderTotalsNotMatch");
+                var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.OrderTotalsNotMatch");
                 return await ErrorMessage(string.Format(error, paypalPaymentInfo.OrderSubTotal, subTotal), null);
             }
 
@@ -97,12 +97,12 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 PayerId = paypalPaymentInfo.PayerID,
                 OrderGuid = paypalPaymentInfo.OrderGuid
             };
-            var payPalPaymentResult = await aav.ExecutePaymentAsync(payPalPaymentRequest);
+            var payPalPaymentResult = await _paypalService.ExecutePaymentAsync(payPalPaymentRequest);
 
             if (!payPalPaymentResult.Success)
             {
                 sbError = new StringBuilder();
-                sbError.AppendLine(await aau.GetResourceAsync("PayPalExpressCheckout.PaymentFailed"));
+                sbError.AppendLine(await _localizationService.GetResourceAsync("PayPalExpressCheckout.PaymentFailed"));
                 sbError.AppendLine(string.Format("Paypal ID:{0}, PayerID:{1}",
                     paypalPaymentInfo.PaymentID, paypalPaymentInfo.PayerID));
                 foreach (var err in payPalPaymentResult.Errors)
@@ -118,15 +118,15 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 return View(viewpath, model);
             }
 
-            var pickupPoint = await m.GetAttributeAsync<PickupPoint>(customer,
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                 NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            if (ac.AllowPickupInStore && pickupPoint != null)
+            if (_shippingSettings.AllowPickupInStore && pickupPoint != null)
             {
                 customer.ShippingAddressId = null;
-                await aao.UpdateCustomerAsync(customer);
+                await _customerService.UpdateCustomerAsync(customer);
             }
 
-            await m.SaveAttributeAsync<string>(customer,
+            await _genericAttributeService.SaveAttributeAsync<string>(customer,
                 NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
             //Continue process
@@ -152,12 +152,12 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             await _httpContextAccessor.HttpContext.Session.SetAsync(Constants.PAYPAL_PAYMENT_TRANSACTION, payPalPayment);
 
             await UpdateBillingAndShippingAddressEmailsAsync(customer, payPalPaymentResult.Email);
-            var placeOrderResult = await aat.PlaceOrderAsync(processPaymentRequest);
+            var placeOrderResult = await _orderProcessingService.PlaceOrderAsync(processPaymentRequest);
 
             if (placeOrderResult.Success)
             {
                 var order = placeOrderResult.PlacedOrder;
-                await aan.InsertOrderNoteAsync(new OrderNote
+                await _orderService.InsertOrderNoteAsync(new OrderNote
                 {
                     OrderId = order.Id,
                     Note = string.Format("Order placed by a PayPal Account. Paypal ID:{0} PayerID:{1}",
@@ -167,9 +167,9 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 });
 
                 orderTotal = order.OrderTotal;
-                if (ae.SupportMultiCurrency)
-                    orderTotal = await n.ConvertFromPrimaryStoreCurrencyAsync(order.OrderTotal,
-                        await v.GetWorkingCurrencyAsync());
+                if (_payPalExpressCheckoutPaymentSettings.SupportMultiCurrency)
+                    orderTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(order.OrderTotal,
+                        await _workContext.GetWorkingCurrencyAsync());
                 var cartTotal = Math.Round(payPalPaymentResult.OrderTotal, 2);
                 if (!cartTotal.Equals(Math.Round(orderTotal.Value, 2)))
                 {
@@ -179,7 +179,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                     await _logger.ErrorAsync(errorStr);
 
                     //add a note
-                    await aan.InsertOrderNoteAsync(new OrderNote
+                    await _orderService.InsertOrderNoteAsync(new OrderNote
                     {
                         OrderId = order.Id,
                         Note = errorStr,
@@ -194,14 +194,14 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             {
                 var modelError = new ErrorMessageModel();
                 modelError.Warnings.Add(
-                    await aau.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError"));
+                    await _localizationService.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError"));
                 sbError = new StringBuilder();
-                sbError.AppendLine(await aau.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError"));
+                sbError.AppendLine(await _localizationService.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError"));
 
                 var address = "";
                 if (!customer.BillingAddressId.HasValue || customer.BillingAddressId == 0)
                     address = "PayPalExpressCheckout.NoValue";
-                else address = (await aas.GetAddressByIdAsync(customer.BillingAddressId.Value))?.Email;
+                else address = (await _addressService.GetAddressByIdAsync(customer.BillingAddressId.Value))?.Email;
 
                 sbError.AppendLine(string.Format("E-Mail:{0}",address ));
                 foreach (var err in placeOrderResult.Errors)
@@ -211,25 +211,25 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 }
 
                 await _logger.WarningAsync(sbError.ToString());
-                if (ag)
+                if (_showDebugInformation)
                     await WriteToFileAsync(sbError.ToString());
                 return await ErrorMessage(modelError);
             }
         }
         catch (Exception exc)
         {
-            if (ag)
+            if (_showDebugInformation)
                 await WriteToFileAsync(string.Format("Error, {0}", exc.Message));
-            var error = await aau.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError");
+            var error = await _localizationService.GetResourceAsync("PayPalExpressCheckout.PlacingOrderError");
             return await ErrorMessage(error, exc);
         }
     }
 
     public async Task<IActionResult> CancelOrder(string token)
     {
-        if (ag)
+        if (_showDebugInformation)
             await WriteToFileAsync(string.Format("Cancel Order {0}", token));
-        if (ae.EnableShoppingCart)
+        if (_payPalExpressCheckoutPaymentSettings.EnableShoppingCart)
             return RedirectToRoute("ShoppingCart");
         return RedirectToRoute("CheckoutPaymentInfo");
     }

@@ -28,22 +28,22 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
     [HttpPost]
     public async Task<IActionResult> CreatePayment(string jsonFormData = "")
     {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        if (ah)
+        if (_showDebugInformation)
         {
             await LogAsync($"Create Payment#{customer.Id}{Environment.NewLine}{jsonFormData}");
         }
 
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
-            return Json(new { err = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.EmptyCart") });
+            return Json(new { err = await _localizationService.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.EmptyCart") });
 
         foreach (var sci in cart)
         {
-            var product = await asa.GetProductByIdAsync(sci.ProductId);
-            var warnings = await asr.GetShoppingCartItemWarningsAsync(customer,
+            var product = await _productService.GetProductByIdAsync(sci.ProductId);
+            var warnings = await _shoppingCartService.GetShoppingCartItemWarningsAsync(customer,
                 sci.ShoppingCartType, product, sci.StoreId, sci.AttributesXml, sci.CustomerEnteredPrice,
                 sci.RentalStartDateUtc, sci.RentalEndDateUtc, sci.Quantity, false, sci.Id);
             if (warnings.Any())
@@ -72,7 +72,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 
         IFormCollection allForm = new FormCollection(form);
 
-        if (ah)
+        if (_showDebugInformation)
         {
             var sb = new StringBuilder();
             sb.AppendLine("Form:");
@@ -88,49 +88,49 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             await ParseAndSaveCheckoutAttributesAsync(cart, allForm);
         }
 
-        var checkoutAttributes = await asm.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
+        var checkoutAttributes = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
 
         //validate checkout attributes
-        var cartWarnings = await asr.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true);
+        var cartWarnings = await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributes, true);
         if (cartWarnings.Any())
         {
             return Json(new { err = string.Join(", ", cartWarnings.ToArray()) });
         }
 
-        if (await asc.IsGuestAsync(customer))
+        if (await _customerService.IsGuestAsync(customer))
         {
             //check whether guest checkout is allowed
             var cartProductIds = cart.Select(ci => ci.ProductId).ToArray();
             var downloadableProductsRequireRegistration =
-                ad.RequireRegistrationForDownloadableProducts && await asa.HasAnyDownloadableProductAsync(cartProductIds);
-            if (!ab.AnonymousCheckoutAllowed)
+                _customerSettings.RequireRegistrationForDownloadableProducts && await _productService.HasAnyDownloadableProductAsync(cartProductIds);
+            if (!_orderSettings.AnonymousCheckoutAllowed)
             {
-                var checkoutNotAllowed = await asi.GetResourceAsync("Checkout.Anonymous");
+                var checkoutNotAllowed = await _localizationService.GetResourceAsync("Checkout.Anonymous");
                 return Json(new { err = checkoutNotAllowed });
             }
             else if (downloadableProductsRequireRegistration)
             {
-                var checkoutNotAllowed = await asi.GetResourceAsync("Checkout.AnonymousNotAllowed.Downloadable");
+                var checkoutNotAllowed = await _localizationService.GetResourceAsync("Checkout.AnonymousNotAllowed.Downloadable");
                 return Json(new { err = checkoutNotAllowed });
             }
         }
 
         //validate minimum order amount
-        if (!await ash.ValidateMinOrderSubtotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
-            var amount = await asn.ConvertFromPrimaryStoreCurrencyAsync(ab.MinOrderSubtotalAmount, await w.GetWorkingCurrencyAsync());
-            var minOrder = await asi.GetResourceAsync("Checkout.MinOrderValueNotMet");
-            var MinAmount = await y.FormatPriceAsync(amount, true, false);
+            var amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, await _workContext.GetWorkingCurrencyAsync());
+            var minOrder = await _localizationService.GetResourceAsync("Checkout.MinOrderValueNotMet");
+            var MinAmount = await _priceFormatter.FormatPriceAsync(amount, true, false);
             return Json(new { err = string.Format(minOrder, MinAmount) });
         }
 
-        await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
-        var orderTotals = await asq.GetShoppingCartAllTotalsAsync(cart);
+        var orderTotals = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(cart);
         var total = orderTotals.Item2;
         if (total.HasValue && total.Value == 0)
         {
-            var Checkout = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.Checkout");
+            var Checkout = await _localizationService.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.Checkout");
             return Json(new { err = string.Format(Checkout) });
         }
 
@@ -147,9 +147,9 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         try
         {
             PayPalPaymentResult paypalPay = null;
-            if (await asr.ShoppingCartIsRecurringAsync(cart))
+            if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
             {
-                var (error, cycleLength, cyclePeriod, totalCycles) = await asr.GetRecurringCycleInfoAsync(cart);
+                var (error, cycleLength, cyclePeriod, totalCycles) = await _shoppingCartService.GetRecurringCycleInfoAsync(cart);
                 if (!string.IsNullOrEmpty(error))
                     throw new NopException(error);
 
@@ -157,11 +157,11 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 paypalPaymentRequest.RecurringCyclePeriod = cyclePeriod;
                 paypalPaymentRequest.RecurringTotalCycles = totalCycles;
 
-                paypalPay = await asj.CreateRecurringPaymentAsync(paypalPaymentRequest);
+                paypalPay = await _paypalService.CreateRecurringPaymentAsync(paypalPaymentRequest);
             }
             else
             {
-                paypalPay = await asj.CreatePaymentAsync(paypalPaymentRequest);
+                paypalPay = await _paypalService.CreatePaymentAsync(paypalPaymentRequest);
             }
 
             if (paypalPay != null)
@@ -171,7 +171,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 {
                     foreach (var error in paypalPay.Errors)
                     {
-                        var ConnectionError = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionError");
+                        var ConnectionError = await _localizationService.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionError");
                         warningList.Add(string.Format(ConnectionError, error));
                     }
                 }
@@ -182,7 +182,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 
         if (string.IsNullOrWhiteSpace(paymentID) && warningList.Count == 0)
         {
-            var ConnectionFailed = await asi.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionFailed");
+            var ConnectionFailed = await _localizationService.GetResourceAsync("MelveVo.PayPalExpressCheckout.Payment.ErrorMessage.ConnectionFailed");
             warningList.Add(string.Format(ConnectionFailed));
         }
 
@@ -191,7 +191,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return Json(new { err = string.Join(", ", warningList.ToArray()) });
         }
 
-        await asm.SaveAttributeAsync(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute, paymentID, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute, paymentID, store.Id);
 
         return Json(new { paymentID = paymentID, orderGuid = paypalPaymentRequest.OrderGuid.ToString() });
     }
@@ -199,10 +199,10 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
     [HttpPost]
     public async Task<IActionResult> ShippingAddressChange(string orderID, string city, string state, string postalCode, string countryCode)
     {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        if (ah)
+        if (_showDebugInformation)
         {
             await LogAsync($"ShippingAddressChange address update orderId={orderID}, city={city}, state={state}, postalCode={postalCode}, countryCode={countryCode}");
         }
@@ -212,7 +212,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return Json(new { success = false, error = "ShippingAddressApprovedErrorMessage" });
         }
 
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             return Json(new { success = false, error = "ShippingAddressApprovedErrorMessage" });
@@ -226,7 +226,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 
         if (!string.IsNullOrWhiteSpace(countryCode))
         {
-            var selectedCountry = await ase.GetCountryByTwoLetterIsoCodeAsync(countryCode);
+            var selectedCountry = await _countryService.GetCountryByTwoLetterIsoCodeAsync(countryCode);
             if (selectedCountry == null)
             {
                 return Json(new { success = false, error = "Unknown country selected." });
@@ -236,7 +236,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 
             if (!string.IsNullOrWhiteSpace(state))
             {
-                var states = await asf.GetStateProvincesByCountryIdAsync(selectedCountry.Id);
+                var states = await _stateProvinceService.GetStateProvincesByCountryIdAsync(selectedCountry.Id);
                 var matchedState = states.FirstOrDefault(s =>
                     (s.Abbreviation ?? "").Trim().Equals(state, StringComparison.InvariantCultureIgnoreCase)) ??
                     states.FirstOrDefault(s =>
@@ -249,7 +249,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             }
         }
 
-        var confirm = await asj.UpdateShippingAsync(store.Id, customer.Id, orderID, rateAddress, null);
+        var confirm = await _paypalService.UpdateShippingAsync(store.Id, customer.Id, orderID, rateAddress, null);
         if (!confirm.Success)
         {
             return Json(new { success = false, error = confirm.Errors.FirstOrDefault() ?? "ShippingAddressApprovedErrorMessage" });
@@ -261,10 +261,10 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
     [HttpPost]
     public async Task<IActionResult> ShippingOptionChange(string orderID, string optionID)
     {
-        var customer = await w.GetCurrentCustomerAsync();
-        var store = await x.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        if (ah)
+        if (_showDebugInformation)
         {
             await LogAsync($"ShippingOptionChange shipping option update orderId={orderID}, optionId={optionID}");
         }
@@ -274,13 +274,13 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             return Json(new { success = false, error = "ShippingMethodApprovedErrorMessage" });
         }
 
-        var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             return Json(new { success = false, error = "ShippingMethodApprovedErrorMessage" });
         }
 
-        var confirm = await asj.UpdateShippingAsync(store.Id, customer.Id, orderID, null, optionID);
+        var confirm = await _paypalService.UpdateShippingAsync(store.Id, customer.Id, orderID, null, optionID);
         if (!confirm.Success)
         {
             return Json(new { success = false, error = confirm.Errors.FirstOrDefault() ?? "ShippingMethodApprovedErrorMessage" });

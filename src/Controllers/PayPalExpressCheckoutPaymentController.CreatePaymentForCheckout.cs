@@ -31,26 +31,26 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         public async Task<IActionResult> CreatePayment(bool IsCheckout, bool useRewardPoints = false,
             string jsonFormData = "")
         {
-            var customer = await v.GetCurrentCustomerAsync();
+            var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
-            if (ag)
+            if (_showDebugInformation)
                 await LogAsync($"CreatePayment CustomerId:{customer.Id}, IsCheckout: {IsCheckout}, useRewardPoints: {useRewardPoints}, jsonFormData: {jsonFormData}");
 
             //validation
             var cart =
-                await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+                await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
 
             if (!cart.Any())
             {
-                var message = await aau.GetResourceAsync("Checkout.EmptyShoppingCart");
+                var message = await _localizationService.GetResourceAsync("Checkout.EmptyShoppingCart");
                 return Json(new GenericJsonResult<string>(message));
             }
 
             foreach (var sci in cart)
             {
-                var product = await aam.GetProductByIdAsync(sci.ProductId);
+                var product = await _productService.GetProductByIdAsync(sci.ProductId);
 
-                var itemWarnings = await r.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product, sci.StoreId,
+                var itemWarnings = await _shoppingCartService.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product, sci.StoreId,
                     sci.AttributesXml, sci.CustomerEnteredPrice, sci.RentalStartDateUtc, sci.RentalEndDateUtc, sci.Quantity, false, sci.Id);
 
                 if (itemWarnings.Any())
@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 
                 var form = new FormCollection(dictionary);
 
-                if (ag)
+                if (_showDebugInformation)
                 {
                     var builder = new StringBuilder();
 
@@ -104,8 +104,8 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 if (form.Any())
                     await ParseAndSaveCheckoutAttributesAsync(cart, form);
 
-                var attributesXml = await m.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
-                var scWarnings = await r.GetShoppingCartWarningsAsync(cart, attributesXml, true);
+                var attributesXml = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
+                var scWarnings = await _shoppingCartService.GetShoppingCartWarningsAsync(cart, attributesXml, true);
                 if (scWarnings.Any())
                     return Json(new GenericJsonResult<string>(string.Join("\n", scWarnings.ToArray())));
             }
@@ -113,48 +113,48 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             {
                 if (_rewardPointsSettings.Enabled)
                 {
-                    await m.SaveAttributeAsync(customer,
+                    await _genericAttributeService.SaveAttributeAsync(customer,
                         NopCustomerDefaults.UseRewardPointsDuringCheckoutAttribute,
                         useRewardPoints,
                         store.Id);
                 }
             }
 
-            if (await aao.IsGuestAsync(customer))
+            if (await _customerService.IsGuestAsync(customer))
             {
                 //ensure that customer is in guest checkout mode
-                var isDownloadableProducts = ad.RequireRegistrationForDownloadableProducts &&
-                    await aam.HasAnyDownloadableProductAsync(cart.Select(ci => ci.ProductId).ToArray());
+                var isDownloadableProducts = _customerSettings.RequireRegistrationForDownloadableProducts &&
+                    await _productService.HasAnyDownloadableProductAsync(cart.Select(ci => ci.ProductId).ToArray());
 
-                if (!ab.AnonymousCheckoutAllowed)
+                if (!_orderSettings.AnonymousCheckoutAllowed)
                 {
-                    var message = await aau.GetResourceAsync("PayPalExpressCheckout.AnomymousNotAllowed");
+                    var message = await _localizationService.GetResourceAsync("PayPalExpressCheckout.AnomymousNotAllowed");
                     return Json(new GenericJsonResult<string>(message));
                 }
 
                 if (isDownloadableProducts)
                 {
-                    var message = await aau.GetResourceAsync("PayPalExpressCheckout.Products.RequiredRegister");
+                    var message = await _localizationService.GetResourceAsync("PayPalExpressCheckout.Products.RequiredRegister");
                     return Json(new GenericJsonResult<string>(message));
                 }
             }
 
             //min order subtotal
-            if (!await aat.ValidateMinOrderSubtotalAmountAsync(cart))
+            if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
             {
-                var minOrderSubtotalAmount = await n.ConvertFromPrimaryStoreCurrencyAsync(ab.MinOrderSubtotalAmount, await v.GetWorkingCurrencyAsync());
-                var message = string.Format(await aau.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false));
+                var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, await _workContext.GetWorkingCurrencyAsync());
+                var message = string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false));
                 return Json(new GenericJsonResult<string>(message));
             }
 
             //save as selected payment method
-            await m.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
             //create new payment
-            var cartTotal = await q.GetShoppingCartAllTotalsAsync(cart);
+            var cartTotal = await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(cart);
             if (cartTotal.Item2 == decimal.Zero)
             {
-                var message = string.Format(await aau.GetResourceAsync("PayPalExpressCheckout.RecurringCartZeroTotal"));
+                var message = string.Format(await _localizationService.GetResourceAsync("PayPalExpressCheckout.RecurringCartZeroTotal"));
                 return Json(new GenericJsonResult<string>(message));
             }
 
@@ -177,9 +177,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 PayPalPaymentResult paypalResult = null;
 
                 //recurring cart
-                if (await r.ShoppingCartIsRecurringAsync(cart))
+                if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
                 {
-                    var recurringCycleInfo = await r.GetRecurringCycleInfoAsync(cart);
+                    var recurringCycleInfo = await _shoppingCartService.GetRecurringCycleInfoAsync(cart);
                     if (!string.IsNullOrEmpty(recurringCycleInfo.error))
                     {
                         throw new NopException(recurringCycleInfo.error);
@@ -188,11 +188,11 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                     paypalPaymentRequest.RecurringCycleLength = recurringCycleInfo.cycleLength;
                     paypalPaymentRequest.RecurringCyclePeriod = recurringCycleInfo.cyclePeriod;
                     paypalPaymentRequest.RecurringTotalCycles = recurringCycleInfo.totalCycles;
-                    paypalResult = await aav.CreateRecurringPaymentAsync(paypalPaymentRequest);
+                    paypalResult = await _paypalService.CreateRecurringPaymentAsync(paypalPaymentRequest);
                 }
                 else
                 {
-                    paypalResult = await aav.CreatePaymentAsync(paypalPaymentRequest);
+                    paypalResult = await _paypalService.CreatePaymentAsync(paypalPaymentRequest);
                 }
 
                 if (IsCheckout && !paypalResult.Success)
@@ -200,13 +200,13 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                     paypalPaymentRequest.UseNopShippingAddress = false;
                     paypalPaymentRequest.UseNopBillingAddress = false;
 
-                    if (await r.ShoppingCartIsRecurringAsync(cart))
+                    if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
                     {
-                        paypalResult = await aav.CreateRecurringPaymentAsync(paypalPaymentRequest);
+                        paypalResult = await _paypalService.CreateRecurringPaymentAsync(paypalPaymentRequest);
                     }
                     else
                     {
-                        paypalResult = await aav.CreatePaymentAsync(paypalPaymentRequest);
+                        paypalResult = await _paypalService.CreatePaymentAsync(paypalPaymentRequest);
                     }
                 }
 
@@ -218,7 +218,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                     {
                         foreach (var error in paypalResult.Errors)
                         {
-                            warnings.Add(string.Format(await aau.GetResourceAsync("Plugins.MelveVo.PayPalExpressCheckout.Fields.Error"), error));
+                            warnings.Add(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalExpressCheckout.Fields.Error"), error));
                         }
                     }
                 }
@@ -233,7 +233,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
 
             if (string.IsNullOrWhiteSpace(paymentID) && warnings.Count == 0)
-                warnings.Add(string.Format(await aau.GetResourceAsync("PayPalExpressCheckout.PaypalFailure")));
+                warnings.Add(string.Format(await _localizationService.GetResourceAsync("PayPalExpressCheckout.PaypalFailure")));
 
             if (warnings.Count > 0)
                 return Json(new GenericJsonResult<string>(string.Join("\n", warnings.ToArray())));

@@ -26,43 +26,6 @@ public partial class PayPalExpressCheckoutPaymentController
 {
     #region Services and settings
 
-    // short names of the CreatePayment and RecurringPayment parts
-    private IProductService asa => _productService;
-    private IOrderService asb => _orderService;
-    private ICustomerService asc => _customerService;
-    private ICountryService ase => _countryService;
-    private IStateProvinceService asf => _stateProvinceService;
-    private IOrderProcessingService ash => _orderProcessingService;
-    private ILocalizationService asi => _localizationService;
-    private IPayPalService asj => _paypalService;
-    private IGenericAttributeService asm => _genericAttributeService;
-    private ICurrencyService asn => _currencyService;
-    private IOrderTotalCalculationPayPalService asq => _orderTotalCalculationPayPalService;
-    private IShoppingCartService asr => _shoppingCartService;
-    private IWorkContext w => _workContext;
-    private IStoreContext x => _storeContext;
-    private IPriceFormatter y => _priceFormatter;
-    private ILogger z => _logger;
-    private IHttpContextAccessor aa => _httpContextAccessor;
-    private OrderSettings ab => _orderSettings;
-    private ShippingSettings ac => _shippingSettings;
-    private CustomerSettings ad => _customerSettings;
-
-    // short names of the CreatePaymentForCheckout, ConfirmAndCancelOrder and ValidateTotals parts (there w, x, y, z and aa name other fields: those lines use the field names)
-    private IProductService aam => _productService;
-    private IOrderService aan => _orderService;
-    private ICustomerService aao => _customerService;
-    private IAddressService aas => _addressService;
-    private IOrderProcessingService aat => _orderProcessingService;
-    private ILocalizationService aau => _localizationService;
-    private IPayPalService aav => _paypalService;
-    private IGenericAttributeService m => _genericAttributeService;
-    private ICurrencyService n => _currencyService;
-    private IOrderTotalCalculationPayPalService q => _orderTotalCalculationPayPalService;
-    private IShoppingCartService r => _shoppingCartService;
-    private IWorkContext v => _workContext;
-    private PayPalExpressCheckoutPaymentSettings ae => _payPalExpressCheckoutPaymentSettings;
-
     private IPayPalService _paypalHelper => _paypalService;
     private IPayPalService _payPalHttpClient => _paypalService;
     private IPayPalService _payPalPaymentManager => _paypalService;
@@ -86,8 +49,6 @@ public partial class PayPalExpressCheckoutPaymentController
 
     #region Debug flags
 
-    private bool ah => _showDebugInformation;
-    private bool ag => _showDebugInformation;
     private bool _isLogEnabled => _showDebugInformation;
     private bool _isLog => _showDebugInformation;
     private bool _debugMode => _showDebugInformation;

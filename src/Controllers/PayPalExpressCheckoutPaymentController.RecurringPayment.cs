@@ -52,26 +52,26 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 token = subscription_id;
             }
 
-            if (ah)
+            if (_showDebugInformation)
             {
                 await LogMessageAsync($"[Callback ConfirmRecurringPayment] START guid={guid}, token={token}, subscription_id={subscription_id}");
             }
-            var customer = await w.GetCurrentCustomerAsync();
-            var store = await x.GetCurrentStoreAsync();
-            var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
             if (!cart.Any())
             {
                 return RedirectToRoute("ShoppingCart");
             }
 
-            if (!await asr.ShoppingCartIsRecurringAsync(cart))
+            if (!await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
             {
                 return RedirectToRoute("ShoppingCart");
             }
 
             if (!await ComparePayPalIdAsync(customer, token, store.Id))
             {
-                var cstError = await asi.GetResourceAsync("CST.Error");
+                var cstError = await _localizationService.GetResourceAsync("CST.Error");
                 return await ErrorMessage(cstError);
             }
 
@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 Token = token
             };
 
-            var executePaymentResult = await asj.ExecuteBillingAgreementAsync(request);
+            var executePaymentResult = await _paypalService.ExecuteBillingAgreementAsync(request);
             if (!executePaymentResult.Success)
             {
                 if (!string.IsNullOrEmpty(executePaymentResult.SubscriptionTransactionId))
@@ -95,19 +95,19 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 }
 
                 var modelError = new ErrorMessageModel();
-                modelError.Warnings.Add(await asi.GetResourceAsync("Checkout.ConfirmOrder"));
+                modelError.Warnings.Add(await _localizationService.GetResourceAsync("Checkout.ConfirmOrder"));
                 modelError.Warnings.Add($"Couldn't get customer info for token {token}.");
 
                 var sbError = new StringBuilder();
-                sbError.AppendLine(await asi.GetResourceAsync("Checkout.ConfirmOrder"));
+                sbError.AppendLine(await _localizationService.GetResourceAsync("Checkout.ConfirmOrder"));
                 sbError.AppendLine($"Couldn't get customer info for token {token}.");
                 foreach (var error in executePaymentResult.Errors)
                 {
                     sbError.AppendLine($"PayPal error: {error}");
                     modelError.Warnings.Add(error);
                 }
-                await z.WarningAsync(sbError.ToString());
-                if (ah)
+                await _logger.WarningAsync(sbError.ToString());
+                if (_showDebugInformation)
                 {
                     await LogMessageAsync(sbError.ToString());
                 }
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
             await SyncPayPalAddressAsync(customer, executePaymentResult);
 
-            await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, store.Id);
             var info = new PayPalExpressCheckoutInfo
             {
@@ -126,19 +126,19 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 OrderSubTotal = executePaymentResult.OrderSubTotal
             };
 
-            await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, info);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo, info);
             await PrepareConfirmOrderModelAsync(cart);
 
             // Kiểm tra nếu là Pickup In Store -> Clear địa chỉ ship để tránh nhầm lẫn khi PayPal trả về
-            var selectedPickupPoint = await asm.GetAttributeAsync<PickupPoint>(customer,
+            var selectedPickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                 NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            if (ac.AllowPickupInStore && selectedPickupPoint != null)
+            if (_shippingSettings.AllowPickupInStore && selectedPickupPoint != null)
             {
                 customer.ShippingAddressId = null;
-                await asc.UpdateCustomerAsync(customer);
+                await _customerService.UpdateCustomerAsync(customer);
             }
 
-            await asm.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, store.Id);
             var ppPaymentRequest = new ProcessPaymentRequest
             {
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
             else
             {
-                await z.ErrorAsync($"PPE. Couldn't create order from a token {token}, process request is {ppPaymentRequest.OrderGuid}");
+                await _logger.ErrorAsync($"PPE. Couldn't create order from a token {token}, process request is {ppPaymentRequest.OrderGuid}");
             }
             var info2 = new PayPalPaymentTransaction
             {
@@ -166,18 +166,18 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 SubscriptionTransactionId = executePaymentResult.SubscriptionTransactionId,
                 NewPaymentStatus = executePaymentResult.NewPaymentStatus
             };
-            await aa.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PaymentTransaction, info2);
+            await _httpContextAccessor.HttpContext.Session.SetAsync(PayPalExpressCheckoutDefaults.PaymentTransaction, info2);
             await UpdateBillingAndShippingAddressEmailsAsync(customer, executePaymentResult.Email);
 
             PlaceOrderResult placeOrderResult;
             try
             {
-                placeOrderResult = await ash.PlaceOrderAsync(ppPaymentRequest);
+                placeOrderResult = await _orderProcessingService.PlaceOrderAsync(ppPaymentRequest);
             }
             catch (Exception exc)
             {
-                await z.ErrorAsync($"PPE. Error while placing order from a token {token}, process request is {ppPaymentRequest.OrderGuid}", exc);
-                if (ah)
+                await _logger.ErrorAsync($"PPE. Error while placing order from a token {token}, process request is {ppPaymentRequest.OrderGuid}", exc);
+                if (_showDebugInformation)
                 {
                     await LogMessageAsync($"PlaceOrder exception: {exc.Message}");
                 }
@@ -188,12 +188,12 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             if (placeOrderResult.Success)
             {
                 //reset checkout data
-                await ash.SetProcessPaymentRequestAsync(null);
-                await aa.HttpContext.Session.RemoveAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
-                await asm.SaveAttributeAsync<string>(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute,
+                await _orderProcessingService.SetProcessPaymentRequestAsync(null);
+                await _httpContextAccessor.HttpContext.Session.RemoveAsync(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
+                await _genericAttributeService.SaveAttributeAsync<string>(customer, PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute,
                     null, store.Id);
                 var ppOrder = placeOrderResult.PlacedOrder;
-                await asb.InsertOrderNoteAsync(new OrderNote {
+                await _orderService.InsertOrderNoteAsync(new OrderNote {
                     OrderId = ppOrder.Id,
                     Note = $"return data token = {token}",
                     DisplayToCustomer = false,
@@ -203,7 +203,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 return RedirectToRoute("CheckoutCompleted", new { orderId = placeOrderResult.PlacedOrder.Id });
             }
 
-            if (ah)
+            if (_showDebugInformation)
             {
                 await LogMessageAsync($"PlaceOrder failed: {string.Join(", ", placeOrderResult.Errors)}");
             }
@@ -223,44 +223,44 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> AjaxOrderTotalsAsync(string shippingoption, bool useRewardPoints)
         {
-            var customer = await w.GetCurrentCustomerAsync();
-            var store = await x.GetCurrentStoreAsync();
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
 
-            if (ah)
+            if (_showDebugInformation)
             {
                 await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] START shippingoption={shippingoption}, useRewardPoints={useRewardPoints}");
             }
 
-            var cart = await asr.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
 
             if (!cart.Any())
             {
                 return Json(new { success = false });
             }
 
-            if (ah)
+            if (_showDebugInformation)
             {
                 await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] START shippingoption={shippingoption}");
             }
-            if (await asr.ShoppingCartRequiresShippingAsync(cart))
+            if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
             {
                 await SaveSelectedShippingOptionAsync(shippingoption, cart);
             }
             else
             {
                 //no shipping required
-                await asm.SaveAttributeAsync(customer,
+                await _genericAttributeService.SaveAttributeAsync(customer,
                     NopCustomerDefaults.SelectedShippingOptionAttribute, null as ShippingOption, store.Id);
             }
 
-            if (ah)
+            if (_showDebugInformation)
             {
                 await LogMessageAsync($"[AJAX AjaxOrderTotalsAsync] After selecting shipping option, calling RenderViewComponentToStringAsync for OrderTotalsViewComponent");
             }
 
             var shippingOptionName = string.Empty;
 
-            var shippingOption = await asm
+            var shippingOption = await _genericAttributeService
                 .GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
 
             if (shippingOption != null)
@@ -269,7 +269,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             }
 
             var warningMessage = string.Empty;
-            var info = await aa.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
+            var info = await _httpContextAccessor.HttpContext.Session.GetAsync<PayPalExpressCheckoutInfo>(PayPalExpressCheckoutDefaults.PayPalExpressCheckoutInfo);
             if (info != null)
             {
                 var warnings = await GetApiValidationErrorsAsync(cart, info.OrderSubTotal, info.CurrencyCode, info.OrderTotal);
