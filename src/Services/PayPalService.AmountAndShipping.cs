@@ -26,18 +26,18 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             var currencyCode = currency?.CurrencyCode;
 
             //shipping, tax
-            var shippingTotalResult = await vi.GetShoppingCartShippingTotalAsync(shoppingCart, false);
+            var shippingTotalResult = await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(shoppingCart, false);
             var shippingTotal = shippingTotalResult.shippingTotal ?? decimal.Zero;
 
-            var taxTotal = (await vi.GetTaxTotalAsync(shoppingCart, true)).taxTotal;
+            var taxTotal = (await _orderTotalCalculationService.GetTaxTotalAsync(shoppingCart, true)).taxTotal;
 
             if (z)
                 await LogAsync($"ShoppingCart amounts: order total: {paymentRequest.OrderTotal}, taxTotal: {taxTotal}, shipping: {shippingTotal}");
 
             if (supportMultiCurrency)
             {
-                shippingTotal = await vf.ConvertFromPrimaryStoreCurrencyAsync(shippingTotal, currency);
-                taxTotal = await vf.ConvertFromPrimaryStoreCurrencyAsync(taxTotal, currency);
+                shippingTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingTotal, currency);
+                taxTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(taxTotal, currency);
             }
 
             shippingTotal = PayPalExpressCheckoutDefaults.RoundMoney(shippingTotal, currencyCode);
@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             //order total
             var itemTotal = items.Sum(item => ParseMoney(item.Price) * ParseMoney(item.Quantity));
 
-            var orderTotalWithDiscounts = (await vj.GetShoppingCartAllTotalsAsync(shoppingCart)).Item2;
+            var orderTotalWithDiscounts = (await _orderTotalCalculationPayPalService.GetShoppingCartAllTotalsAsync(shoppingCart)).Item2;
             if (orderTotalWithDiscounts.HasValue)
             {
                 discountTotal = itemTotal + shippingTotal + taxTotal
@@ -103,7 +103,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             if (address != null)
             {
-                var response = await q.GetShippingOptionsAsync(cart, address, customer, string.Empty, storeId);
+                var response = await _shippingService.GetShippingOptionsAsync(cart, address, customer, string.Empty, storeId);
 
                 if (response.Success)
                 {
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 options = options.Take(10).ToList();
             }
 
-            await p.SaveAttributeAsync(customer, NopCustomerDefaults.OfferedShippingOptionsAttribute, options, storeId);
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.OfferedShippingOptionsAttribute, options, storeId);
 
             return options;
         }
@@ -132,7 +132,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 return null;
             }
 
-            var previous = await p.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
+            var previous = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
             var selected = previous == null
                 ? null
                 : offered.FirstOrDefault(o => OptionsMatch(o, previous));
@@ -146,12 +146,12 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
         protected async Task SaveSelectedPopupOptionAsync(Customer customer, int storeId, ShippingOption selected)
         {
-            await p.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, selected, storeId);
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, selected, storeId);
 
             //clear a previously selected pickup point
-            if (x.AllowPickupInStore)
+            if (_shippingSettings.AllowPickupInStore)
             {
-                await p.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, null, storeId);
+                await _genericAttributeService.SaveAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, null, storeId);
             }
         }
 
@@ -165,11 +165,11 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             {
                 var option = offered[i];
 
-                var providerAdjusted = (await vi.AdjustShippingRateAsync(option.Rate, cart, false)).adjustedRate;
+                var providerAdjusted = (await _orderTotalCalculationService.AdjustShippingRateAsync(option.Rate, cart, false)).adjustedRate;
 
                 if (supportMultiCurrency)
                 {
-                    providerAdjusted = await vf.ConvertFromPrimaryStoreCurrencyAsync(providerAdjusted, currency);
+                    providerAdjusted = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(providerAdjusted, currency);
                 }
 
                 result.Add(new PayPalShippingOption
@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             try
             {
                 //create client
-                var settings = await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(storeId);
+                var settings = await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(storeId);
 
                 var (httpClient, baseUrl) = await PaypalHelper.CreateHttpClientAsync(settings);
 

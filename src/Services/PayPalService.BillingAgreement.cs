@@ -56,25 +56,25 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
                 return result;
             }
 
-            var customer = await vg.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
+            var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
             if (customer is null)
                 throw new Exception("Customer cannot be loaded");
 
-            var store = await s.GetStoreByIdAsync(processPaymentRequest.StoreId);
+            var store = await _storeService.GetStoreByIdAsync(processPaymentRequest.StoreId);
             if (store is null)
                 throw new Exception("Store cannot be loaded");
 
-            var currency = await vf.GetCurrencyByIdAsync(vc.PrimaryStoreCurrencyId);
-            var shoppingCart = await r.GetShoppingCartAsync(customer,
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer,
                 shoppingCartType: ShoppingCartType.ShoppingCart, storeId: processPaymentRequest.StoreId);
 
             if (!shoppingCart.Any())
                 throw new Exception("Cart is empty");
 
-            var paypalPaymentSettings = await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(processPaymentRequest.StoreId);
+            var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(processPaymentRequest.StoreId);
 
             if (paypalPaymentSettings.SupportMultiCurrency)
-                currency = await u.GetWorkingCurrencyAsync();
+                currency = await _workContext.GetWorkingCurrencyAsync();
 
             try
             {
@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
         {
             var result = new CancelRecurringPaymentResult();
             var paypalPaymentSettings = 
-                await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(cancelPaymentRequest.Order.StoreId);
+                await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(cancelPaymentRequest.Order.StoreId);
 
             if (z)
                 await LogAsync($"CancelRecurringPaymentAsync: Cancelling subscription for Order #{cancelPaymentRequest.Order.Id}, Subscription: {cancelPaymentRequest.Order.SubscriptionTransactionId}");
@@ -290,16 +290,16 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
         public virtual async Task<(decimal amount, Currency currency)> ConvertAmountAsync(Order order, decimal oldamount, bool supportMultiCurrency)
         {
             decimal amount = oldamount;
-            var currency = await vf.GetCurrencyByIdAsync(vc.PrimaryStoreCurrencyId);
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
             if(supportMultiCurrency)
             {
-                currency = await vf.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? throw new NopException("Currency cannot be loaded: " + order.CustomerCurrencyCode);
+                currency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? throw new NopException("Currency cannot be loaded: " + order.CustomerCurrencyCode);
                 amount *= order.CurrencyRate ;
             }
 
-            if (w.RoundPricesDuringCalculation)
+            if (_shoppingCartSettings.RoundPricesDuringCalculation)
             {
-                amount = await vl.RoundPriceAsync(amount, currency);
+                amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
             }
 
             return (PayPalExpressCheckoutDefaults.RoundMoney(amount, currency?.CurrencyCode), currency);

@@ -39,27 +39,27 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             };
 
             // 1) Contexto: cliente, carrinho e loja que estão sendo processados.
-            var customer = await vg.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
+            var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
             if (customer is null)
                 throw new Exception("Cliente não encontrado.");
 
-            var store = await s.GetStoreByIdAsync(processPaymentRequest.StoreId);
+            var store = await _storeService.GetStoreByIdAsync(processPaymentRequest.StoreId);
             if (store is null)
                 throw new Exception("Loja não encontrada.");
 
-            var currency = await vf.GetCurrencyByIdAsync(vc.PrimaryStoreCurrencyId);
-            var shoppingCart = await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart,
                 processPaymentRequest.StoreId);
             if (!shoppingCart.Any())
                 throw new Exception("Carrinho de compras vazio ou não encontrado");
 
             // 2) Configurações do plugin (credenciais, modo sandbox/live, flags de moeda múltipla/shipping).
             var paypalPaymentSettings =
-                await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(
+                await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(
                     processPaymentRequest.StoreId);
 
             if (paypalPaymentSettings.SupportMultiCurrency)
-                currency = await u.GetWorkingCurrencyAsync();
+                currency = await _workContext.GetWorkingCurrencyAsync();
 
             try
             {
@@ -72,11 +72,11 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 // 3) Opções de frete (enviadas ao PayPal quando a loja não usa Nop Shipping Address).
                 List<PayPalShippingOption>? paypalShippingOptions = null;
                 if (!processPaymentRequest.UseNopShippingAddress &&
-                    await r.ShoppingCartRequiresShippingAsync(shoppingCart))
+                    await _shoppingCartService.ShoppingCartRequiresShippingAsync(shoppingCart))
                 {
                     // Endereço de entrega do cliente, ou o de cobrança na falta dele.
-                    var customerAddress = await o.GetAddressByIdAsync(customer.ShippingAddressId ?? 0)
-                                          ?? await o.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
+                    var customerAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0)
+                                          ?? await _addressService.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
 
                     if (customerAddress is not null)
                     {
@@ -107,10 +107,10 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 result.OrderTotal = (decimal)processPaymentRequest.OrderTotal!;
 
                 // 6) Endereços: quando "NopBillingAddress" desabilitado omite o endereço do payer.
-                var shippingAddress = await o.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
-                var billingAddress = await o.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
+                var shippingAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
+                var billingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
 
-                if (await r.ShoppingCartRequiresShippingAsync(shoppingCart) is false)
+                if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(shoppingCart) is false)
                     shippingAddress = billingAddress;
 
                 if (billingAddress != null && string.IsNullOrWhiteSpace(await GetCountryCodeAsync(billingAddress)))
@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 }
 
                 // 7) URLs de retorno/cancelo que o PayPal usará após aprovação ou desistência do buyer.
-                var storeLocation = y.GetStoreLocation(store.SslEnabled);
+                var storeLocation = _webHelper.GetStoreLocation(store.SslEnabled);
                 var returnUrl = storeLocation + ConfigurationDefaults.PayPalReturnUrl;
                 var cancelUrl = storeLocation + ConfigurationDefaults.PayPalCancelUrl;
 

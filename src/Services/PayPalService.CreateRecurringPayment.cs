@@ -41,27 +41,27 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 OrderGuid = processPaymentRequest.OrderGuid
             };
 
-            var customer = await vg.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
+            var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
             if (customer == null)
                 throw new Exception("Plugins.MelveVo.PayPalExpress.Error.CustomerRequired");
 
-            var store = await s.GetStoreByIdAsync(processPaymentRequest.StoreId);
+            var store = await _storeService.GetStoreByIdAsync(processPaymentRequest.StoreId);
             if (store == null)
                 throw new Exception("Plugins.MelveVo.PayPalExpress.Error.StoreRequired");
 
             // Get currency code
-            var currency = await vf.GetCurrencyByIdAsync(vc.PrimaryStoreCurrencyId);
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
-            var shoppingCart = await r.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, processPaymentRequest.StoreId);
+            var shoppingCart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, processPaymentRequest.StoreId);
             if (!shoppingCart.Any())
                 throw new Exception("Plugins.MelveVo.PayPalExpress.Error.CartIsEmpty");
 
             //settings
-            var paypalPaymentSettings = await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(processPaymentRequest.StoreId);
+            var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(processPaymentRequest.StoreId);
 
             //currency
             if (paypalPaymentSettings.SupportMultiCurrency)
-                currency = await u.GetWorkingCurrencyAsync();
+                currency = await _workContext.GetWorkingCurrencyAsync();
 
             if (string.IsNullOrEmpty(paypalPaymentSettings.WebhookId))
             {
@@ -151,13 +151,13 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogCreateBillingPlan", billingPlan.Id));
 
                     // Step 3: Create subscription
-                    var storeUrl = y.GetStoreLocation(store.SslEnabled);
+                    var storeUrl = _webHelper.GetStoreLocation(store.SslEnabled);
                     var return_url = storeUrl + PayPalExpressCheckoutDefaults.PaypalSuccessUrl + result.OrderGuid;
                     var cancel_url = storeUrl + PayPalExpressCheckoutDefaults.PaypalCheckoutCancelUrl;
 
-                    var shippingAddress = await o.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
+                    var shippingAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
 
-                    var billingAddress = await o.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
+                    var billingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
 
                     if (billingAddress != null)
                     {

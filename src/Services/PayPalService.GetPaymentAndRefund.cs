@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 return result;
             }
 
-            var payPalSettings = await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(storeId);
+            var payPalSettings = await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(storeId);
             
             try
             {
@@ -180,9 +180,9 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                                     && int.TryParse(selectedShippingOption.Id.Substring(4), out int popupOptionIndex)
                                     )
                                 {                                    
-                                    var customer = await u.GetCurrentCustomerAsync();
+                                    var customer = await _workContext.GetCurrentCustomerAsync();
 
-                                    var offeredShippingOptions = await p.GetAttributeAsync<List<ShippingOption>>(
+                                    var offeredShippingOptions = await _genericAttributeService.GetAttributeAsync<List<ShippingOption>>(
                                         customer, 
                                         NopCustomerDefaults.OfferedShippingOptionsAttribute, 
                                         storeId, 
@@ -194,7 +194,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                                         && popupOptionIndex < offeredShippingOptions.Count
                                     )
                                     {
-                                        await p.SaveAttributeAsync(
+                                        await _genericAttributeService.SaveAttributeAsync(
                                             customer,
                                             NopCustomerDefaults.SelectedShippingOptionAttribute,
                                             offeredShippingOptions[popupOptionIndex],
@@ -249,7 +249,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                     if (string.IsNullOrWhiteSpace(result.Email))
                     {
                         //we should always have an email
-                        result.AddError(await vh.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.Payment.Fail"));
+                        result.AddError(await _localizationService.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.Payment.Fail"));
                     }
                 }
             }
@@ -279,12 +279,12 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
         /// <returns>A task that represents the asynchronous operation</returns>
         public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
         {
-            var payPalSettings = await vn.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(refundPaymentRequest.Order.StoreId);
+            var payPalSettings = await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(refundPaymentRequest.Order.StoreId);
             var result = new RefundPaymentResult();
 
             if (string.IsNullOrWhiteSpace(refundPaymentRequest.Order.CaptureTransactionId))
             {
-                result.AddError(await vh.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.Refund.NoCapture"));
+                result.AddError(await _localizationService.GetResourceAsync("Plugins.Payments.PayPalExpressCheckout.Refund.NoCapture"));
                 return result;
             }
 

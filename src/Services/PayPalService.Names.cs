@@ -25,23 +25,6 @@ public partial class PayPalService
 {
     #region Services and settings
 
-    private IOrderTotalCalculationService vi => _orderTotalCalculationService;
-    private ICurrencyService vf => _currencyService;
-    private IOrderTotalCalculationPayPalService vj => _orderTotalCalculationPayPalService;
-    private IShippingService q => _shippingService;
-    private IGenericAttributeService p => _genericAttributeService;
-    private ShippingSettings x => _shippingSettings;
-    private ISettingService vn => _settingService;
-    private ICustomerService vg => _customerService;
-    private IStoreService s => _storeService;
-    private CurrencySettings vc => _currencySettings;
-    private IShoppingCartService r => _shoppingCartService;
-    private IWorkContext u => _workContext;
-    private IAddressService o => _addressService;
-    private IWebHelper y => _webHelper;
-    private ILocalizationService vh => _localizationService;
-    private ShoppingCartSettings w => _shoppingCartSettings;
-    private IPriceCalculationService vl => _priceCalculationService;
     private IWorkContext _workingCurrencyService => _workContext;
     private ZENDATRALogger _logger => fnslogger;
 
