@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             var taxTotal = (await _orderTotalCalculationService.GetTaxTotalAsync(shoppingCart, true)).taxTotal;
 
-            if (z)
+            if (_showDebugInfo)
                 await LogAsync($"ShoppingCart amounts: order total: {paymentRequest.OrderTotal}, taxTotal: {taxTotal}, shipping: {shippingTotal}");
 
             if (supportMultiCurrency)
@@ -75,7 +75,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
 
             paymentRequest.OrderTotal = itemTotal + shippingTotal + taxTotal - discountTotal;
 
-            if (z)
+            if (_showDebugInfo)
             {
                 await LogAsync($"total: {paymentRequest.OrderTotal}, tax: {taxTotal}, shipping: {shippingTotal}, itemTotal: {itemTotal}, discount: {discountTotal}, currency: {currencyCode}");
             }
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 {
                     options.AddRange(response.ShippingOptions);
                 }
-                else if (z)
+                else if (_showDebugInfo)
                 {
                     await LogAsync($"GetShippingOptionsAsync errors: {string.Join(" ", response.Errors)}");
                 }

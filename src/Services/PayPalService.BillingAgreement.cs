@@ -85,13 +85,13 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
                     var subscriptionId = processPaymentRequest.Token;
 
                     // Verification Logging
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync($"ExecuteBillingAgreementAsync: Verifying subscription {subscriptionId}");
 
                     var subscription = await PaypalHelper.GetAsync<PayPalSubscription>(httpClient, $"{baseUrl}{PayPalExpressCheckoutDefaults.GetSubscriptionUrl}{subscriptionId}");
 
                     // Detailed Response Logging
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync($"ExecuteBillingAgreementAsync Response: {JsonConvert.SerializeObject(subscription)}");
 
                     // Update result with the verified Subscription ID
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
                     }
 
                     // Log outcome to Nop logger if enabled.
-                    if (z)
+                    if (_showDebugInfo)
                     {
                         var logSummary = new StringBuilder();
                         logSummary.AppendLine("ExecuteBillingAgreementAsync - Subscription Verified Successfully:");
@@ -210,7 +210,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
             }
             catch (PayPalApiException exc)
             {
-                if (z)
+                if (_showDebugInfo)
                     await LogAsync($"ExecuteBillingAgreementAsync: API Subscription Error - {exc.Message}");
 
                 // Add the error unless the response is ignored
@@ -243,7 +243,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
             var paypalPaymentSettings = 
                 await _settingService.LoadSettingAsync<PayPalExpressCheckoutPaymentSettings>(cancelPaymentRequest.Order.StoreId);
 
-            if (z)
+            if (_showDebugInfo)
                 await LogAsync($"CancelRecurringPaymentAsync: Cancelling subscription for Order #{cancelPaymentRequest.Order.Id}, Subscription: {cancelPaymentRequest.Order.SubscriptionTransactionId}");
 
             try

@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 var (httpClient, baseUrl) = await PaypalHelper.CreateHttpClientAsync(paypalPaymentSettings);
                 using var _ = httpClient;
 
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync("Acceso da API obetido.");
 
                 // 3) Opções de frete (enviadas ao PayPal quando a loja não usa Nop Shipping Address).
@@ -216,7 +216,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                     }
                 };
 
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync($"Request: {JsonConvert.SerializeObject(orderRequest)}");
 
                 // 9) Envia a ordem no PayPal.
@@ -224,7 +224,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                     await PaypalHelper.PostAsync<PayPalOrderResponse>(httpClient, $"{baseUrl}/v2/checkout/orders",
                         orderRequest);
 
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync($"Response: {JsonConvert.SerializeObject(orderResponse)}");
 
                 result.ApprovalUrl = orderResponse.Links?.FirstOrDefault(l =>
@@ -232,12 +232,12 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                     ?.Href;
                 result.TransactionId = orderResponse.Id;
 
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync($"OrderId PayPal: {result.ApprovalUrl} - {result.TransactionId}");
             }
             catch (PayPalApiException exc)
             {
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync($"Erro na API: {exc.Message}");
 
                 if (!Fallback(exc, result))
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             }
             catch (Exception exc)
             {
-                if (z)
+                if (_showDebugInfo)
                     await LogActionAsync($"Erro geral: {exc.Message}");
 
                 result.AddError(exc.Message);

@@ -75,7 +75,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                 return result;
             }
 
-            if (z)
+            if (_showDebugInfo)
                 await LogAsync("Plugins.MelveVo.PayPalExpress.LogPurchaseCreateSubscription");
 
             try
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         Description = string.Format("Plugins.MelveVo.PayPalExpress.RecurringPaymentProductDescription", result.OrderGuid)
                     }, null);
 
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogCreateProduct", product.Id));
 
                     // Step 2: Create billing plan
@@ -147,7 +147,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         }
                     }, null);
 
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogCreateBillingPlan", billingPlan.Id));
 
                     // Step 3: Create subscription
@@ -216,19 +216,19 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         }
                     }, null);
 
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogCreateSubscription", subscription.Id));
 
                     result.ApprovalUrl = subscription.Links?.FirstOrDefault(l => l.Rel?.Equals("approve", StringComparison.OrdinalIgnoreCase) == true)?.Href;
                     result.Token = subscription.Id;
 
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogHttpRedirect", result.ApprovalUrl, result.Token));
                 }
             }
             catch (PayPalApiException exc)
             {
-                if (z)
+                if (_showDebugInfo)
                     await LogAsync(string.Format("Plugins.MelveVo.PayPalExpress.LogError", exc.Message));
 
                 if (!TryAddInstrumentDeclinedContinue(exc, result))

@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         httpClient,
                         baseUrl + "/v2/checkout/orders/" + paymentId);
 
-                    if (z)
+                    if (_showDebugInfo)
                         await LogAsync(string.Format("GET Order details response: {0}", JsonConvert.SerializeObject(orderResponse)));
 
                     var wallet = orderResponse.PaymentSource?.PayPal ?? orderResponse.PaymentSource?.Venmo;
@@ -232,7 +232,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                             result.OrderGuid = orderGuid;
                         }
 
-                        if (z)
+                        if (_showDebugInfo)
                         {
                             var logInfo = new StringBuilder();
                             logInfo.AppendLine("Retreived order info:");
@@ -255,7 +255,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             }
             catch (PayPalApiException ex)
             {
-                if (z)
+                if (_showDebugInfo)
                     await LogAsync(string.Format("ERROR payment: {0}", ex.Message));
 
                 if (!SoftErrorHandler(ex, result))
@@ -324,7 +324,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         httpClient,
                         baseUrl + "/v2/payments/captures/" + captureId + "/refund",
                         refundRequest,
-                        z ? new Func<string, Task>(LogAsync) : null);
+                        _showDebugInfo ? new Func<string, Task>(LogAsync) : null);
 
                     result.NewPaymentStatus = refundsTheRest ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded;
                 }

@@ -32,7 +32,6 @@ public partial class PayPalService
 
     #region Debug flags
 
-    private bool z => _showDebugInfo;
     private bool _logMessages => _showDebugInfo;
     private bool _isDebugMode => _showDebugInfo;
     private bool _isSaveOrderDetailsLog => _showDebugInfo;
