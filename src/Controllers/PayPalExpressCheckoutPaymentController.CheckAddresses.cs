@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
         }
         private async Task LogAsync(string message)
         {
-            if (logger && _logger != null)
+            if (_showDebugInformation && _logger != null)
                 await _zendatraLogger.LogMessageAsync(message);
         }
     }

@@ -285,7 +285,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 });
 
                 orderTotal = order.OrderTotal;
-                if (_currencySettings.SupportMultiCurrency)
+                if (_payPalExpressCheckoutPaymentSettings.SupportMultiCurrency)
                 {
                     var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
                     orderTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(order.OrderTotal, workingCurrency);

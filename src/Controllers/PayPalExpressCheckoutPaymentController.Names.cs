@@ -35,7 +35,6 @@ public partial class PayPalExpressCheckoutPaymentController
     private ILocalizationService _locService => _localizationService;
     private ZENDATRALogger _logService => _zendatraLogger;
     private PayPalExpressCheckoutPaymentSettings _settings => _payPalExpressCheckoutPaymentSettings;
-    private PayPalExpressCheckoutPaymentSettings _currencySettings => _payPalExpressCheckoutPaymentSettings;
     private PayPalExpressCheckoutPaymentSettings _paypalPaymentSetting => _payPalExpressCheckoutPaymentSettings;
     private PayPalExpressCheckoutPaymentSettings _payPalExpressCheckoutSettings => _payPalExpressCheckoutPaymentSettings;
 
@@ -55,10 +54,7 @@ public partial class PayPalExpressCheckoutPaymentController
     private bool _debugEnabled => _showDebugInformation;
     private bool _debugLog => _showDebugInformation;
     private bool _showDebugInfo => _showDebugInformation;
-    private bool _isSandBoxMode => _showDebugInformation;
-    private bool _usePikupInStoreFromPayPal => _showDebugInformation;
     private bool _enableLogging => _showDebugInformation;
-    private bool logger => _showDebugInformation;
     private bool _modeDebug => _showDebugInformation;
     private bool _showShortWarning => _showDebugInformation;
 

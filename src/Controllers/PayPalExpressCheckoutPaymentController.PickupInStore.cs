@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
 
             if (string.IsNullOrEmpty(shippingoption))
             {
-                if (_usePikupInStoreFromPayPal)
+                if (_showDebugInformation)
                 {
                     paymentprivateFormValue.AppendLine("ERROR: shipping option is null, alternative selected pickup point is null and selectedshippingoption is null.");
                     await AppendLogInTextFile(paymentprivateFormValue.ToString());

@@ -34,7 +34,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
             }
             catch (Exception ex)
             {
-                if (_isSandBoxMode == true)
+                if (_showDebugInformation)
                 {
                     await LogCatchAllAsync("PayPalExpressCheckoutPayment setting email from session", ex);
                 }
@@ -54,14 +54,14 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
 	protected async Task UpdateAddressEmailsAsync(Customer customer, string email)
         {
                 var customerBillingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId ?? 0);
-                if (_isSandBoxMode == true)
+                if (_showDebugInformation)
                 {
                     await LogCustomerDetailsAsync($"orginal billing address {customerBillingAddress?.Id} {customerBillingAddress?.Email}");
                 }
 
                 if (customerBillingAddress != null && !CommonHelper.IsValidEmail(customerBillingAddress.Email))
                 {
-                    if (_isSandBoxMode == true)
+                    if (_showDebugInformation)
                     {
                         await LogCustomerDetailsAsync($"orginal email;{customerBillingAddress.Email} was invalid trying to set to {email}");
                     }
@@ -70,13 +70,13 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
                 }
 
                 var customerShippingAddress = await _addressService.GetAddressByIdAsync(customer.ShippingAddressId ?? 0);
-                if (_isSandBoxMode == true)
+                if (_showDebugInformation)
                 {
                     await LogCustomerDetailsAsync($"orginal shipping address {customerShippingAddress?.Id} {customerShippingAddress?.Email}");
                 }
                 if (customerShippingAddress != null && !CommonHelper.IsValidEmail(customerShippingAddress.Email))
                 {
-                    if (_isSandBoxMode == true)
+                    if (_showDebugInformation)
                     {
                         await LogCustomerDetailsAsync($"orginal email;{customerShippingAddress.Email} was invalid trying to set to {email}");
                     }

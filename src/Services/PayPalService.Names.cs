@@ -25,7 +25,6 @@ public partial class PayPalService
 {
     #region Services and settings
 
-    private IWorkContext _workingCurrencyService => _workContext;
     private ZENDATRALogger _logger => fnslogger;
 
     #endregion
@@ -35,7 +34,6 @@ public partial class PayPalService
     private bool _logMessages => _showDebugInfo;
     private bool _isDebugMode => _showDebugInfo;
     private bool _isSaveOrderDetailsLog => _showDebugInfo;
-    private bool _sandBoxEnabled => _showDebugInfo;
 
     #endregion
 

@@ -55,7 +55,7 @@ public partial class PayPalService : IPayPalService
             var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
             var currency = settings.SupportMultiCurrency
-                ? await _workingCurrencyService.GetWorkingCurrencyAsync()
+                ? await _workContext.GetWorkingCurrencyAsync()
                 : primaryCurrency;
 
             var orderRequest = new PayPalPaymentRequest

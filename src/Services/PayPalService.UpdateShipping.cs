@@ -131,7 +131,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
                         }
                     };
 
-                    if (_sandBoxEnabled)
+                    if (_showDebugInfo)
                         await LogAsync($"PayPal (Sandbox): Sending patch request: {orderId} => {JsonConvert.SerializeObject(patchOperations)}");
 
                     await PaypalHelper.PatchAsync(client, url + PayPalExpressCheckoutDefaults.OrdersUrlPath + orderId, patchOperations);
@@ -141,7 +141,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             }
             catch (PayPalApiException ppex)
             {
-                if (_sandBoxEnabled)
+                if (_showDebugInfo)
                     await LogAsync($"PayPal (Sandbox): Response Error: {ppex.Message}");
 
                 if (!TryAddModelStateErrors(ppex, result))
@@ -149,7 +149,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services
             }
             catch (Exception ex)
             {
-                if (_sandBoxEnabled)
+                if (_showDebugInfo)
                     await LogAsync($"PayPal (Sandbox): HandleGenericReturnUrlAsync Request Error: {ex.Message}");
 
                 result.AddError(ex.Message);
