@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
             await _genericAttributeService.SaveAttributeAsync<string>(customer,
                 PayPalExpressCheckoutDefaults.CreatedPayPalIdAttribute, null, storeId);
 
-            var reversed = await _payPalCommerceServiceManager.ReversePaymentAsync(storeId, payment);
+            var reversed = await _paypalService.ReversePaymentAsync(storeId, payment);
 
             await _logger.ErrorAsync($"PayPal pdt error. Additional information {transactionInfo}. Cancellation or reissue order {orderGuid}. Refund was done: {reversed}. " +
                 (reversed ? "" : "Refund was not done. ") +

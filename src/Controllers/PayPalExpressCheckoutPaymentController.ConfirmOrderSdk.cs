@@ -74,7 +74,7 @@ public partial class PayPalExpressCheckoutPaymentController : BasePaymentControl
         if (!await ComparePayPalIdAsync(customer, paymentID, store.Id))
             return await ErrorMessage(await _localizationService.GetResourceAsync("Plugins.Payments.PPExpressCheckout.Payment.Errors.PaymentIDEmpty"));
 
-        var response = await _payPalHttpClient.GetPaymentAsync(store.Id, paymentID);
+        var response = await _paypalService.GetPaymentAsync(store.Id, paymentID);
         if (!response.Success)
         {
             // Validation error, gather details

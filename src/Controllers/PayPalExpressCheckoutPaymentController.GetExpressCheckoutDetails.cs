@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers
                 Token = token
             };
 
-            var paymentResult = await _payPalPaymentManager.ExecuteBillingAgreementAsync(paypalPayment);
+            var paymentResult = await _paypalService.ExecuteBillingAgreementAsync(paypalPayment);
 
             if (!paymentResult.Success)
             {

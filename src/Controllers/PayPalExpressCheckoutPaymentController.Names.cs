@@ -27,9 +27,6 @@ public partial class PayPalExpressCheckoutPaymentController
     #region Services and settings
 
     private IPayPalService _paypalHelper => _paypalService;
-    private IPayPalService _payPalHttpClient => _paypalService;
-    private IPayPalService _payPalPaymentManager => _paypalService;
-    private IPayPalService _payPalCommerceServiceManager => _paypalService;
     private IPayPalService _paymentAmountService => _paypalService;
     private IOrderTotalCalculationPayPalService _orderTotalService => _orderTotalCalculationPayPalService;
     private ILocalizationService _locService => _localizationService;
@@ -93,7 +90,7 @@ public partial class PayPalExpressCheckoutPaymentController
 
     #endregion
 
-    #region Helpers no part defines
+    #region Confirm, payment details and webhook helpers
 
     /// <summary>
     /// Gets why the approved order cannot be placed without showing the confirm page (null when it can)

@@ -25,7 +25,7 @@ public partial class PayPalService
 {
     #region Services and settings
 
-    private ZENDATRALogger _logger => fnslogger;
+    private ZENDATRALogger _logger => _zendatraLogger;
 
     #endregion
 

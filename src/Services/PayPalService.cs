@@ -56,7 +56,7 @@ public partial class PayPalService : IPayPalService
     private readonly ShippingSettings _shippingSettings;
     private readonly IWebHelper _webHelper;
     private bool _showDebugInfo;
-    private readonly ZENDATRALogger fnslogger;
+    private readonly ZENDATRALogger _zendatraLogger;
     /// <summary>
     /// Initializes a new instance of the <see cref="PayPalService" /> class.
     /// </summary>
@@ -138,7 +138,7 @@ public partial class PayPalService : IPayPalService
         _webHelper = webHelper;
         _storeContext = storeContext;
         _showDebugInfo = paypalExpressCheckoutPaymentSettings.showDebugInfo;
-        fnslogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
 
