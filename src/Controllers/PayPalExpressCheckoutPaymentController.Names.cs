@@ -1,20 +1,11 @@
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Helpers;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Models;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
 using Nop.Services.Localization;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
 using Nop.Services.Payments;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Controllers;

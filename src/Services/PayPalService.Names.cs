@@ -1,20 +1,9 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.PayPalExpressCheckout.Core;
-using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Configuration;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
-using Nop.Services.Localization;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Payments.PayPalExpressCheckout.Services;
 
